@@ -1,0 +1,11 @@
+namespace Calbemex;
+
+/// <summary>
+/// Variant chosen when an achievement toast is shown.
+/// </summary>
+public enum AchievementToastVariant
+{
+    Earned,
+    Claimed,
+    UnlockedLegacy
+}

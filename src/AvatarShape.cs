@@ -1,0 +1,10 @@
+namespace Calbemex;
+
+/// <summary>
+/// Frame shape used when an avatar is drawn.
+/// </summary>
+public enum AvatarShape
+{
+    Rectangle,
+    Circle
+}

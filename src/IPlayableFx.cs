@@ -1,0 +1,9 @@
+namespace Calbemex;
+
+public interface IPlayableFx
+{
+    /// <summary>
+    /// Starts a visual or sound effect.
+    /// </summary>
+    void Play();
+}

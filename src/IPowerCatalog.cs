@@ -1,0 +1,9 @@
+namespace Calbemex;
+
+public interface IPowerCatalog
+{
+    /// <summary>
+    /// Read-only list of the available power entries.
+    /// </summary>
+    IReadOnlyList<PowerCatalogEntry> Entries { get; }
+}

@@ -1,0 +1,11 @@
+using GalteLio.Messages;
+
+namespace Calbemex;
+
+public interface IRestoreGameDialog
+{
+    /// <summary>
+    /// Join or resign choices for an interrupted game.
+    /// </summary>
+    void Configure(GameRestorePromptMessage prompt, Action onJoin, Action onResign);
+}
