@@ -1,6 +1,6 @@
 using Godot;
 using System.Collections.Generic;
-using GalteLio.Unity.Shared.User;
+using SilverArc.Unity.Shared.User;
 
 namespace Calbemex;
 

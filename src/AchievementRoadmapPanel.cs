@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using GalteLio.Unity.Shared.User;
+using SilverArc.Unity.Shared.User;
 
 namespace Calbemex;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using LiteNetLib;
-using GalteLio.Messages;
+using SilverArc.Messages;
 using Godot;
 
 namespace Calbemex

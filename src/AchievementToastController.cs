@@ -1,6 +1,6 @@
 using Godot;
 using System;
-using GalteLio.Messages;
+using SilverArc.Messages;
 
 namespace Calbemex
 {

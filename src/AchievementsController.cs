@@ -227,7 +227,7 @@ public partial class AchievementsController : Control
         // The row map is rebuilt on every render, so OnPendingClaimsChanged and the pill only
         // reach rows that are currently shown.
         _rowById.Clear();
-        ListSpawner.Populate(_listContent, AchievementItemScene, sorted, (row, def) =>
+        ListSpawner.Populate<AchievementItem, AchievementDefinition>(_listContent, AchievementItemScene, sorted, (row, def) =>
         {
             var (current, currentLevel, progressFraction, claimAvailable) = BuildItemModel(def);
             row.Setup(def, current, currentLevel, progressFraction, claimAvailable);

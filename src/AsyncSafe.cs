@@ -27,15 +27,15 @@ namespace Calbemex
         /// "busy" flags) before the error dialog appears. <paramref name="errorTitle"/>
         /// is shown as the alert's title; pass something human-readable like "خرید ناموفق".
         ///
-        /// Returns void on purpose so callers can start the work without awaiting it.
+        /// The returned Task never faults, so callers can start the work without awaiting it.
         /// </summary>
-        public static async void Run(
+        public static async Task Run(
             Func<Task> work,
             Action? onError = null,
             string errorTitle = "خطا")
         {
-            // Being async void, any exception escaping this method would be rethrown on the
-            // synchronization context, so every failure is caught here.
+            // Callers rarely await the returned Task, so an exception escaping this method would
+            // go unseen; every failure is caught here.
             try
             {
                 await work();

@@ -1,7 +1,7 @@
 using Godot;
 using System.Threading.Tasks;
 using System;
-using GalteLio.Messages;
+using SilverArc.Messages;
 using System.Collections.Generic;
 
 namespace Calbemex;
@@ -67,13 +67,13 @@ public partial class BackgammonBoard : Control
 
         // Bar columns get row index -1 and are not wired to PointClicked, so clicks on the bar
         // emit nothing.
-        _barUp.Configure(barRowIndex: -1, direction: ColumnStackDirection.TopDown, showIndices: false);
-        _barDown.Configure(barRowIndex: -1, direction: ColumnStackDirection.BottomUp, showIndices: false);
+        _barUp.Configure(pointIndex: -1, direction: ColumnStackDirection.TopDown, showIndex: false);
+        _barDown.Configure(pointIndex: -1, direction: ColumnStackDirection.BottomUp, showIndex: false);
 
         _outColumnWhite = GetNode<BackgammonColumn>("%OutColumnWhite");
         _outColumnBlack = GetNode<BackgammonColumn>("%OutColumnBlack");
-        _outColumnWhite.Configure(barRowIndex: 30, direction: ColumnStackDirection.TopDown, showIndices: false);
-        _outColumnBlack.Configure(barRowIndex: 31, direction: ColumnStackDirection.BottomUp, showIndices: false);
+        _outColumnWhite.Configure(pointIndex: 30, direction: ColumnStackDirection.TopDown, showIndex: false);
+        _outColumnBlack.Configure(pointIndex: 31, direction: ColumnStackDirection.BottomUp, showIndex: false);
 
         _outColumnWhite.ColumnClicked += (int idx) => EmitSignal(SignalName.PointClicked, idx);
         _outColumnBlack.ColumnClicked += (int idx) => EmitSignal(SignalName.PointClicked, idx);

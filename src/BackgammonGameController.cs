@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Godot;
-using GalteLio.Messages;
+using SilverArc.Messages;
 
 namespace Calbemex;
 

@@ -1,4 +1,4 @@
-using GalteLio.Messages;
+using SilverArc.Messages;
 using Godot;
 
 namespace Calbemex

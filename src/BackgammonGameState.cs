@@ -1,5 +1,5 @@
 using System.Text.Json;
-using GalteLio.Messages;
+using SilverArc.Messages;
 
 namespace Calbemex;
 

@@ -70,7 +70,7 @@ public partial class FriendsController : Control
         _details.Visible = false;
         _emptyState.Visible = true;
 
-        ListSpawner.Populate(_listContent, FriendItemScene, friends, (item, friend) =>
+        ListSpawner.Populate<FriendItem, FriendModels.FriendData>(_listContent, FriendItemScene, friends, (item, friend) =>
         {
             item.Configure(friend);
             item.Selected += OnFriendSelected;
@@ -178,7 +178,7 @@ public partial class FriendsController : Control
             new FriendModels.FriendData { MasterPlayerId = "dummy_4", Username = "hamed_star", DisplayName = "حامد", AvatarUrl = "male|happy_smile|hoodie_white" }
         };
 
-        ListSpawner.Populate(_listContent, FriendItemScene, dummy, (item, f) =>
+        ListSpawner.Populate<FriendItem, FriendModels.FriendData>(_listContent, FriendItemScene, dummy, (item, f) =>
         {
             item.Configure(f);
             item.Selected += OnFriendSelected;

@@ -1,6 +1,6 @@
 using Godot;
-using GalteLio.Unity.Shared;
-using GalteLio.Unity.Shared.Configuration;
+using SilverArc.Unity.Shared;
+using SilverArc.Unity.Shared.Configuration;
 
 namespace Calbemex;
 

@@ -138,7 +138,7 @@ public partial class GameManager : Node
 			return;
 		}
 		GD.Print($"GameManager: match found — creating lobby matchId={ticket.MatchId} queue={ticket.QueueName}");
-		Lobby.CreateLobby(lobbyType: "matchmaking", matchId: ticket.MatchId, turnTimer: 0, customData: ticket.QueueName);
+		Lobby.CreateLobby(lobbyType: "matchmaking", sourceId: ticket.MatchId, wagerAmount: 0, gameType: ticket.QueueName);
 	}
 
 	public override void _Process(double delta)
@@ -362,8 +362,8 @@ public partial class GameManager : Node
 		_phase2Handled = true;
 		Log.Info("GameManager: Phase2 GameSessionStart game={GameId} type={GameType}",
 			logMeta,
-			callerFilePath: "/home/devuser/Desktop/Projects/SilverArc/SilverArc.Godot/scripts/autoloads/GameManager.cs",
-			callerLineNumber: 366);
+			file: "/home/devuser/Desktop/Projects/SilverArc/SilverArc.Godot/scripts/autoloads/GameManager.cs",
+			line: 366);
 		// Set before the scene change so the waiting room can read the message when it loads.
 		PendingSessionStart = msg;
 		GetTree().ChangeSceneToFile("res://scenes/waiting_room/waiting_room.tscn");

@@ -40,8 +40,8 @@ public class GameRestorationService : NetworkService
         // even if _pendingPrompt is replaced first.
         string gameId = msg.GameId;
         DialogManager.Instance.ShowRestoreGame(msg,
-            onResume: () => SendChoice(gameId, joinGame: true),
-            onGiveUp: () => SendChoice(gameId, joinGame: false));
+            onJoin: () => SendChoice(gameId, joinGame: true),
+            onResign: () => SendChoice(gameId, joinGame: false));
     }
 
     void SendChoice(string gameId, bool joinGame)

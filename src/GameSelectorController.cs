@@ -2,7 +2,7 @@ using System.Threading.Tasks;
 using Godot;
 
 namespace Calbemex;
-using GalteLio;
+using SilverArc;
 
 public partial class GameSelectorController : Control
 {
@@ -59,7 +59,7 @@ public partial class GameSelectorController : Control
         if (_isMatchmaking) return;
         // Fire-and-forget async matchmaking; disable further taps while in flight.
         AsyncSafe.Run(() => StartMatchmakingAsync(gameKey),
-            onFinally: () => SetCardsDisabled(false), title: "خطا");
+            onError: () => SetCardsDisabled(false), errorTitle: "خطا");
     }
  
     private async Task StartMatchmakingAsync(string gameKey)

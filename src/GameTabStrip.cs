@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Godot;
 
 namespace Calbemex;
-using GalteLio;
+using SilverArc;
 
 public partial class GameTabStrip : HBoxContainer
 {

@@ -1,6 +1,6 @@
 using System;
 using Godot;
-using GalteLio.Unity.Shared.Configuration;
+using SilverArc.Unity.Shared.Configuration;
 
 namespace Calbemex;
 

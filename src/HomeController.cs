@@ -192,7 +192,7 @@ namespace Calbemex
 			if (string.IsNullOrEmpty(seed))
 				seed = GameManager.Instance.PlayerState.AvatarUrl;
 			if (!string.IsNullOrEmpty(seed))
-				_avatarDisplay.SetAvatar(seed, autoColor: false);
+				_avatarDisplay.SetAvatar(seed, showFullBody: false);
 		}
 
 		public override void _Input(InputEvent evt)
@@ -375,7 +375,7 @@ namespace Calbemex
 
 			if (!string.IsNullOrEmpty(state.AvatarUrl))
 			{
-				_avatarDisplay.SetAvatar(state.AvatarUrl, autoColor: false);
+				_avatarDisplay.SetAvatar(state.AvatarUrl, showFullBody: false);
 			}
 		}
 

@@ -1,4 +1,5 @@
-using GalteLio.Messages;
+using System;
+using SilverArc.Messages;
 
 namespace Calbemex;
 

@@ -168,7 +168,7 @@ namespace Calbemex
             // entries the list is empty and the placeholder below is shown.
             for (int i = 3; i < entries.Count; i++) rest.Add(entries[i]);
 
-            ListSpawner.Populate(_listContent, LeaderboardItemScene, rest, (ui, e) =>
+            ListSpawner.Populate<LeaderboardItem, LeaderboardModels.LeaderboardEntry>(_listContent, LeaderboardItemScene, rest, (ui, e) =>
             {
                 // Compact rows so more fit per screen.
                 ui.Compact = true;

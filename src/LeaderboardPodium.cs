@@ -78,7 +78,7 @@ public partial class LeaderboardPodium : HBoxContainer
         {
             slot.NameLabel.Text = "---";
             slot.ScoreLabel.Text = "-";
-            slot.Avatar.SetAvatar("", fromUploadedPicture: false);
+            slot.Avatar.SetAvatar("", showFullBody: false);
             slot.Ring.SelfModulate = new Color(slot.DefaultRingColor, 0.35f);
             slot.MedalIcon.Modulate = new Color(1, 1, 1, 0.35f);
             return;
@@ -86,7 +86,7 @@ public partial class LeaderboardPodium : HBoxContainer
 
         slot.NameLabel.Text = string.IsNullOrEmpty(entry.DisplayName) ? "Player" : entry.DisplayName;
         slot.ScoreLabel.Text = entry.Score.ToString();
-        slot.Avatar.SetAvatar(entry.AvatarUrl, fromUploadedPicture: false);
+        slot.Avatar.SetAvatar(entry.AvatarUrl, showFullBody: false);
         // A null icon keeps whatever texture the slot already shows.
         if (scoreIcon != null)
         {
@@ -111,14 +111,14 @@ public partial class LeaderboardPodium : HBoxContainer
     /// <summary>
     /// Tier None keeps the slot's own place colour; any other tier not listed shows blue.
     /// </summary>
-    private static Color TierColor(GalteLio.Unity.Shared.Configuration.LeagueResolver.LeagueTier tier, Color fallback)
+    private static Color TierColor(SilverArc.Unity.Shared.Configuration.LeagueResolver.LeagueTier tier, Color fallback)
     {
         return tier switch
         {
-            GalteLio.Unity.Shared.Configuration.LeagueResolver.LeagueTier.Gold => AccentGold,
-            GalteLio.Unity.Shared.Configuration.LeagueResolver.LeagueTier.Silver => AccentSilver,
-            GalteLio.Unity.Shared.Configuration.LeagueResolver.LeagueTier.Bronze => AccentBronze,
-            GalteLio.Unity.Shared.Configuration.LeagueResolver.LeagueTier.None => fallback,
+            SilverArc.Unity.Shared.Configuration.LeagueResolver.LeagueTier.Gold => AccentGold,
+            SilverArc.Unity.Shared.Configuration.LeagueResolver.LeagueTier.Silver => AccentSilver,
+            SilverArc.Unity.Shared.Configuration.LeagueResolver.LeagueTier.Bronze => AccentBronze,
+            SilverArc.Unity.Shared.Configuration.LeagueResolver.LeagueTier.None => fallback,
             _ => AccentBlue
         };
     }

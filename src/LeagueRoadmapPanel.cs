@@ -1,8 +1,8 @@
 using Godot;
-using GalteLio.Unity.Shared;
-using GalteLio.Unity.Shared.Configuration;
-using TierVal = GalteLio.Unity.Shared.Configuration.LeagueResolver.LeagueTier;
-using SubVal = GalteLio.Unity.Shared.Configuration.LeagueResolver.SubLevel;
+using SilverArc.Unity.Shared;
+using SilverArc.Unity.Shared.Configuration;
+using TierVal = SilverArc.Unity.Shared.Configuration.LeagueResolver.LeagueTier;
+using SubVal = SilverArc.Unity.Shared.Configuration.LeagueResolver.SubLevel;
 
 namespace Calbemex;
 
@@ -123,7 +123,7 @@ public partial class LeagueRoadmapPanel : Control
             // every row is locked, so none is marked achieved and nothing is scrolled to.
             LeagueStepRow.RowState state = currentIdx < 0
                 ? LeagueStepRow.RowState.Locked // current position not found on the ladder.
-                : i < currentIdx ? LeagueStepRow.RowState.Achieved
+                : i < currentIdx ? LeagueStepRow.RowState.Passed
                 : i == currentIdx ? LeagueStepRow.RowState.Current
                 : LeagueStepRow.RowState.Locked;
 

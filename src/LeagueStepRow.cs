@@ -82,10 +82,10 @@ public partial class LeagueStepRow : PanelContainer
     /// Must be called after _Ready, since it writes to the labels looked up there.
     /// </summary>
     public void Configure(
-        GalteLio.Unity.Shared.Configuration.LeagueResolver.LeagueTier tier,
-        GalteLio.Unity.Shared.Configuration.LeagueResolver.SubLevel sub,
+        SilverArc.Unity.Shared.Configuration.LeagueResolver.LeagueTier tier,
+        SilverArc.Unity.Shared.Configuration.LeagueResolver.SubLevel sub,
         string tierPersianName,
-        GalteLio.Unity.Shared.Configuration.SubLevelDefinition subDef,
+        SilverArc.Unity.Shared.Configuration.SubLevelDefinition subDef,
         RowState state)
     {
         // IsCurrent gates PlayPulse, so it is set before anything else from the same state.
@@ -205,16 +205,16 @@ public partial class LeagueStepRow : PanelContainer
         parent.MoveChild(chip, index);
     }
 
-    private static Texture2D MedalFor(GalteLio.Unity.Shared.Configuration.LeagueResolver.LeagueTier tier)
+    private static Texture2D MedalFor(SilverArc.Unity.Shared.Configuration.LeagueResolver.LeagueTier tier)
         => tier switch
         {
-            GalteLio.Unity.Shared.Configuration.LeagueResolver.LeagueTier.Bronze => MedalBronze,
-            GalteLio.Unity.Shared.Configuration.LeagueResolver.LeagueTier.Silver => MedalSilver,
-            GalteLio.Unity.Shared.Configuration.LeagueResolver.LeagueTier.Gold => MedalGold,
+            SilverArc.Unity.Shared.Configuration.LeagueResolver.LeagueTier.Bronze => MedalBronze,
+            SilverArc.Unity.Shared.Configuration.LeagueResolver.LeagueTier.Silver => MedalSilver,
+            SilverArc.Unity.Shared.Configuration.LeagueResolver.LeagueTier.Gold => MedalGold,
             _ => null,
         };
 
-    private static string FormatRange(GalteLio.Unity.Shared.Configuration.CupRangeDefinition range)
+    private static string FormatRange(SilverArc.Unity.Shared.Configuration.CupRangeDefinition range)
     {
         var min = range.Min.ToString("N0");
         // A missing Max means the range is open-ended, shown with an infinity sign, e.g. "2,000 –

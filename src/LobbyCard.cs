@@ -1,5 +1,5 @@
 using Godot;
-using GalteLio.Messages;
+using SilverArc.Messages;
 
 namespace Calbemex;
 
@@ -152,7 +152,7 @@ public partial class LobbyCard : Control
 
         if (!string.IsNullOrEmpty(player.AvatarUrl))
         {
-            _avatar.SetAvatar(player.AvatarUrl, isLocal: true);
+            _avatar.SetAvatar(player.AvatarUrl, showFullBody: true);
         }
 
         _levelLabel.Text = $"Lv {player.UserLevel}";

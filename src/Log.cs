@@ -18,7 +18,7 @@ namespace Calbemex
     /// </summary>
     public static class Log
     {
-        public static void Info(string message, IReadOnlyDictionary<string, object> props = null,
+        public static void Info(string message, Dictionary<string, object> props = null,
             [CallerFilePath] string file = "", [CallerLineNumber] int line = 0)
             => Emit("Information", message, props, file, line);
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using Godot.Collections;
-using GalteLio.Messages.Ludo; // For PlayerColor
+using SilverArc.Messages.Ludo; // For PlayerColor
 
 namespace Calbemex;
 

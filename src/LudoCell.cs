@@ -1,5 +1,5 @@
 using Godot;
-using GalteLio.Messages.Ludo;
+using SilverArc.Messages.Ludo;
 
 namespace Calbemex;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using GalteLio.Messages;
-using GalteLio.Messages.Ludo;
+using SilverArc.Messages;
+using SilverArc.Messages.Ludo;
 
 namespace Calbemex;
 

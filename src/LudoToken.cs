@@ -1,7 +1,7 @@
 using Godot;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using GalteLio.Messages.Ludo;
+using SilverArc.Messages.Ludo;
 
 namespace Calbemex;
 

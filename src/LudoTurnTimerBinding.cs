@@ -1,5 +1,5 @@
 using System;
-using GalteLio.Messages.Ludo;
+using SilverArc.Messages.Ludo;
 
 namespace Calbemex;
 

@@ -276,13 +276,13 @@ public abstract partial class MatchControllerBase : Control
         bool leagueChanged = preTier.Tier != postTier.Tier || preTier.SubLevel != postTier.SubLevel;
 
         Overlays?.ShowWinLoss(
-            won: iWon, message: headline,
-            xpGained: xpGained, coinsGained: coinsGained, gemsGained: gemsGained,
-            cupsChange: cupsChange, newCups: newCups,
+            didWin: iWon, subtitle: headline,
+            xpEarned: xpGained, coinsEarned: coinsGained, gemsEarned: gemsGained,
+            cupsDelta: cupsChange, newCups: newCups,
             leveledUp: leveledUp, newLevel: newLevel,
-            leagueChanged: leagueChanged,
-            preLeagueLabel: FormatLeagueLabel(preTier),
-            postLeagueLabel: FormatLeagueLabel(postTier));
+            tierChanged: leagueChanged,
+            prevTierLabel: FormatLeagueLabel(preTier),
+            newTierLabel: FormatLeagueLabel(postTier));
         // The result is not awaited; the popup is already on screen and does not depend on the
         // refresh.
         GameManager.Instance?.PlayerState.RefreshAllAsync();

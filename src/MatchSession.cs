@@ -144,7 +144,7 @@ namespace Calbemex
 			// and only if a match is running, because turn pushes sent while disconnected are
 			// never replayed.
 			if ((oldState == ConnectionState.Reconnecting
-				 || oldState == ConnectionState.Offline
+				 || oldState == ConnectionState.Disconnected
 				 || oldState == ConnectionState.Failed)
 				&& newState == ConnectionState.Authenticated
 				&& IsActive)

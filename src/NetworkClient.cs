@@ -445,7 +445,7 @@ namespace Calbemex
             try
             {
                 // The reader is limited to the user payload, skipping LiteNetLib's header bytes.
-                var dataReader = new NetDataReader(reader.RawData, reader.UserDataOffset, reader.UserDataSize);
+                var dataReader = new NetDataReader(reader.RawData, reader.UserDataOffset, reader.UserDataOffset + reader.UserDataSize);
                 message = MessageSerializer.ReadGameMessage(dataReader);
             }
             catch (Exception ex)

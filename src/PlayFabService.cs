@@ -168,7 +168,7 @@ public static class PlayFabCallPolicy
 
     private static bool IsTransient5xx(PlayFabError err)
     {
-        return err.HttpCode >= Transient5xxBaseDelayMs && err.HttpCode < 600
+        return err.HttpCode >= 500 && err.HttpCode < 600
             || err.Error == PlayFabErrorCode.ServiceUnavailable
             || err.Error == PlayFabErrorCode.DownstreamServiceUnavailable
             || err.Error == (PlayFabErrorCode)1450;

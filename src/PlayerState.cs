@@ -238,7 +238,7 @@ public class PlayerState
         Balance = new PlayerBalances
         {
             Coins = Balance.Coins + coinDelta,
-            Gems = Balance.Gems + gemDelta
+            Gems = Balance.Gems + gemDelta, Toman = Balance.Toman, Usd = Balance.Usd
         };
         if (xpDelta != 0)
         {

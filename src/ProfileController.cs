@@ -142,7 +142,7 @@ public partial class ProfileController : Godot.Control
     {
         var cached = GameManager.Instance.Session?.SavedAvatarUrl;
         if (!string.IsNullOrEmpty(cached))
-            _avatarDisplay.SetAvatar(cached, animate: false);
+            _avatarDisplay.SetAvatar(cached, showFullBody: false);
     }
 
     private void OnPlayerStateChanged()
@@ -163,7 +163,7 @@ public partial class ProfileController : Godot.Control
         if (string.IsNullOrEmpty(url))
             url = GameManager.Instance.Session?.SavedAvatarUrl ?? "";
         if (!string.IsNullOrEmpty(url))
-            _avatarDisplay.SetAvatar(url, animate: false);
+            _avatarDisplay.SetAvatar(url, showFullBody: false);
     }
 
     // ── Input ──

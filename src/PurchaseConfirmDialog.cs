@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using PlayFab.EconomyModels;
 using PlayFab.Json;
-using GalteLio.Unity.Shared;
+using SilverArc.Unity.Shared;
 using Godot;
 
 namespace Calbemex;

@@ -1,5 +1,5 @@
 using Godot;
-using GalteLio.Messages;
+using SilverArc.Messages;
 
 namespace Calbemex;
 

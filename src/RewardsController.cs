@@ -567,7 +567,7 @@ public partial class RewardsController : Control
                 level: 1,
                 currentXp: 2_660,
                 requiredXp: 5_500,
-                energy: 210);
+                cups: 210);
             // Reseeds so the header shows the debug values immediately instead of tweening to
             // them.
             SeedFromPlayerState();

@@ -1,6 +1,6 @@
 using System.Globalization;
 using Godot;
-using GalteLio.Unity.Shared;
+using SilverArc.Unity.Shared;
 
 namespace Calbemex;
 

@@ -1,4 +1,4 @@
-using GalteLio.SnakesAndLadders;
+using SilverArc.SnakesAndLadders;
 namespace Calbemex
 {
     /// <summary>

@@ -50,7 +50,7 @@ public partial class SnlCell : Control
     public enum Corner
     {
         BottomRight,
-        BottomLeft
+        TopLeft
     }
 
     public enum FontVariant
@@ -98,7 +98,7 @@ public partial class SnlCell : Control
         // already inset by the gap.
         _accent.Position = NumberCorner == Corner.BottomRight
             ? new Vector2(_background.Size.X - accentSize, _background.Size.Y - accentSize)
-            : new Vector2(0, _background.Size.Y - accentSize);
+            : Vector2.Zero;
 
         var accentStyle = new StyleBoxFlat { BgColor = _accentOverride ?? SnlBoardColors.Darken(CellColor) };
         // The radius on the inner corner is slightly smaller than the one on the outer corner,
@@ -112,8 +112,8 @@ public partial class SnlCell : Control
         }
         else
         {
-            accentStyle.CornerRadiusTopRight = outerR;
-            accentStyle.CornerRadiusBottomLeft = innerR;
+            accentStyle.CornerRadiusBottomRight = outerR;
+            accentStyle.CornerRadiusTopLeft = innerR;
         }
 
         _accent.AddThemeStyleboxOverride("panel", accentStyle);

@@ -1,7 +1,8 @@
+using System.Collections.Generic;
 using Godot;
-using GalteLio;
-using GalteLio.Messages;
-using GalteLio.SnakesAndLadders;
+using SilverArc;
+using SilverArc.Messages;
+using SilverArc.SnakesAndLadders;
 
 namespace Calbemex;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using GalteLio.Messages;
+using SilverArc.Messages;
 
 namespace Calbemex;
 

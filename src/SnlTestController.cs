@@ -1,5 +1,5 @@
 using Godot;
-using GalteLio.SnakesAndLadders;
+using SilverArc.SnakesAndLadders;
 
 namespace Calbemex;
 

@@ -1,0 +1,19 @@
+// Stand-in for Godot.Collections: Array, Array<T> and Dictionary as plain managed collections.
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace Godot.Collections;
+
+public sealed class Array : Collection<Variant>
+{
+    public Array() { }
+    public Array(IEnumerable<Variant> items) : base(new List<Variant>(items)) { }
+}
+
+public sealed class Array<T> : Collection<T>
+{
+    public Array() { }
+    public Array(IEnumerable<T> items) : base(new List<T>(items)) { }
+}
+
+public sealed class Dictionary : Dictionary<Variant, Variant> { }
