@@ -222,6 +222,7 @@ namespace Calbemex
                  .SetEase(Tween.EaseType.Out);
 
             // Hold, then fade out and free.
+            tween.SetParallel(false);
             tween.TweenInterval(hold);
             tween.TweenProperty(this, "modulate:a", 0.0, ExitDuration)
                  .SetTrans(Tween.TransitionType.Cubic)

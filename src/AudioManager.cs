@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Text.Json;
+using System.Threading.Tasks;
 using Godot;
 
 namespace Calbemex;
@@ -71,6 +73,22 @@ public partial class AudioManager : Node
         {
             SetMusicVolumeLinear(QuickGameMusicVolumeLinear);
         }
+
+        // The volumes saved from Settings apply from each login on, not only once Settings opens.
+        GameManager.Instance.Auth.LoggedIn += _ => ApplySavedVolumesAsync();
+    }
+
+    /// <summary>
+    /// Reads the player's saved settings (user data "UserSettings"); a volume never saved keeps
+    /// the current level.
+    /// </summary>
+    private async Task ApplySavedVolumesAsync()
+    {
+        var data = (await GameManager.Instance.Profile.GetSettingsAsync()).Data;
+        if (data.TryGetValue("SfxVolume", out var sfx) && sfx.ValueKind == JsonValueKind.Number)
+            SetSfxVolumeLinear(sfx.GetSingle());
+        if (data.TryGetValue("MusicVolume", out var music) && music.ValueKind == JsonValueKind.Number)
+            SetMusicVolumeLinear(music.GetSingle());
     }
 
     /// <summary>

@@ -91,6 +91,8 @@ public class AuthService
             // either way.
             await UpdateDisplayNameInternalAsync(guestName);
             wrapped.DisplayName = guestName;
+            // LoggedIn has already run with the empty name: GameManager and the saved session get it here.
+            GameManager.Instance?.SetDisplayName(guestName);
         }
 
         return wrapped;
@@ -124,6 +126,11 @@ public class AuthService
         var wrapped = AuthModels.LoginResult.From(response.Result);
         wrapped.DisplayName = displayName;
         wrapped.Email = email;
+        // As after a login, the display fields are cached for a resumed session.
+        _session.SavedDisplayName = displayName;
+        _session.SavedUsername = wrapped.Username;
+        _session.SavedEmail = email;
+        _session.Save();
         Registered?.Invoke(wrapped);
         // Registration raises both Registered and LoggedIn, so LoggedIn listeners also see new
         // accounts.

@@ -461,18 +461,25 @@ public partial class GameManager : Node
 			Lobby.GameSessionStarted += OnPhase2GameSessionStarted;
 	}
 
+	// The setters keep the saved session in step too: a resumed session reads its names from there.
 	public void SetDisplayName(string displayName)
 	{
 		MyDisplayName = displayName;
+		Session.SavedDisplayName = displayName;
+		Session.Save();
 	}
 
 	public void SetUsername(string username)
 	{
 		MyUsername = username;
+		Session.SavedUsername = username;
+		Session.Save();
 	}
 
 	public void SetEmail(string email)
 	{
 		MyEmail = email;
+		Session.SavedEmail = email;
+		Session.Save();
 	}
 }

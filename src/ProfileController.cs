@@ -391,6 +391,8 @@ public partial class ProfileController : Godot.Control
         var success = await GameManager.Instance.Profile.AddUsernamePasswordAsync(username, email, password);
         if (success)
         {
+            // The account now has a username and password: it is no longer a guest session.
+            GameManager.Instance.IsGuest = false;
             GameManager.Instance.SetUsername(username);
             GameManager.Instance.SetEmail(email);
             _usernameLabel.Text = username;

@@ -133,6 +133,7 @@ public sealed partial class GameServerStandIn : IDisposable, INetEventListener
         GameMessage message;
         try { message = MessageSerializer.ReadGameMessage(reader); }
         catch (Exception ex) { Log($"unreadable frame: {ex.Message}"); return; }
+        if (Environment.GetEnvironmentVariable("GS_DEBUG") == "1") Log("recv " + message.Type);
         Guard(message.Type.ToString(), () => Handle(peer, message));
     }
 
@@ -231,6 +232,8 @@ public sealed partial class GameServerStandIn : IDisposable, INetEventListener
         GrantDailyReward(p.Id);
         Send(p, MessageType.PlayerAuthenticateResponse, new AuthenticationResponseMessage { Success = true, UserLevel = Experience(p.Id).Level });
         Log($"{p.Name} ({p.Id}) authenticated{(a.IsRefresh ? " (refresh)" : "")}");
+        // Statistics may have moved since the last match (a level reached elsewhere is announced now).
+        CheckAchievements(p);
 
         if (!a.IsRefresh && p.Game is { Over: false } g)
             Send(p, MessageType.GameRestorePrompt, new GameRestorePromptMessage

@@ -207,9 +207,12 @@ public sealed partial class GameServerStandIn
         _backend.SetReadOnlyData(playerId, DailyKey, today);
     }
 
+    private sealed record RewardPack(List<PackEntry>? Pack);
+    private sealed record PackEntry(string IconKey, int Amount);
+
     /// <summary>
     /// The key is a reward item in the player's inventory: claiming uses it up and pays its contents (the daily
-    /// reward pays what title data DailyReward lists). The answer always echoes the key.
+    /// reward pays what title data DailyReward lists, any other its pack). The answer always echoes the key.
     /// </summary>
     private void ClaimReward(Player p, ClaimRewardMessage m)
     {
@@ -225,6 +228,14 @@ public sealed partial class GameServerStandIn
         {
             (reward.CoinAmount, reward.GemAmount, reward.XpAmount) = Grant(p.Id, daily.Rewards);
             (reward.Title, reward.Description) = (daily.FarsiTitle, daily.FarsiDescription);
+        }
+        else if (_backend.GetItemProperties(key) is { } props && JsonSerializer.Deserialize<RewardPack>(props, CaseInsensitive)?.Pack is { } pack)
+        {
+            // Any other reward item pays the pack its display properties show (Golds, Gems, Energy = XP).
+            (reward.CoinAmount, reward.GemAmount, reward.XpAmount) = Grant(p.Id, pack.Select(e => new AchievementReward
+            {
+                Type = e.IconKey switch { "Golds" => "Coins", "Energy" => "XP", _ => e.IconKey }, Amount = e.Amount,
+            }));
         }
         reward.Level = Experience(p.Id).Level;
         Send(p, MessageType.ClaimRewardResponse, new ClaimRewardResponseMessage { Success = true, ClaimedReward = reward });

@@ -24,7 +24,7 @@ public sealed class HeadlessHost : IDisposable
     public string UserDir { get; }
     public bool QuitRequested => _quit || Tree.QuitRequested;
 
-    readonly GameServerStandIn _server;
+    GameServerStandIn? _server;
     readonly List<Node> _autoloads = new();
     readonly Stopwatch _clock = Stopwatch.StartNew();
     long _frames;
@@ -128,6 +128,13 @@ public sealed class HeadlessHost : IDisposable
     }
 
     public void Wait(double seconds) => Frames(Math.Max(1, (int)Math.Ceiling(seconds / Delta)));
+
+    /// <summary>Takes the game-server stand-in away (false) or brings it back on the same port (true).</summary>
+    public void SetServerRunning(bool running)
+    {
+        if (!running) { _server?.Dispose(); _server = null; }
+        else _server ??= GameServerStandIn.Start(int.Parse(Environment.GetEnvironmentVariable("CALBEMEX_SERVER_PORT")!));
+    }
 
     // ---- commands ----
 
@@ -294,7 +301,7 @@ public sealed class HeadlessHost : IDisposable
         }
         finally
         {
-            _server.Dispose();
+            _server?.Dispose();
         }
     }
 }

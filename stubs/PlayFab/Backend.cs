@@ -53,12 +53,6 @@ public sealed class Backend
         }
         foreach (var p in seed.RootElement.GetProperty("TitleData").EnumerateObject())
             _titleData[p.Name] = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString()! : JsonSerializer.Serialize(p.Value);
-        foreach (var a in seed.RootElement.GetProperty("Accounts").EnumerateArray())
-        {
-            var name = a.GetProperty("Username").GetString()!;
-            if (FindByUsername(name) is null)
-                NewAccount().Apply(x => { x.Username = name; x.PasswordHash = Hash(a.GetProperty("Password").GetString()!); x.DisplayName = a.GetProperty("DisplayName").GetString()!; });
-        }
         Save();
     }
 
@@ -120,6 +114,12 @@ public sealed class Backend
     public string? GetTitleData(string key)
     {
         lock (_gate) return _titleData.GetValueOrDefault(key);
+    }
+
+    /// <summary>A catalog item's display properties as JSON, or null when the item is unknown or has none.</summary>
+    public string? GetItemProperties(string itemId)
+    {
+        lock (_gate) return _catalog.GetValueOrDefault(itemId)?.DisplayProperties is { } p ? JsonSerializer.Serialize(p) : null;
     }
 
     // ---------------- Plumbing for the API classes ----------------

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Calbemex.Host;
@@ -34,6 +35,7 @@ public abstract class HostTest : IDisposable
         Environment.SetEnvironmentVariable("CALBEMEX_PLAYFAB_DATA", PlayFabData);
         Environment.SetEnvironmentVariable("CALBEMEX_SERVER_PORT", FreeUdpPort().ToString());
         Directory.SetCurrentDirectory(RepoRoot()); // the host finds project.godot from here
+        ResetDevFlags();
         return Host = HeadlessHost.Boot(args);
     }
 
@@ -42,6 +44,7 @@ public abstract class HostTest : IDisposable
     {
         Host.Dispose();
         Environment.SetEnvironmentVariable("CALBEMEX_USER_DIR", UserDir);
+        ResetDevFlags();
         return Host = HeadlessHost.Boot(args);
     }
 
@@ -58,6 +61,14 @@ public abstract class HostTest : IDisposable
 
     protected void WaitForScene(string path, double timeoutSeconds = 10) =>
         WaitUntil(() => Host.Tree.CurrentScene?.SceneFilePath == path, timeoutSeconds, path);
+
+    /// <summary>DevFlags reads the command line once per process; each boot here stands for a new process.</summary>
+    static void ResetDevFlags()
+    {
+        foreach (var (field, value) in new (string, object)[]
+                 { ("_parsed", false), ("_clientId", ""), ("_user", ""), ("_autoLogin", false), ("_phase", 1), ("_gameType", "") })
+            typeof(DevFlags).GetField(field, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, value);
+    }
 
     static string RepoRoot([CallerFilePath] string file = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
 

@@ -30,6 +30,7 @@ public partial class Node : GodotObject
     internal bool _ready;
     private bool _processing = true;
     private bool _placeholder; // a plain Node made for an in-between path segment
+    private bool _unplaced; // made for a %Name lookup and put under the scene root
 
     public event Action? TreeExiting;
 
@@ -61,7 +62,23 @@ public partial class Node : GodotObject
     internal bool ProcessEnabled => _processing;
 
     public Node? GetParent() => _parent;
-    public T GetParent<T>() where T : class => (T)(object)_parent!;
+    public T GetParent<T>() where T : class
+    {
+        // A %Name node put under the scene root for want of the scene: the parent the code expects stands in between.
+        if (_parent is not T && _unplaced && NewNode(typeof(T)) is { } holder)
+        {
+            _unplaced = false;
+            holder._name = _parent!.UniqueChildName(typeof(T).Name);
+            holder.Owner = Owner;
+            holder._tree = _parent._tree;
+            holder._ready = _ready;
+            holder._parent = _parent;
+            _parent._children[_parent._children.IndexOf(this)] = holder;
+            holder._children.Add(this);
+            _parent = holder;
+        }
+        return (T)(object)_parent!;
+    }
     public int GetChildCount(bool includeInternal = false) => _children.Count;
     public Collections.Array<Node> GetChildren(bool includeInternal = false) => new(_children);
     public int GetIndex(bool includeInternal = false) => _parent?._children.IndexOf(this) ?? -1;
@@ -250,7 +267,9 @@ public partial class Node : GodotObject
         }
         if (!create) return null;
         var root = SceneRootForLookups;
-        return Spawn(root, name, want, root);
+        var spawned = Spawn(root, name, want, root);
+        if (spawned != null) spawned._unplaced = true;
+        return spawned;
     }
 
     private static Node? NewNode(Type type)

@@ -9,6 +9,7 @@ public class Node3D : Node
     // Rotation and scale are kept as set; the transform's basis is kept as given (no decomposition).
     public Transform3D Transform { get; set; } = new(new Basis(Vector3.Right, Vector3.Up, Vector3.Back), Vector3.Zero);
     public Vector3 RotationDegrees { get; set; }
+    public Vector3 Rotation { get => RotationDegrees * (Mathf.Pi / 180f); set => RotationDegrees = value * (180f / Mathf.Pi); }
     public Vector3 Scale { get; set; } = Vector3.One;
     public bool Visible { get; set; } = true;
 

@@ -1,0 +1,275 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Calbemex;
+using Godot;
+using LiteNetLib;
+using LiteNetLib.Utils;
+using PlayFab;
+using PlayFab.ClientModels;
+using PlayFab.StandIn;
+using SilverArc;
+using SilverArc.Messages;
+using Xunit;
+using Environment = System.Environment;
+
+namespace Calbemex.Tests;
+
+/// <summary>Friends and match-invite jobs (issue 10), each run from the program's start as a player would.</summary>
+public class FriendJobTests : HostTest
+{
+    const string Home = "res://scenes/home/home.tscn", Friends = "res://scenes/friends/friends.tscn",
+        InviteFriends = "res://scenes/invite_friends/invite_friends.tscn", WaitingRoom = "res://scenes/waiting_room/waiting_room.tscn";
+    const string Password = "secret12", CoinId = "a1d8185a-a129-4cb4-bdc8-e833c90d207f";
+
+    static GameManager Game => GameManager.Instance;
+    SecondPlayer? _bob;
+
+    [Fact]
+    public void AddFriend_UnknownNameIsToldThenAKnownNameJoinsTheList()
+    {
+        var bob = Account("bob");
+        LoginAs(Account("ann"));
+        OpenFriends();
+        WaitUntil(() => Shows("لیست دوستان خالی است"), what: "the empty-list toast");
+
+        Host.Type("SearchField", "nobody-" + bob);
+        Host.Click("SearchButton");
+        WaitUntil(() => Shows("خطا در افزودن دوست"), what: "the add-friend error toast");
+
+        Host.Type("SearchField", bob);
+        Host.Key("ui_accept"); // Enter runs the same path as the search button
+        WaitUntil(() => Shows("دوست با موفقیت اضافه شد"), what: "the friend-added toast");
+        WaitUntil(() => Host.Find<FriendItem>("FriendItem")?.Data?.Username == bob, what: "the new friend in the list");
+        Assert.Equal("", Host.Find<LineEdit>("SearchField")!.Text);
+    }
+
+    [Fact]
+    public void FriendsList_ShowsUnblockedFriendsAndTheSelectedFriendsDetails()
+    {
+        var ann = Account("ann");
+        var (bob, blocked) = (Account("bob"), Account("blk"));
+        var context = Ok(PlayFabClientAPI.LoginWithPlayFabAsync(new LoginWithPlayFabRequest { Username = ann, Password = Password })).AuthenticationContext;
+        foreach (var friend in new[] { bob, blocked })
+            Ok(PlayFabClientAPI.AddFriendAsync(new AddFriendRequest { FriendUsername = friend, AuthenticationContext = context }));
+        var blockedId = Ok(PlayFabClientAPI.LoginWithPlayFabAsync(new LoginWithPlayFabRequest { Username = blocked, Password = Password })).PlayFabId;
+        Ok(PlayFabClientAPI.SetFriendTagsAsync(new SetFriendTagsRequest { FriendPlayFabId = blockedId, Tags = new() { "Blocked" }, AuthenticationContext = context }));
+
+        LoginAs(ann);
+        OpenFriends();
+        WaitUntil(() => Host.Find<FriendItem>("FriendItem") != null, what: "the friends list");
+        var items = Host.Find<VBoxContainer>("ListContent")!.GetChildren().OfType<FriendItem>().ToList();
+        Assert.Equal(new[] { bob }, items.Select(i => i.Data.Username));
+
+        var scene = Host.Tree.CurrentScene!;
+        Assert.False(scene.GetNode<Control>("%Details").Visible);
+        Host.Click("FriendItem");
+        Assert.True(scene.GetNode<Control>("%Details").Visible);
+        Assert.Equal(bob, scene.GetNode<Label>("%UsernameLabel").Text);
+        Assert.NotNull(Backend.Instance.FindPlayer(items[0].Data.TitlePlayerId)); // the invite screen needs the title player id
+    }
+
+    [Fact]
+    public void InviteLink_CopyCopiesTheReferralLink()
+    {
+        LoginAs(Account("ann"));
+        OpenFriends();
+        Host.Click("InviteLinkButton");
+        var link = "https://game.example/join?ref=" + Game.MyMasterPlayerId;
+        WaitUntil(() => Shows(link), what: "the invite-link dialog");
+        Host.Click("کپی لینک");
+        WaitUntil(() => Shows("لینک کپی شد"), what: "the link-copied toast");
+        Assert.Equal(link, DisplayServer.ClipboardGet());
+    }
+
+    [Fact]
+    public void InviteFriend_WagerAboveBalanceIsRefusedThenTheFriendGetsTheInviteAndJoinsTheWaitingRoom()
+    {
+        var bob = OpenInviteScreenForOnlineFriend();
+        Host.Click("LudoButton");
+        Host.Click("InviteButton");
+        WaitUntil(() => Shows("موجودی شما کافی نیست"), what: "the balance toast");
+        Assert.Equal(InviteFriends, Host.Tree.CurrentScene!.SceneFilePath);
+        Assert.Empty(bob.Received<FriendInviteMessage>(MessageType.FriendInvite));
+
+        Backend.Instance.AddItem(Game.MyTitlePlayerId, CoinId, 1500); // the test grants the stake
+        Host.Click("InviteButton");
+        WaitForScene(WaitingRoom);
+        WaitUntil(() => bob.Received<FriendInviteMessage>(MessageType.FriendInvite).Any(), what: "the invite at the friend");
+        var invite = bob.Received<FriendInviteMessage>(MessageType.FriendInvite).Single();
+        Assert.Equal((Game.MyTitlePlayerId, 1000, "Ludo", invite.InviteId), (invite.SenderTitlePlayerId, invite.GoldAmount, invite.GameType, invite.LobbyId));
+
+        bob.Answer(invite, InviteResponseStatus.Accepted);
+        bob.Send(MessageType.JoinLobby, new JoinLobbyMessage { LobbyId = invite.LobbyId, PlayerDisplayName = bob.Name });
+        WaitUntil(() => Host.Find<LobbyCard>("OpponentCard")?.TitlePlayerId == bob.Id || Host.Tree.CurrentScene is LudoMatchController,
+            what: "the friend in the waiting room");
+        Assert.Equal(1000, Game.Lobby.CurrentStakeAmount);
+    }
+
+    [Fact]
+    public void InviteFriend_ARefusalClosesTheLobbyAndReturnsHome()
+    {
+        var bob = OpenInviteScreenForOnlineFriend();
+        Backend.Instance.AddItem(Game.MyTitlePlayerId, CoinId, 1000);
+        Host.Click("BackgammonButton");
+        Host.Click("InviteButton");
+        WaitUntil(() => bob.Received<FriendInviteMessage>(MessageType.FriendInvite).Any(), what: "the invite at the friend");
+        WaitForScene(WaitingRoom);
+
+        bob.Answer(bob.Received<FriendInviteMessage>(MessageType.FriendInvite).Single(), InviteResponseStatus.Rejected);
+        WaitForScene(Home);
+        Assert.True(Shows("دعوت شما پذیرفته نشد"));
+        Assert.False(Game.Lobby.IsInLobby);
+    }
+
+    [Fact]
+    public void ReceiveInvite_DeclineAndASecondInviteWhileOpenAreRefusedThenAcceptJoinsTheFriendsLobby()
+    {
+        LoginAs(Account("ann"));
+        var bob = Bob(Account("bob"));
+        var first = bob.Invite(Game.MyTitlePlayerId, "SnakesAndLadders", 0);
+        WaitUntil(() => Host.Find<InviteDialogController>("InviteDialogController") != null, what: "the invite dialog");
+        Assert.True(Shows(bob.Name) && Shows(GameTypeDisplay.GetName("SnakesAndLadders")));
+        Assert.False(Host.Find<Label>("StakeLabel")!.Visible);
+
+        var second = bob.Invite(Game.MyTitlePlayerId, "Ludo", 0);
+        WaitUntil(() => bob.Answered(second) == InviteResponseStatus.Rejected, what: "the second invite refused");
+        Host.Click("DeclineButton");
+        WaitUntil(() => bob.Answered(first) == InviteResponseStatus.Rejected, what: "the decline at the sender");
+        WaitUntil(() => Host.Find<InviteDialogController>("InviteDialogController") == null, what: "the dialog closed");
+        Assert.Equal(Home, Host.Tree.CurrentScene!.SceneFilePath);
+
+        var third = bob.Invite(Game.MyTitlePlayerId, "Ludo", 0);
+        WaitUntil(() => Host.Find<InviteDialogController>("InviteDialogController") != null, what: "the next invite dialog");
+        Host.Click("AcceptButton");
+        WaitUntil(() => bob.Answered(third) == InviteResponseStatus.Accepted, what: "the accept at the sender");
+        WaitForScene(WaitingRoom);
+        WaitUntil(() => Game.Lobby.CurrentLobby?.LobbyId == third.LobbyId && Game.Lobby.GetOtherPlayer()?.TitlePlayerId == bob.Id
+            || Host.Tree.CurrentScene is LudoMatchController, what: "the friend's lobby");
+    }
+
+    // ---- helpers ----
+
+    /// <summary>Signs in as a new player whose friend bob is online, opens Friends, picks bob and presses invite-to-play.</summary>
+    SecondPlayer OpenInviteScreenForOnlineFriend()
+    {
+        var ann = Account("ann");
+        var bob = Account("bob");
+        var context = Ok(PlayFabClientAPI.LoginWithPlayFabAsync(new LoginWithPlayFabRequest { Username = ann, Password = Password })).AuthenticationContext;
+        Ok(PlayFabClientAPI.AddFriendAsync(new AddFriendRequest { FriendUsername = bob, AuthenticationContext = context }));
+        LoginAs(ann);
+        var second = Bob(bob);
+        OpenFriends();
+        WaitUntil(() => Host.Find<FriendItem>("FriendItem") != null, what: "the friends list");
+        Host.Click("FriendItem");
+        Host.Click("InviteToPlayButton");
+        WaitForScene(InviteFriends);
+        WaitUntil(() => Host.Find<Label>("MaxBalanceLabel")!.Text == "1K", what: "the balance");
+        return second;
+    }
+
+    SecondPlayer Bob(string username) =>
+        _bob = new SecondPlayer(username, int.Parse(Environment.GetEnvironmentVariable("CALBEMEX_SERVER_PORT")!));
+
+    void LoginAs(string user)
+    {
+        Boot();
+        Host.Type("UsernameEdit", user);
+        Host.Type("PasswordEdit", Password);
+        Host.Click("LoginButton");
+        WaitForScene(Home);
+        WaitUntil(() => Game.Network.IsAuthenticated, what: "game-server authentication");
+    }
+
+    void OpenFriends()
+    {
+        Host.Click("FriendsButton");
+        WaitForScene(Friends);
+    }
+
+    bool Shows(string text) => Host.Screen().Contains(text);
+
+    static string Account(string prefix)
+    {
+        var name = Unique(prefix);
+        Ok(PlayFabClientAPI.RegisterPlayFabUserAsync(new RegisterPlayFabUserRequest
+        {
+            Username = name, Email = name + "@example.com", Password = Password, DisplayName = name,
+        }));
+        return name;
+    }
+
+    static T Ok<T>(System.Threading.Tasks.Task<PlayFabResult<T>> call) where T : class
+    {
+        var result = call.Result;
+        Assert.Null(result.Error);
+        return result.Result;
+    }
+
+    public override void Dispose()
+    {
+        _bob?.Dispose();
+        base.Dispose();
+    }
+
+    /// <summary>
+    /// The other player: a LiteNetLib peer speaking the shared serializer, signed in to the game-server stand-in with a
+    /// session ticket from the PlayFab stand-in. It keeps every message the server sends it.
+    /// </summary>
+    sealed class SecondPlayer : IDisposable
+    {
+        readonly NetManager _net;
+        readonly NetPeer _server;
+        readonly ConcurrentQueue<GameMessage> _inbox = new();
+        public string Id { get; }
+        public string Name { get; }
+
+        public SecondPlayer(string username, int port)
+        {
+            var login = Ok(PlayFabClientAPI.LoginWithPlayFabAsync(new LoginWithPlayFabRequest { Username = username, Password = Password }));
+            (Id, Name) = (login.EntityToken.Entity.Id, username);
+            var listener = new EventBasedNetListener();
+            listener.NetworkReceiveEvent += (_, reader, _, _) => _inbox.Enqueue(MessageSerializer.ReadGameMessage(reader));
+            _net = new NetManager(listener) { UnsyncedEvents = true };
+            _net.Start();
+            _server = _net.Connect("127.0.0.1", port, SilverArcInfo.ConnectionKey);
+            SpinWait.SpinUntil(() => _server.ConnectionState == LiteNetLib.ConnectionState.Connected, 5000);
+            Send(MessageType.PlayerAuthenticate, new PlayerAuthenticateMessage { TitlePlayerId = Id, DisplayName = Name, SessionToken = login.SessionTicket });
+            Assert.True(SpinWait.SpinUntil(() => Received<AuthenticationResponseMessage>(MessageType.PlayerAuthenticateResponse).Any(r => r.Success), 5000));
+        }
+
+        public void Send<T>(MessageType type, T data)
+        {
+            var writer = new NetDataWriter();
+            MessageSerializer.WriteMessage(writer, type, Id, data);
+            _server.Send(writer, DeliveryMethod.ReliableOrdered);
+        }
+
+        public List<T> Received<T>(MessageType type) =>
+            _inbox.Where(m => m.Type == type).Select(MessageSerializer.ReadMessageData<T>).ToList();
+
+        /// <summary>Opens a friend lobby and invites the player to it, as FriendService does.</summary>
+        public FriendInviteMessage Invite(string to, string gameType, int gold)
+        {
+            var id = Guid.NewGuid().ToString();
+            Send(MessageType.CreateLobby, new CreateLobbyMessage { LobbyType = "friend_invite", SourceId = id, CreatorDisplayName = Name, WagerAmount = gold, GameType = gameType });
+            var invite = new FriendInviteMessage
+            {
+                InviteId = id, SenderTitlePlayerId = Id, SenderDisplayName = Name, RecipientTitlePlayerId = to, Message = "hi",
+                LobbyId = id, GoldAmount = gold, GameType = gameType,
+            };
+            Send(MessageType.FriendInvite, invite);
+            return invite;
+        }
+
+        public void Answer(FriendInviteMessage invite, InviteResponseStatus status) =>
+            Send(MessageType.FriendInviteResponse, new FriendInviteResponseMessage { InviteId = invite.InviteId, Status = status, ResponderTitlePlayerId = Id });
+
+        public InviteResponseStatus? Answered(FriendInviteMessage invite) =>
+            Received<FriendInviteResponseMessage>(MessageType.FriendInviteResponse).FirstOrDefault(r => r.InviteId == invite.InviteId)?.Status;
+
+        public void Dispose() => _net.Stop();
+    }
+}
