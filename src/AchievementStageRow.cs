@@ -22,13 +22,13 @@ public partial class AchievementStageRow : PanelContainer
     /// <summary>
     /// Static and shared by every row, like LeagueStepRow's styles.
     /// </summary>
-    private static readonly StyleBoxFlat StylePending = BuildRowStyle(
+    private static readonly StyleBoxFlat StylePending = LeagueStepRow.BuildRowStyle(
         new Color(0.24f, 0.18f, 0.04f, 0.9f), new Color(1f, 0.82f, 0.30f, 1f), 3);
-    private static readonly StyleBoxFlat StyleAchieved = BuildRowStyle(
+    private static readonly StyleBoxFlat StyleAchieved = LeagueStepRow.BuildRowStyle(
         new Color(0.08f, 0.18f, 0.12f, 0.9f), new Color(0.35f, 0.82f, 0.48f, 0.7f), 2);
-    private static readonly StyleBoxFlat StyleCurrent = BuildRowStyle(
+    private static readonly StyleBoxFlat StyleCurrent = LeagueStepRow.BuildRowStyle(
         new Color(0.12f, 0.22f, 0.40f, 1f), new Color(0.43f, 0.71f, 1f, 1f), 3);
-    private static readonly StyleBoxFlat StyleLocked = BuildRowStyle(
+    private static readonly StyleBoxFlat StyleLocked = LeagueStepRow.BuildRowStyle(
         new Color(0.07f, 0.10f, 0.14f, 0.8f), new Color(1f, 1f, 1f, 0.1f), 1);
 
     private Label _levelLabel;
@@ -82,24 +82,4 @@ public partial class AchievementStageRow : PanelContainer
         "xp" => "XP",
         _ => "سکه",
     };
-
-    private static StyleBoxFlat BuildRowStyle(Color bg, Color border, int borderWidth)
-    {
-        var box = new StyleBoxFlat
-        {
-            BgColor = bg,
-            BorderColor = border,
-            BorderWidthLeft = borderWidth,
-            BorderWidthTop = borderWidth,
-            BorderWidthRight = borderWidth,
-            BorderWidthBottom = borderWidth,
-            CornerRadiusTopLeft = 14,
-            CornerRadiusTopRight = 14,
-            CornerRadiusBottomLeft = 14,
-            CornerRadiusBottomRight = 14,
-        };
-        box.ContentMarginLeft = 18; box.ContentMarginRight = 18;
-        box.ContentMarginTop = 12; box.ContentMarginBottom = 12;
-        return box;
-    }
 }

@@ -74,6 +74,12 @@ public partial class BackgammonMatchController : MatchSceneBase
     private void OnInnerChatPressed() => Overlays?.Chat.Toggle();
     protected override void SendResign() => GameManager.Instance?.Backgammon.SendResignation();
 
+    public override void LeaveGame()
+    {
+        GameManager.Instance?.Match.Reset();
+        GameManager.Instance?.Backgammon.Leave();
+    }
+
     protected override string MatchGameType => "backgammon";
 
     protected override PlayerPanel ResolveLocalPanel() => _rightPanel;

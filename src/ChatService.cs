@@ -24,6 +24,7 @@ public class ChatService : NetworkService
         var data = new ChatMessageData
         {
             Message = message,
+            SenderId = senderId,
             SenderName = senderName,
             Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
         };

@@ -229,7 +229,7 @@ public partial class LeagueStepRow : PanelContainer
     /// </summary>
     private static string SignedValue(int v) => v > 0 ? $"+{v:N0}" : v < 0 ? v.ToString("N0") : "0";
 
-    private static StyleBoxFlat BuildRowStyle(Color bg, Color border, int borderWidth)
+    internal static StyleBoxFlat BuildRowStyle(Color bg, Color border, int borderWidth)
     {
         var box = new StyleBoxFlat
         {

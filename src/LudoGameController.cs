@@ -16,7 +16,6 @@ public partial class LudoGameController : Godot.Control
     private LudoMatchController _match;
     private LudoBoard _board;
     private LudoDice _diceVisual;
-    private Button _buttonPowerHelp;
 
     private SilverArc.Messages.Ludo.LudoStateData _state;
     private LudoToken _selectedToken;
@@ -68,11 +67,6 @@ public partial class LudoGameController : Godot.Control
             _service.TurnChanged += OnTurnChanged;
             _service.SessionStarted += OnSessionStarted;
         }
-
-        // The help button lives under the match controller.
-        _buttonPowerHelp = _match?.GetNodeOrNull<Button>("%ButtonPowerHelp");
-        if (_buttonPowerHelp != null)
-            _buttonPowerHelp.Pressed += OnPowerHelpPressed;
     }
 
     public override void _ExitTree()
@@ -96,16 +90,6 @@ public partial class LudoGameController : Godot.Control
 
         if (_match?.PowerHintBar != null)
             _match.PowerHintBar.CancelPressed -= OnHintBarCancelPressed;
-
-        if (_buttonPowerHelp != null)
-            _buttonPowerHelp.Pressed -= OnPowerHelpPressed;
-    }
-
-    private void OnPowerHelpPressed()
-    {
-        if (_board == null)
-            return;
-        PowerHelpPopup.Show(this, LudoPowerCatalog.HelpCatalog);
     }
 
     private void OnHintBarCancelPressed()

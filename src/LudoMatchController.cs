@@ -125,6 +125,7 @@ public partial class LudoMatchController : MatchControllerBase
     }
 
     protected override void SendResign() => _service?.SendResignation();
+    public override void LeaveGame() => _service?.Leave();
 
     protected override string MatchGameType => "ludo";
     protected override PlayerPanel ResolveLocalPanel() => _seats?.LocalPanel;

@@ -41,6 +41,9 @@ public abstract partial class MatchControllerBase : Control
     /// <summary>Fire-and-forget resign — the server flow is identical across engines.</summary>
     protected abstract void SendResign();
 
+    /// <summary>Clears this match's game from its own service (the result popups' Continue, the menu's Leave).</summary>
+    public abstract void LeaveGame();
+
     /// <summary>Resolve the local player's panel (for sender-side chat bubbles).</summary>
     protected abstract PlayerPanel? ResolveLocalPanel();
 
@@ -103,6 +106,7 @@ public abstract partial class MatchControllerBase : Control
         {
             Overlays.Menu.ResignRequested += OnResignRequested;
             Overlays.Menu.SettingsRequested += OnSettingsRequested;
+            Overlays.Menu.LeaveRequested += OnLeaveRequested;
         }
 
         if (Chat is not null)
@@ -147,6 +151,7 @@ public abstract partial class MatchControllerBase : Control
         {
             Overlays.Menu.ResignRequested -= OnResignRequested;
             Overlays.Menu.SettingsRequested -= OnSettingsRequested;
+            Overlays.Menu.LeaveRequested -= OnLeaveRequested;
         }
         if (Chat is not null)
         {
@@ -185,6 +190,16 @@ public abstract partial class MatchControllerBase : Control
     }
 
     private void OnSettingsRequested() => Overlays?.ShowAudio();
+
+    /// <summary>
+    /// Leaving is local: the server keeps the seat (its clock runs on, and a relaunch offers the restore); this
+    /// client drops the game and goes home.
+    /// </summary>
+    private void OnLeaveRequested()
+    {
+        LeaveGame();
+        GetTree().ChangeSceneToFile("res://scenes/home/home.tscn");
+    }
 
     private void OnPowerHelpPressed()
     {

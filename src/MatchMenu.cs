@@ -14,6 +14,7 @@ public partial class MatchMenu : Control
 
     public event Action ResignRequested;
     public event Action SettingsRequested;
+    public event Action LeaveRequested;
 
     public override void _Ready()
     {
@@ -27,7 +28,7 @@ public partial class MatchMenu : Control
         _close.Pressed       += () => _scrim.Visible = false;
         _cornerClose.Pressed += () => _scrim.Visible = false;
         _resign.Pressed      += OnResign;
-        _leave.Pressed       += () => _scrim.Visible = false;
+        _leave.Pressed       += OnLeave;
         _settings.Pressed    += OnSettings;
 
         // When this menu is run as the scene root on its own, it opens at once so it can be viewed
@@ -41,6 +42,7 @@ public partial class MatchMenu : Control
     /// </summary>
     private void OnResign() { _scrim.Visible = false; ResignRequested?.Invoke(); }
     private void OnSettings() { _scrim.Visible = false; SettingsRequested?.Invoke(); }
+    private void OnLeave()    { _scrim.Visible = false; LeaveRequested?.Invoke(); }
 
     public void Open()   => _scrim.Visible = true;
     public void Toggle() => _scrim.Visible = !_scrim.Visible;

@@ -26,8 +26,7 @@ public partial class RewardPopup : PanelContainer
     {
         Visible = false;
         // Clears match state and leaves the game before loading the home scene.
-        GameManager.Instance?.Match.Reset();
-        GameManager.Instance?.Backgammon.Leave();
+        (GetTree().CurrentScene as MatchControllerBase)?.LeaveGame();
         GetTree().ChangeSceneToFile("res://scenes/home/home.tscn");
     }
 }

@@ -107,6 +107,8 @@ public partial class SnlMatchController : MatchControllerBase
         _service?.SendResignation();
     }
 
+    public override void LeaveGame() => _service?.Leave();
+
     protected override PlayerPanel ResolveLocalPanel()
     {
         return _seats?.LocalPanel;

@@ -184,10 +184,9 @@ public partial class WinLossPanel : PanelContainer
             return;
 
         // Tear down the match state and route the player home.
-        GameManager.Instance?.Match.Reset();
-        GameManager.Instance?.Backgammon.Leave();
-        // The scene change is deferred by the engine, so the reset and leave calls above finish
-        // before this panel's scene is freed.
+        (GetTree().CurrentScene as MatchControllerBase)?.LeaveGame();
+        // The scene change is deferred by the engine, so the leave call above finishes before this
+        // panel's scene is freed.
         GetTree().ChangeSceneToFile("res://scenes/home/home.tscn");
     }
 }

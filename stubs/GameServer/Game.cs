@@ -43,6 +43,9 @@ internal abstract class Game
     /// <summary>One action of a bot (or nothing when it has to wait).</summary>
     protected abstract void BotStep(Player bot);
 
+    /// <summary>A dev quick start's TestStateName: a named starting position (see each game); other names change nothing.</summary>
+    public virtual void Preset(string name) { }
+
     /// <summary>After a resume: Ludo and Snakes and Ladders ask for the state themselves.</summary>
     public virtual void Rejoin(Player p) { }
 

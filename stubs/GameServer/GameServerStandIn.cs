@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using LiteNetLib;
 using LiteNetLib.Utils;
@@ -26,7 +25,7 @@ internal sealed class Player
 /// One NetManager polled on its own thread; every handler, timer and game step runs on that thread
 /// under one lock, so game state needs no other synchronisation.
 /// </summary>
-public sealed partial class GameServerStandIn : IDisposable, INetEventListener
+public sealed partial class GameServerStandIn : IDisposable
 {
     private const string ConnectionKey = "SilverArcGame";
 
@@ -47,7 +46,11 @@ public sealed partial class GameServerStandIn : IDisposable, INetEventListener
     private GameServerStandIn(int port)
     {
         MessagePackConfig.Initialize();
-        _net = new NetManager(this) { AutoRecycle = true, DisconnectTimeout = 15000 };
+        var listener = new EventBasedNetListener();
+        listener.ConnectionRequestEvent += request => request.AcceptIfKey(ConnectionKey);
+        listener.PeerDisconnectedEvent += OnPeerDisconnected;
+        listener.NetworkReceiveEvent += OnNetworkReceive;
+        _net = new NetManager(listener) { AutoRecycle = true, DisconnectTimeout = 15000 };
         if (!_net.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, port))
             throw new InvalidOperationException($"GameServer: cannot listen on port {port}");
         _thread = new Thread(Loop) { IsBackground = true, Name = "GameServer" };
@@ -115,11 +118,7 @@ public sealed partial class GameServerStandIn : IDisposable, INetEventListener
 
     // ---------------- LiteNetLib events ----------------
 
-    public void OnConnectionRequest(ConnectionRequest request) => request.AcceptIfKey(ConnectionKey);
-
-    public void OnPeerConnected(NetPeer peer) { }
-
-    public void OnPeerDisconnected(NetPeer peer, DisconnectInfo info)
+    private void OnPeerDisconnected(NetPeer peer, DisconnectInfo info)
     {
         if (!_byPeer.Remove(peer, out var p) || p.Peer != peer) return;
         p.Peer = null;
@@ -128,18 +127,14 @@ public sealed partial class GameServerStandIn : IDisposable, INetEventListener
         foreach (var kv in _quickStarts.Where(kv => kv.Value == p).ToList()) _quickStarts.Remove(kv.Key);
     }
 
-    public void OnNetworkReceive(NetPeer peer, NetPacketReader reader, byte channel, DeliveryMethod method)
+    private void OnNetworkReceive(NetPeer peer, NetPacketReader reader, byte channel, DeliveryMethod method)
     {
         GameMessage message;
         try { message = MessageSerializer.ReadGameMessage(reader); }
         catch (Exception ex) { Log($"unreadable frame: {ex.Message}"); return; }
-        if (Environment.GetEnvironmentVariable("GS_DEBUG") == "1") Log("recv " + message.Type);
         Guard(message.Type.ToString(), () => Handle(peer, message));
     }
 
-    public void OnNetworkError(IPEndPoint endPoint, SocketError socketError) => Log($"socket error {socketError}");
-    public void OnNetworkReceiveUnconnected(IPEndPoint remoteEndPoint, NetPacketReader reader, UnconnectedMessageType messageType) { }
-    public void OnNetworkLatencyUpdate(NetPeer peer, int latency) { }
 
     // ---------------- Dispatch ----------------
 
@@ -222,9 +217,10 @@ public sealed partial class GameServerStandIn : IDisposable, INetEventListener
         p.Name = !string.IsNullOrEmpty(a.DisplayName) ? a.DisplayName : account.DisplayName;
         if (p.Peer != null && p.Peer != peer)
         {
-            // A reconnect comes on a new peer: the old one is dropped.
+            // A reconnect comes on a new peer: the old one is dropped, and so is its lobby (the client forgets it).
             _byPeer.Remove(p.Peer);
             p.Peer.Disconnect();
+            if (p.Lobby != null) LeaveLobby(p, "disconnected");
         }
         p.Peer = peer;
         _byPeer[peer] = p;
@@ -268,6 +264,7 @@ public sealed partial class GameServerStandIn : IDisposable, INetEventListener
         {
             Message = m.Message ?? "",
             SenderName = string.IsNullOrEmpty(m.SenderName) ? p.Name : m.SenderName,
+            SenderId = p.Id,
             Timestamp = m.Timestamp,
         };
         SendAll(room.Where(x => x != p), MessageType.ChatMessage, relay);

@@ -132,6 +132,7 @@ public sealed partial class GameServerStandIn
         }
         if (m.IsReady) lobby.Ready.Add(p.Id);
         else lobby.Ready.Remove(p.Id);
+        if (!m.IsReady && lobby.Status == LobbyStatus.AllReady) lobby.Status = LobbyStatus.Waiting;
         SendAll(lobby.Members, MessageType.PlayerReadyUpdate, new PlayerReadyUpdateMessage
         {
             LobbyId = lobby.Id, TitlePlayerId = p.Id, DisplayName = p.Name, IsReady = m.IsReady,
@@ -205,7 +206,7 @@ public sealed partial class GameServerStandIn
         if (_quickStarts.TryGetValue(gameType, out var other) && other != p && (anyone || other.Id == m.OpponentId))
         {
             _quickStarts.Remove(gameType);
-            var game = StartGame(gameType, new List<Player> { other, p }, 0);
+            var game = StartGame(gameType, new List<Player> { other, p }, 0, m.TestStateName);
             SendQuickStarted(other, game, "matched");
             SendQuickStarted(p, game, "matched");
             return;
@@ -216,7 +217,7 @@ public sealed partial class GameServerStandIn
         {
             if (!_quickStarts.TryGetValue(gameType, out var waiting) || waiting != p) return;
             _quickStarts.Remove(gameType);
-            SendQuickStarted(p, StartGame(gameType, new List<Player> { p }, 0), "matched");
+            SendQuickStarted(p, StartGame(gameType, new List<Player> { p }, 0, m.TestStateName), "matched");
         });
     }
 
@@ -229,7 +230,7 @@ public sealed partial class GameServerStandIn
     // ---------------- Games ----------------
 
     /// <summary>Seats the players (bots in the empty seats) and sends the game's session start.</summary>
-    private Game StartGame(string gameType, List<Player> players, int wager)
+    private Game StartGame(string gameType, List<Player> players, int wager, string? preset = null)
     {
         foreach (var p in players)
             if (p.Game is { Over: false } old) old.Resign(p);
@@ -247,6 +248,7 @@ public sealed partial class GameServerStandIn
         _games[game.Id] = game;
         foreach (var p in players) p.Game = game;
         Log($"{gameType} game {game.Id} started: {string.Join(" vs ", players.Select(p => p.Name))}");
+        if (!string.IsNullOrEmpty(preset)) game.Preset(preset);
         game.SendStart();
         game.Changed();
         return game;

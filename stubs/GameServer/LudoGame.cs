@@ -228,6 +228,24 @@ internal sealed class LudoGame : Game
         else if (_engine.GetAvailableMoves(_state).FirstOrDefault() is { } move) MoveToken(bot, move);
     }
 
+    /// <summary>
+    /// "endgame": every seat has three tokens home and the last on its final home cell (a 1 wins).
+    /// "powers:A,B,...": every seat has two tokens out on the ring; the first seat holds the named powers, the second a shield.
+    /// </summary>
+    public override void Preset(string name)
+    {
+        bool powers = name.StartsWith("powers:");
+        foreach (var c in Colors())
+            for (int t = 0; t < 4; t++)
+                if (name == "endgame") Place(Seat(c)!.Tokens[t], t < 3 ? 72 : Cell(c, 55));
+                else if (powers && t < 2) Place(Seat(c)!.Tokens[t], Cell(c, 5 + 5 * t));
+        if (!powers) return;
+        foreach (var p in name[7..].Split(','))
+            if (Enum.TryParse<LudoPowerType>(p, out var type)) Board.YellowPlayer.PowerInventory.Add(new LudoPowerInventoryItem { PowerType = type });
+        Board.BluePlayer.PowerInventory.Add(new LudoPowerInventoryItem { PowerType = LudoPowerType.Shield });
+        Board.BluePlayer.HasShield = true;
+    }
+
     // ---------------- Powers ----------------
 
     private void PickUp(LudoPlayerState me, PlayerColor color)

@@ -138,6 +138,23 @@ internal sealed class SnlGame : Game
 
     protected override void BotStep(Player bot) => OnRoll(bot);
 
+    /// <summary>
+    /// "endgame": every player on cell 99 (a 1 wins). "powers:A,B,...": every player on cell 30 or 40; the first
+    /// holds the named powers, the second a shield.
+    /// </summary>
+    public override void Preset(string name)
+    {
+        bool powers = name.StartsWith("powers:");
+        foreach (var s in Board.Players)
+            if (name == "endgame") s.Position = 99;
+            else if (powers) s.Position = 30 + 10 * s.ColorIndex;
+        if (!powers) return;
+        foreach (var p in name[7..].Split(','))
+            if (Enum.TryParse<SnlPowerType>(p, out var type)) Board.Players[0].PowerInventory.Add(new SnlPowerInventoryItem { PowerType = type });
+        Board.Players[1].PowerInventory.Add(new SnlPowerInventoryItem { PowerType = SnlPowerType.Shield });
+        Board.Players[1].HasShield = true;
+    }
+
     // ---------------- Powers ----------------
 
     private void PickUp(Player p, SnlPlayerState me)

@@ -24,15 +24,18 @@ public sealed class HeadlessHost : IDisposable
     public string UserDir { get; }
     public bool QuitRequested => _quit || Tree.QuitRequested;
 
-    GameServerStandIn? _server;
+    /// <summary>The game server outlives the program, as a real one would: a second launch in this process on the
+    /// same port finds it (and its running games) still there; a launch on another port replaces it.</summary>
+    static GameServerStandIn? _server;
+    static int _serverPort;
     readonly List<Node> _autoloads = new();
     readonly Stopwatch _clock = Stopwatch.StartNew();
     long _frames;
     bool _quit, _disposed;
 
-    HeadlessHost(SceneTree tree, string projectDir, string userDir, GameServerStandIn server)
+    HeadlessHost(SceneTree tree, string projectDir, string userDir)
     {
-        Tree = tree; ProjectDir = projectDir; UserDir = userDir; _server = server;
+        Tree = tree; ProjectDir = projectDir; UserDir = userDir;
     }
 
     /// <summary>args: [res://scene.tscn | ScriptClass] [user args...]; "--debug" makes OS.IsDebugBuild() true.</summary>
@@ -57,7 +60,12 @@ public sealed class HeadlessHost : IDisposable
             Environment.SetEnvironmentVariable("CALBEMEX_PLAYFAB_DATA", Path.Combine(userDir, "playfab.json"));
 
         PackedScene.SceneFactory = SceneTable.Create;
-        var host = new HeadlessHost(new SceneTree(), projectDir, userDir, GameServerStandIn.Start(port));
+        if (_server == null || _serverPort != port)
+        {
+            _server?.Dispose();
+            (_server, _serverPort) = (GameServerStandIn.Start(port), port);
+        }
+        var host = new HeadlessHost(new SceneTree(), projectDir, userDir);
         try
         {
             foreach (var (name, path) in project.GetValueOrDefault("autoload") ?? new())
@@ -133,7 +141,7 @@ public sealed class HeadlessHost : IDisposable
     public void SetServerRunning(bool running)
     {
         if (!running) { _server?.Dispose(); _server = null; }
-        else _server ??= GameServerStandIn.Start(int.Parse(Environment.GetEnvironmentVariable("CALBEMEX_SERVER_PORT")!));
+        else _server ??= GameServerStandIn.Start(_serverPort);
     }
 
     // ---- commands ----
@@ -294,14 +302,7 @@ public sealed class HeadlessHost : IDisposable
     {
         if (_disposed) return;
         _disposed = true;
-        try
-        {
-            foreach (var child in Tree.Root.GetChildren()) child.QueueFree();
-            Tree.Step(Delta);
-        }
-        finally
-        {
-            _server?.Dispose();
-        }
+        foreach (var child in Tree.Root.GetChildren()) child.QueueFree();
+        Tree.Step(Delta);
     }
 }

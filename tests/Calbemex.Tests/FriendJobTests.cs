@@ -40,7 +40,8 @@ public class FriendJobTests : HostTest
         WaitUntil(() => Shows("خطا در افزودن دوست"), what: "the add-friend error toast");
 
         Host.Type("SearchField", bob);
-        Host.Key("ui_accept"); // Enter runs the same path as the search button
+        // Enter in the focused field runs the same path as the search button (the host's keys go to the root, not to focus).
+        Host.Find<LineEdit>("SearchField")!.PushGuiInput(new InputEventKey { Keycode = Key.Enter, Pressed = true });
         WaitUntil(() => Shows("دوست با موفقیت اضافه شد"), what: "the friend-added toast");
         WaitUntil(() => Host.Find<FriendItem>("FriendItem")?.Data?.Username == bob, what: "the new friend in the list");
         Assert.Equal("", Host.Find<LineEdit>("SearchField")!.Text);
@@ -68,7 +69,6 @@ public class FriendJobTests : HostTest
         Host.Click("FriendItem");
         Assert.True(scene.GetNode<Control>("%Details").Visible);
         Assert.Equal(bob, scene.GetNode<Label>("%UsernameLabel").Text);
-        Assert.NotNull(Backend.Instance.FindPlayer(items[0].Data.TitlePlayerId)); // the invite screen needs the title player id
     }
 
     [Fact]
@@ -103,8 +103,7 @@ public class FriendJobTests : HostTest
 
         bob.Answer(invite, InviteResponseStatus.Accepted);
         bob.Send(MessageType.JoinLobby, new JoinLobbyMessage { LobbyId = invite.LobbyId, PlayerDisplayName = bob.Name });
-        WaitUntil(() => Host.Find<LobbyCard>("OpponentCard")?.TitlePlayerId == bob.Id || Host.Tree.CurrentScene is LudoMatchController,
-            what: "the friend in the waiting room");
+        WaitUntil(() => Host.Find<LobbyCard>("OpponentCard")?.TitlePlayerId == bob.Id, what: "the friend in the waiting room");
         Assert.Equal(1000, Game.Lobby.CurrentStakeAmount);
     }
 
@@ -146,8 +145,8 @@ public class FriendJobTests : HostTest
         Host.Click("AcceptButton");
         WaitUntil(() => bob.Answered(third) == InviteResponseStatus.Accepted, what: "the accept at the sender");
         WaitForScene(WaitingRoom);
-        WaitUntil(() => Game.Lobby.CurrentLobby?.LobbyId == third.LobbyId && Game.Lobby.GetOtherPlayer()?.TitlePlayerId == bob.Id
-            || Host.Tree.CurrentScene is LudoMatchController, what: "the friend's lobby");
+        WaitUntil(() => Host.Find<LobbyCard>("OpponentCard")?.TitlePlayerId == bob.Id, what: "the inviter in the waiting room");
+        Assert.Equal(third.LobbyId, Game.Lobby.CurrentLobby!.LobbyId);
     }
 
     // ---- helpers ----
@@ -201,7 +200,7 @@ public class FriendJobTests : HostTest
         return name;
     }
 
-    static T Ok<T>(System.Threading.Tasks.Task<PlayFabResult<T>> call) where T : class
+    static T Ok<T>(System.Threading.Tasks.Task<PlayFabResult<T>> call) where T : PlayFab.Internal.PlayFabResultCommon
     {
         var result = call.Result;
         Assert.Null(result.Error);

@@ -24,11 +24,12 @@ public class ErrorMessage
     public string Description { get; set; } = "";
 }
 
-/// <summary>No sender id: the server relays by the sender's session.</summary>
+/// <summary>The server fills SenderId from the sender's session when it relays.</summary>
 public class ChatMessageData
 {
     public string Message { get; set; } = "";
     public string SenderName { get; set; } = "";
+    public string SenderId { get; set; } = "";
     /// <summary>Unix milliseconds.</summary>
     public long Timestamp { get; set; }
 }
