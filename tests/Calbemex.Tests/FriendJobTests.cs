@@ -170,7 +170,7 @@ public class FriendJobTests : HostTest
     }
 
     SecondPlayer Bob(string username) =>
-        _bob = new SecondPlayer(username, int.Parse(Environment.GetEnvironmentVariable("CALBEMEX_SERVER_PORT")!));
+        _bob = new SecondPlayer(username, Password);
 
     void LoginAs(string user)
     {
@@ -211,64 +211,5 @@ public class FriendJobTests : HostTest
     {
         _bob?.Dispose();
         base.Dispose();
-    }
-
-    /// <summary>
-    /// The other player: a LiteNetLib peer speaking the shared serializer, signed in to the game-server stand-in with a
-    /// session ticket from the PlayFab stand-in. It keeps every message the server sends it.
-    /// </summary>
-    sealed class SecondPlayer : IDisposable
-    {
-        readonly NetManager _net;
-        readonly NetPeer _server;
-        readonly ConcurrentQueue<GameMessage> _inbox = new();
-        public string Id { get; }
-        public string Name { get; }
-
-        public SecondPlayer(string username, int port)
-        {
-            var login = Ok(PlayFabClientAPI.LoginWithPlayFabAsync(new LoginWithPlayFabRequest { Username = username, Password = Password }));
-            (Id, Name) = (login.EntityToken.Entity.Id, username);
-            var listener = new EventBasedNetListener();
-            listener.NetworkReceiveEvent += (_, reader, _, _) => _inbox.Enqueue(MessageSerializer.ReadGameMessage(reader));
-            _net = new NetManager(listener) { UnsyncedEvents = true };
-            _net.Start();
-            _server = _net.Connect("127.0.0.1", port, SilverArcInfo.ConnectionKey);
-            SpinWait.SpinUntil(() => _server.ConnectionState == LiteNetLib.ConnectionState.Connected, 5000);
-            Send(MessageType.PlayerAuthenticate, new PlayerAuthenticateMessage { TitlePlayerId = Id, DisplayName = Name, SessionToken = login.SessionTicket });
-            Assert.True(SpinWait.SpinUntil(() => Received<AuthenticationResponseMessage>(MessageType.PlayerAuthenticateResponse).Any(r => r.Success), 5000));
-        }
-
-        public void Send<T>(MessageType type, T data)
-        {
-            var writer = new NetDataWriter();
-            MessageSerializer.WriteMessage(writer, type, Id, data);
-            _server.Send(writer, DeliveryMethod.ReliableOrdered);
-        }
-
-        public List<T> Received<T>(MessageType type) =>
-            _inbox.Where(m => m.Type == type).Select(MessageSerializer.ReadMessageData<T>).ToList();
-
-        /// <summary>Opens a friend lobby and invites the player to it, as FriendService does.</summary>
-        public FriendInviteMessage Invite(string to, string gameType, int gold)
-        {
-            var id = Guid.NewGuid().ToString();
-            Send(MessageType.CreateLobby, new CreateLobbyMessage { LobbyType = "friend_invite", SourceId = id, CreatorDisplayName = Name, WagerAmount = gold, GameType = gameType });
-            var invite = new FriendInviteMessage
-            {
-                InviteId = id, SenderTitlePlayerId = Id, SenderDisplayName = Name, RecipientTitlePlayerId = to, Message = "hi",
-                LobbyId = id, GoldAmount = gold, GameType = gameType,
-            };
-            Send(MessageType.FriendInvite, invite);
-            return invite;
-        }
-
-        public void Answer(FriendInviteMessage invite, InviteResponseStatus status) =>
-            Send(MessageType.FriendInviteResponse, new FriendInviteResponseMessage { InviteId = invite.InviteId, Status = status, ResponderTitlePlayerId = Id });
-
-        public InviteResponseStatus? Answered(FriendInviteMessage invite) =>
-            Received<FriendInviteResponseMessage>(MessageType.FriendInviteResponse).FirstOrDefault(r => r.InviteId == invite.InviteId)?.Status;
-
-        public void Dispose() => _net.Stop();
     }
 }

@@ -34,13 +34,10 @@ public class GameJobTests : HostTest
     static GameManager Game => GameManager.Instance;
     SecondPlayer? _peer;
 
-    public GameJobTests() => ResetDevFlags();
-
     public override void Dispose()
     {
         _peer?.Dispose();
         base.Dispose();
-        ResetDevFlags();
     }
 
     // ---- dev quick start ----
@@ -218,7 +215,10 @@ public class GameJobTests : HostTest
     public void Chat_BothWaysWithTheOtherPlayer()
     {
         Boot("--debug", "--phase=2", "--game=Ludo");
-        _peer = new SecondPlayer(Unique("chat"));
+        var name = Unique("chat");
+        Assert.Null(PlayFabClientAPI.RegisterPlayFabUserAsync(new RegisterPlayFabUserRequest
+            { Username = name, Email = name + "@example.com", Password = "secret12", DisplayName = name }).Result.Error);
+        _peer = new SecondPlayer(name, "secret12");
         Host.Click("GuestButton");
         WaitUntil(() => Game.DevHarness.LastStatus == "waiting", what: "the quick start waiting for a partner");
         _peer.Send(MessageType.DevQuickStart, new DevQuickStartMessage { GameType = "Ludo", PlayerId = _peer.Id, OpponentId = "*" });
@@ -380,54 +380,4 @@ public class GameJobTests : HostTest
         JsonDocument.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("CALBEMEX_PLAYFAB_DATA")!))
             .RootElement.GetProperty("Accounts").GetProperty(Game.MyMasterPlayerId).GetProperty("Data")
             .TryGetProperty("UserSettings", out var s) ? s.GetString() : null;
-
-    /// <summary>DevFlags reads the command line once per process.</summary>
-    static void ResetDevFlags()
-    {
-        foreach (var (field, value) in new (string, object)[]
-                 { ("_parsed", false), ("_clientId", ""), ("_user", ""), ("_autoLogin", false), ("_phase", 1), ("_gameType", "") })
-            typeof(DevFlags).GetField(field, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, value);
-    }
-
-    /// <summary>
-    /// The other player: a LiteNetLib peer speaking the shared serializer, signed in to the game-server stand-in with a
-    /// session ticket from the PlayFab stand-in. It keeps every message the server sends it.
-    /// </summary>
-    sealed class SecondPlayer : IDisposable
-    {
-        readonly NetManager _net;
-        readonly NetPeer _server;
-        readonly ConcurrentQueue<GameMessage> _inbox = new();
-        public string Id { get; }
-        public string Name { get; }
-
-        public SecondPlayer(string username)
-        {
-            const string password = "secret12";
-            Assert.Null(PlayFabClientAPI.RegisterPlayFabUserAsync(new RegisterPlayFabUserRequest
-                { Username = username, Email = username + "@example.com", Password = password, DisplayName = username }).Result.Error);
-            var login = PlayFabClientAPI.LoginWithPlayFabAsync(new LoginWithPlayFabRequest { Username = username, Password = password }).Result.Result;
-            (Id, Name) = (login.EntityToken.Entity.Id, username);
-            var listener = new EventBasedNetListener();
-            listener.NetworkReceiveEvent += (_, reader, _, _) => _inbox.Enqueue(MessageSerializer.ReadGameMessage(reader));
-            _net = new NetManager(listener) { UnsyncedEvents = true };
-            _net.Start();
-            _server = _net.Connect("127.0.0.1", int.Parse(Environment.GetEnvironmentVariable("CALBEMEX_SERVER_PORT")!), SilverArcInfo.ConnectionKey);
-            SpinWait.SpinUntil(() => _server.ConnectionState == LiteNetLib.ConnectionState.Connected, 5000);
-            Send(MessageType.PlayerAuthenticate, new PlayerAuthenticateMessage { TitlePlayerId = Id, DisplayName = Name, SessionToken = login.SessionTicket });
-            Assert.True(SpinWait.SpinUntil(() => Received<AuthenticationResponseMessage>(MessageType.PlayerAuthenticateResponse).Any(r => r.Success), 5000));
-        }
-
-        public void Send<T>(MessageType type, T data)
-        {
-            var writer = new NetDataWriter();
-            MessageSerializer.WriteMessage(writer, type, Id, data);
-            _server.Send(writer, DeliveryMethod.ReliableOrdered);
-        }
-
-        public List<T> Received<T>(MessageType type) =>
-            _inbox.Where(m => m.Type == type).Select(MessageSerializer.ReadMessageData<T>).ToList();
-
-        public void Dispose() => _net.Stop();
-    }
 }
