@@ -50,6 +50,8 @@ public class HomeJobTests : HostTest
         Host.Click("LoginButton");
         WaitForScene(HomeScene);
         WaitUntil(() => Text("UsernameLabel") == name, what: "home shows the player");
+        // The game-server connection's own toast comes first, so it can't cover a later one.
+        WaitUntil(() => GameManager.Instance.Network.IsAuthenticated, what: "game-server authentication");
     }
 
     string? Text(string path) => Host.Find<Label>(path)?.Text;

@@ -19,6 +19,10 @@ namespace Calbemex.Tests;
 public abstract class HostTest : IDisposable
 {
     static readonly string PlayFabData = Path.Combine(Path.GetTempPath(), $"calbemex-tests-{Environment.ProcessId}.json");
+
+    /// <summary>The PlayFab stand-in reads its data file's name on first use, which may come before any boot.</summary>
+    [ModuleInitializer]
+    internal static void UseTestPlayFabData() => Environment.SetEnvironmentVariable("CALBEMEX_PLAYFAB_DATA", PlayFabData);
     static int _unique;
 
     protected HeadlessHost Host { get; private set; } = null!;
@@ -32,7 +36,6 @@ public abstract class HostTest : IDisposable
         Host?.Dispose();
         UserDir = Path.Combine(Path.GetTempPath(), "calbemex-test-" + Guid.NewGuid().ToString("N")[..8]);
         Environment.SetEnvironmentVariable("CALBEMEX_USER_DIR", UserDir);
-        Environment.SetEnvironmentVariable("CALBEMEX_PLAYFAB_DATA", PlayFabData);
         Environment.SetEnvironmentVariable("CALBEMEX_SERVER_PORT", FreeUdpPort().ToString());
         Directory.SetCurrentDirectory(RepoRoot()); // the host finds project.godot from here
         ResetDevFlags();
