@@ -45,6 +45,6 @@ public partial class InviteDialogController : Control, IInviteDialog
         _stakeLabel.Text = $"شرط: {GameTypeDisplay.FormatCoins(invite.GoldAmount)} سکه";
         _stakeLabel.Visible = invite.GoldAmount > 0;
         if (!string.IsNullOrEmpty(invite.SenderAvatarUrl))
-            _avatar.SetAvatar(invite.SenderAvatarUrl, false);
+            _avatar.SetAvatar(invite.SenderAvatarUrl, showFullBody: false);
     }
 }

@@ -14,6 +14,7 @@ namespace Calbemex;
 public class MatchmakingService
 {
     private const int PollIntervalMs = 1000;
+    private const string FailedMessage = "جستجوی حریف ناموفق بود";
 
     private readonly PlayFabSessionStore _session;
     private string _ticketId = "";
@@ -51,7 +52,7 @@ public class MatchmakingService
         if (res.Error != null)
         {
             GD.PushWarning($"CreateMatchmakingTicket({gameKey}) failed: {res.Error.ErrorMessage}");
-            MatchmakingFailed?.Invoke("جستجوی حریف ناموفق بود");
+            MatchmakingFailed?.Invoke(FailedMessage);
             return false;
         }
 
@@ -98,7 +99,7 @@ public class MatchmakingService
             {
                 GD.PushWarning($"GetMatchmakingTicket failed: {res.Error.ErrorMessage}");
                 Finish();
-                MatchmakingFailed?.Invoke("جستجوی حریف ناموفق بود");
+                MatchmakingFailed?.Invoke(FailedMessage);
                 return;
             }
 
@@ -115,7 +116,7 @@ public class MatchmakingService
             if (ticket.Status == "Matched")
                 MatchFound?.Invoke(ticket);
             else
-                MatchmakingFailed?.Invoke("جستجوی حریف ناموفق بود");
+                MatchmakingFailed?.Invoke(FailedMessage);
             return;
         }
     }

@@ -7,6 +7,7 @@ using System.Threading;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using PlayFab.StandIn;
+using SilverArc;
 using SilverArc.Messages;
 
 namespace Calbemex.GameServer;
@@ -27,8 +28,6 @@ internal sealed class Player
 /// </summary>
 public sealed partial class GameServerStandIn : IDisposable
 {
-    private const string ConnectionKey = "SilverArcGame";
-
     private readonly object _gate = new();
     private readonly NetManager _net;
     private readonly Thread _thread;
@@ -47,7 +46,7 @@ public sealed partial class GameServerStandIn : IDisposable
     {
         MessagePackConfig.Initialize();
         var listener = new EventBasedNetListener();
-        listener.ConnectionRequestEvent += request => request.AcceptIfKey(ConnectionKey);
+        listener.ConnectionRequestEvent += request => request.AcceptIfKey(SilverArcInfo.ConnectionKey);
         listener.PeerDisconnectedEvent += OnPeerDisconnected;
         listener.NetworkReceiveEvent += OnNetworkReceive;
         _net = new NetManager(listener) { AutoRecycle = true, DisconnectTimeout = 15000 };
@@ -134,7 +133,6 @@ public sealed partial class GameServerStandIn : IDisposable
         catch (Exception ex) { Log($"unreadable frame: {ex.Message}"); return; }
         Guard(message.Type.ToString(), () => Handle(peer, message));
     }
-
 
     // ---------------- Dispatch ----------------
 

@@ -17,11 +17,12 @@ namespace PlayFab.StandIn;
 
 /// <summary>
 /// The one backend behind every API class, shared with the game-server stand-in. State lives in the file named by
-/// CALBEMEX_PLAYFAB_DATA (default under the temp folder); the catalog, title data and debug accounts come from seed.json.
+/// CALBEMEX_PLAYFAB_DATA (default under the temp folder); the catalog and title data come from seed.json.
 /// </summary>
 public sealed class Backend
 {
-    public const string TitlePlayerType = "title_player_account";
+    private const string TitlePlayerType = "title_player_account";
+    private const string EmailPattern = @"^[^@\s]+@[^@\s]+\.[^@\s]+$";
     private static readonly TimeSpan TicketLifetime = TimeSpan.FromHours(24);
     private static readonly TimeSpan SoloMatchAfter = TimeSpan.FromSeconds(2);
 
@@ -165,6 +166,7 @@ public sealed class Backend
     private Account? FindByUsername(string name) => _state.Accounts.Values.FirstOrDefault(a => string.Equals(a.Username, name, StringComparison.OrdinalIgnoreCase));
     private static Player ToPlayer(Account a) => new(a.PlayFabId, a.TitlePlayerId, a.DisplayName, a.Username, a.AvatarUrl);
     private static string NewId() => Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
+    private static string NewToken() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(24));
     private static string Hash(string password) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password)));
     private static PlayerProfileModel Profile(Account a) => new() { PlayerId = a.PlayFabId, DisplayName = a.DisplayName, AvatarUrl = a.AvatarUrl };
 
@@ -217,7 +219,7 @@ public sealed class Backend
             throw Fail(PlayFabErrorCode.InvalidUsername, "Username must be 3-20 letters, digits or _");
         if (string.IsNullOrEmpty(password) || password.Length < 6 || password.Length > 100)
             throw Fail(PlayFabErrorCode.InvalidPassword, "Password must be 6-100 characters");
-        if (!string.IsNullOrEmpty(email) && !Regex.IsMatch(email, @"^[^@\s]+@[^@\s]+\.[^@\s]+$"))
+        if (!string.IsNullOrEmpty(email) && !Regex.IsMatch(email, EmailPattern))
             throw Fail(PlayFabErrorCode.InvalidEmailAddress, "Email address is not valid");
         if (FindByUsername(username) is not null) throw Fail(PlayFabErrorCode.UsernameNotAvailable, "Username not available");
         if (!string.IsNullOrEmpty(email) && _state.Accounts.Values.Any(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase)))
@@ -230,7 +232,7 @@ public sealed class Backend
             _state.Tickets.Remove(old);
         var ticket = $"{a.PlayFabId}-{a.TitlePlayerId}-{NewId()}";
         _state.Tickets[ticket] = new TicketInfo { PlayFabId = a.PlayFabId, Expires = DateTimeOffset.UtcNow + TicketLifetime };
-        a.EntityToken = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24));
+        a.EntityToken = NewToken();
         Save();
         return new LoginResult
         {
@@ -256,7 +258,7 @@ public sealed class Backend
     internal AuthenticationModels.GetEntityTokenResponse GetEntityToken(AuthenticationModels.GetEntityTokenRequest r)
     {
         var a = Auth(r);
-        a.EntityToken = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24));
+        a.EntityToken = NewToken();
         Save();
         return new() { EntityToken = a.EntityToken, Entity = new AuthenticationModels.EntityKey { Id = a.TitlePlayerId, Type = TitlePlayerType } };
     }
@@ -305,7 +307,7 @@ public sealed class Backend
     internal AddOrUpdateContactEmailResult AddContactEmail(AddOrUpdateContactEmailRequest r)
     {
         var a = Auth(r);
-        if (r.EmailAddress is null || !Regex.IsMatch(r.EmailAddress, @"^[^@\s]+@[^@\s]+\.[^@\s]+$")) throw Fail(PlayFabErrorCode.InvalidEmailAddress, "Email address is not valid");
+        if (r.EmailAddress is null || !Regex.IsMatch(r.EmailAddress, EmailPattern)) throw Fail(PlayFabErrorCode.InvalidEmailAddress, "Email address is not valid");
         a.ContactEmail = r.EmailAddress;
         Save();
         return new();
@@ -450,7 +452,7 @@ public sealed class Backend
     {
         Items = Auth(r).Inventory.Select(x => (Stack: x, Item: _catalog.GetValueOrDefault(x.Key)))
             .Where(x => Matches(r.Filter, x.Stack.Key, x.Item?.Type ?? "catalogItem"))
-            .Select(x => new InventoryItem { Id = x.Stack.Key, Type = x.Item?.Type ?? "catalogItem", StackId = "default", Amount = x.Stack.Value, DisplayProperties = x.Item?.DisplayProperties })
+            .Select(x => new InventoryItem { Id = x.Stack.Key, Type = x.Item?.Type ?? "catalogItem", Amount = x.Stack.Value, DisplayProperties = x.Item?.DisplayProperties })
             .ToList(),
     };
 

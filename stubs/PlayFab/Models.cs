@@ -156,7 +156,7 @@ namespace PlayFab.EconomyModels
     public class PurchaseInventoryItemsResponse : PlayFabResultCommon { public List<string> TransactionIds { get; set; } }
     public class GetInventoryItemsRequest : PlayFabRequestCommon { public string Filter { get; set; } }
     public class GetInventoryItemsResponse : PlayFabResultCommon { public List<InventoryItem> Items { get; set; } }
-    public class InventoryItem { public string Id { get; set; } public string Type { get; set; } public string StackId { get; set; } public int? Amount { get; set; } public object DisplayProperties { get; set; } }
+    public class InventoryItem { public string Id { get; set; } public string Type { get; set; } public int? Amount { get; set; } public object DisplayProperties { get; set; } }
 }
 
 namespace PlayFab.ProfilesModels
@@ -176,7 +176,7 @@ namespace PlayFab.AuthenticationModels
 namespace PlayFab.MultiplayerModels
 {
     public class EntityKey { public string Id { get; set; } public string Type { get; set; } }
-    public class MatchmakingPlayerAttributes { public object DataObject { get; set; } }
+    public class MatchmakingPlayerAttributes { }
     public class MatchmakingPlayer { public EntityKey Entity { get; set; } public MatchmakingPlayerAttributes Attributes { get; set; } }
     public class CreateMatchmakingTicketRequest : PlayFabRequestCommon { public MatchmakingPlayer Creator { get; set; } public string QueueName { get; set; } }
     public class CreateMatchmakingTicketResult : PlayFabResultCommon { public string TicketId { get; set; } }

@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Reflection;
 using System.Text.Json;
 using Calbemex;
 using Godot;
@@ -8,18 +6,14 @@ using PlayFab;
 using PlayFab.ClientModels;
 using PlayFab.StandIn;
 using Xunit;
-using Environment = System.Environment;
 
 namespace Calbemex.Tests;
 
 /// <summary>Account and settings jobs (issue 8; issues 5-7), each run from the program's start as a player would.</summary>
 public class AccountJobTests : HostTest
 {
-    const string Login = "res://scenes/login/login.tscn", Home = "res://scenes/home/home.tscn",
-        Profile = "res://scenes/profile/profile.tscn", Settings = "res://scenes/settings/settings.tscn";
-    const string Password = "secret12";
-
-    static GameManager Game => GameManager.Instance;
+    const string Login = "res://scenes/login/login.tscn", Profile = "res://scenes/profile/profile.tscn",
+        Settings = "res://scenes/settings/settings.tscn";
 
     // ---- account ----
 
@@ -50,11 +44,7 @@ public class AccountJobTests : HostTest
         Restart(); // the next start keeps the username, never the password
         Assert.Equal(user, Host.Find<LineEdit>("UsernameEdit")!.Text);
         Assert.Equal("", Host.Find<LineEdit>("PasswordEdit")!.Text);
-        Host.Type("PasswordEdit", Password);
-        Host.Click("LoginButton");
-        WaitForScene(Home);
-        WaitUntil(() => Game.Network.IsAuthenticated, what: "game-server authentication");
-        WaitUntil(() => Host.Find<Label>("UsernameLabel")!.Text == user, what: "the name on home");
+        LogIn(user);
         Assert.False(Game.Session.IsGuest);
     }
 
@@ -81,7 +71,7 @@ public class AccountJobTests : HostTest
         Assert.Equal(name, Game.MyDisplayName);
         Assert.Equal(name, Game.Session.SavedDisplayName);
         Assert.Equal(name, Backend.Instance.FindPlayer(Game.MyTitlePlayerId)!.DisplayName);
-        WaitUntil(() => Host.Find<Label>("UsernameLabel")!.Text == name, what: "the guest name on home");
+        WaitUntil(() => Text("UsernameLabel") == name, what: "the guest name on home");
         Assert.True(Game.Session.IsGuest);
     }
 
@@ -151,7 +141,7 @@ public class AccountJobTests : HostTest
         WaitUntil(() => Game.Network.IsAuthenticated, what: "game-server authentication");
         Assert.Equal(guest, Game.Session.IsGuest);
         Assert.Equal(name, Game.MyDisplayName);
-        WaitUntil(() => Host.Find<Label>("UsernameLabel")!.Text == name, what: "the name on home");
+        WaitUntil(() => Text("UsernameLabel") == name, what: "the name on home");
     }
 
     [Fact]
@@ -165,8 +155,8 @@ public class AccountJobTests : HostTest
         Confirm(user);
         Confirm(Password);
         Confirm(user + "@example.com");
-        WaitUntil(() => Host.Find<Label>("UsernameLabel")!.Text == user, what: "the new username");
-        Assert.Equal(user + "@example.com", Host.Find<Label>("EmailLabel")!.Text);
+        WaitUntil(() => Text("UsernameLabel") == user, what: "the new username");
+        Assert.Equal(user + "@example.com", Text("EmailLabel"));
         Assert.Equal(user, Backend.Instance.FindPlayer(Game.MyTitlePlayerId)!.Username);
         Assert.False(Game.Session.IsGuest);
 
@@ -185,11 +175,11 @@ public class AccountJobTests : HostTest
         var name = Unique("Nick");
         Host.Click("DisplayNameEditButton");
         Confirm(name);
-        WaitUntil(() => Host.Find<Label>("DisplayNameLabel")!.Text == name, what: "the new display name");
+        WaitUntil(() => Text("DisplayNameLabel") == name, what: "the new display name");
         Assert.Equal(name, Backend.Instance.FindPlayer(Game.MyTitlePlayerId)!.DisplayName);
         Host.Click("CloseButton");
         WaitForScene(Home);
-        WaitUntil(() => Host.Find<Label>("UsernameLabel")!.Text == name, what: "the new name on home");
+        WaitUntil(() => Text("UsernameLabel") == name, what: "the new name on home");
     }
 
     [Fact]
@@ -203,7 +193,7 @@ public class AccountJobTests : HostTest
         Assert.NotNull(Host.Find<InputDialogController>("InputDialogController")); // still asking
         var email = Unique("mail") + "@example.com";
         Confirm(email);
-        WaitUntil(() => Host.Find<Label>("EmailLabel")!.Text == email, what: "the new email");
+        WaitUntil(() => Text("EmailLabel") == email, what: "the new email");
         Assert.Equal(email, Stored(Game.MyMasterPlayerId).GetProperty("ContactEmail").GetString());
     }
 
@@ -269,10 +259,10 @@ public class AccountJobTests : HostTest
         LoginAsGuest();
         OpenSettings();
         Host.Click("SupportButton");
-        Assert.Contains("support@", Host.Find<Label>("DialogController/MessageLabel")!.Text);
+        Assert.Contains("support@", Text("DialogController/MessageLabel"));
         Host.Click("باشه");
         Host.Click("AboutButton");
-        Assert.Equal("درباره ما", Host.Find<Label>("DialogController/TitleLabel")!.Text);
+        Assert.Equal("درباره ما", Text("DialogController/TitleLabel"));
         Host.Click("باشه");
         Assert.Null(Host.Find<DialogController>("DialogController"));
     }
@@ -301,7 +291,7 @@ public class AccountJobTests : HostTest
         LoginAsGuest();
         var popup = Host.Find<ConnectionStatusController>("ConnectionStatusController")!;
         Host.SetServerRunning(false);
-        WaitUntil(() => popup.Visible && Host.Find<Label>("ConnectionStatusController/TitleLabel")!.Text == "ارتباط با سرور قطع است.",
+        WaitUntil(() => popup.Visible && Text("ConnectionStatusController/TitleLabel") == "ارتباط با سرور قطع است.",
             what: "the reconnecting popup");
         Assert.False(Game.Network.IsAuthenticated);
         Host.SetServerRunning(true);
@@ -330,7 +320,7 @@ public class AccountJobTests : HostTest
         Boot();
         LoginAsGuest();
         Host.Key("ui_cancel");
-        Assert.Equal("خروج از بازی", Host.Find<Label>("DialogController/TitleLabel")!.Text);
+        Assert.Equal("خروج از بازی", Text("DialogController/TitleLabel"));
         Host.Click("انصراف");
         Assert.False(Host.QuitRequested);
         Host.Key("ui_cancel");
@@ -374,18 +364,6 @@ public class AccountJobTests : HostTest
 
     // ---- helpers ----
 
-    /// <summary>An account registered beforehand, as on the live title; its password is <see cref="Password"/>.</summary>
-    static string Account(string prefix)
-    {
-        var name = Unique(prefix);
-        var result = PlayFabClientAPI.RegisterPlayFabUserAsync(new RegisterPlayFabUserRequest
-        {
-            Username = name, Email = name + "@example.com", Password = Password, DisplayName = name,
-        }).Result;
-        Assert.Null(result.Error);
-        return name;
-    }
-
     /// <summary>The debug login's account, registered beforehand with the password LoginController holds for it.</summary>
     static void DebugAccount(string name)
     {
@@ -409,13 +387,6 @@ public class AccountJobTests : HostTest
         return user;
     }
 
-    void LoginAsGuest()
-    {
-        Host.Click("GuestButton");
-        WaitForScene(Home);
-        WaitUntil(() => Game.Network.IsAuthenticated, what: "game-server authentication");
-    }
-
     void OpenProfile()
     {
         Host.Click("ProfileCard");
@@ -434,13 +405,6 @@ public class AccountJobTests : HostTest
         Host.Click("ConfirmButton");
     }
 
-    bool Shows(string text) => Host.Screen().Contains(text);
-
     static float BusDb(string bus) => AudioServer.GetBusVolumeDb(AudioServer.GetBusIndex(bus));
-
-    /// <summary>What the PlayFab stand-in holds for an account (its data file).</summary>
-    static JsonElement Stored(string playFabId) =>
-        JsonDocument.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("CALBEMEX_PLAYFAB_DATA")!))
-            .RootElement.GetProperty("Accounts").GetProperty(playFabId);
 
 }

@@ -1,31 +1,20 @@
 using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Calbemex;
 using Godot;
-using LiteNetLib;
-using LiteNetLib.Utils;
 using PlayFab;
 using PlayFab.ClientModels;
 using PlayFab.StandIn;
-using SilverArc;
 using SilverArc.Messages;
 using Xunit;
-using Environment = System.Environment;
 
 namespace Calbemex.Tests;
 
 /// <summary>Friends and match-invite jobs (issue 10), each run from the program's start as a player would.</summary>
 public class FriendJobTests : HostTest
 {
-    const string Home = "res://scenes/home/home.tscn", Friends = "res://scenes/friends/friends.tscn",
-        InviteFriends = "res://scenes/invite_friends/invite_friends.tscn", WaitingRoom = "res://scenes/waiting_room/waiting_room.tscn";
-    const string Password = "secret12", CoinId = "a1d8185a-a129-4cb4-bdc8-e833c90d207f";
-
-    static GameManager Game => GameManager.Instance;
-    SecondPlayer? _bob;
+    const string Friends = "res://scenes/friends/friends.tscn", InviteFriends = "res://scenes/invite_friends/invite_friends.tscn",
+        WaitingRoom = "res://scenes/waiting_room/waiting_room.tscn";
 
     [Fact]
     public void AddFriend_UnknownNameIsToldThenAKnownNameJoinsTheList()
@@ -50,12 +39,9 @@ public class FriendJobTests : HostTest
     [Fact]
     public void FriendsList_ShowsUnblockedFriendsAndTheSelectedFriendsDetails()
     {
-        var ann = Account("ann");
-        var (bob, blocked) = (Account("bob"), Account("blk"));
-        var context = Ok(PlayFabClientAPI.LoginWithPlayFabAsync(new LoginWithPlayFabRequest { Username = ann, Password = Password })).AuthenticationContext;
-        foreach (var friend in new[] { bob, blocked })
-            Ok(PlayFabClientAPI.AddFriendAsync(new AddFriendRequest { FriendUsername = friend, AuthenticationContext = context }));
-        var blockedId = Ok(PlayFabClientAPI.LoginWithPlayFabAsync(new LoginWithPlayFabRequest { Username = blocked, Password = Password })).PlayFabId;
+        var (ann, bob, blocked) = (Account("ann"), Account("bob"), Unique("blk"));
+        var blockedId = Register(blocked);
+        var context = Befriend(ann, bob, blocked);
         Ok(PlayFabClientAPI.SetFriendTagsAsync(new SetFriendTagsRequest { FriendPlayFabId = blockedId, Tags = new() { "Blocked" }, AuthenticationContext = context }));
 
         LoginAs(ann);
@@ -94,7 +80,7 @@ public class FriendJobTests : HostTest
         Assert.Equal(InviteFriends, Host.Tree.CurrentScene!.SceneFilePath);
         Assert.Empty(bob.Received<FriendInviteMessage>(MessageType.FriendInvite));
 
-        Backend.Instance.AddItem(Game.MyTitlePlayerId, CoinId, 1500); // the test grants the stake
+        Backend.Instance.AddItem(Game.MyTitlePlayerId, UserService.CoinId, 1500); // the test grants the stake
         Host.Click("InviteButton");
         WaitForScene(WaitingRoom);
         WaitUntil(() => bob.Received<FriendInviteMessage>(MessageType.FriendInvite).Any(), what: "the invite at the friend");
@@ -111,7 +97,7 @@ public class FriendJobTests : HostTest
     public void InviteFriend_ARefusalClosesTheLobbyAndReturnsHome()
     {
         var bob = OpenInviteScreenForOnlineFriend();
-        Backend.Instance.AddItem(Game.MyTitlePlayerId, CoinId, 1000);
+        Backend.Instance.AddItem(Game.MyTitlePlayerId, UserService.CoinId, 1000);
         Host.Click("BackgammonButton");
         Host.Click("InviteButton");
         WaitUntil(() => bob.Received<FriendInviteMessage>(MessageType.FriendInvite).Any(), what: "the invite at the friend");
@@ -127,7 +113,7 @@ public class FriendJobTests : HostTest
     public void ReceiveInvite_DeclineAndASecondInviteWhileOpenAreRefusedThenAcceptJoinsTheFriendsLobby()
     {
         LoginAs(Account("ann"));
-        var bob = Bob(Account("bob"));
+        var bob = Peer(Account("bob"));
         var first = bob.Invite(Game.MyTitlePlayerId, "SnakesAndLadders", 0);
         WaitUntil(() => Host.Find<InviteDialogController>("InviteDialogController") != null, what: "the invite dialog");
         Assert.True(Shows(bob.Name) && Shows(GameTypeDisplay.GetName("SnakesAndLadders")));
@@ -154,32 +140,23 @@ public class FriendJobTests : HostTest
     /// <summary>Signs in as a new player whose friend bob is online, opens Friends, picks bob and presses invite-to-play.</summary>
     SecondPlayer OpenInviteScreenForOnlineFriend()
     {
-        var ann = Account("ann");
-        var bob = Account("bob");
-        var context = Ok(PlayFabClientAPI.LoginWithPlayFabAsync(new LoginWithPlayFabRequest { Username = ann, Password = Password })).AuthenticationContext;
-        Ok(PlayFabClientAPI.AddFriendAsync(new AddFriendRequest { FriendUsername = bob, AuthenticationContext = context }));
+        var (ann, bob) = (Account("ann"), Account("bob"));
+        Befriend(ann, bob);
         LoginAs(ann);
-        var second = Bob(bob);
+        var second = Peer(bob);
         OpenFriends();
         WaitUntil(() => Host.Find<FriendItem>("FriendItem") != null, what: "the friends list");
         Host.Click("FriendItem");
         Host.Click("InviteToPlayButton");
         WaitForScene(InviteFriends);
-        WaitUntil(() => Host.Find<Label>("MaxBalanceLabel")!.Text == "1K", what: "the balance");
+        WaitUntil(() => Text("MaxBalanceLabel") == "1K", what: "the balance");
         return second;
     }
-
-    SecondPlayer Bob(string username) =>
-        _bob = new SecondPlayer(username, Password);
 
     void LoginAs(string user)
     {
         Boot();
-        Host.Type("UsernameEdit", user);
-        Host.Type("PasswordEdit", Password);
-        Host.Click("LoginButton");
-        WaitForScene(Home);
-        WaitUntil(() => Game.Network.IsAuthenticated, what: "game-server authentication");
+        LogIn(user);
     }
 
     void OpenFriends()
@@ -188,16 +165,13 @@ public class FriendJobTests : HostTest
         WaitForScene(Friends);
     }
 
-    bool Shows(string text) => Host.Screen().Contains(text);
-
-    static string Account(string prefix)
+    /// <summary>Adds the friends to the user's list through a session of the test's own; returns that session.</summary>
+    static PlayFabAuthenticationContext Befriend(string user, params string[] friends)
     {
-        var name = Unique(prefix);
-        Ok(PlayFabClientAPI.RegisterPlayFabUserAsync(new RegisterPlayFabUserRequest
-        {
-            Username = name, Email = name + "@example.com", Password = Password, DisplayName = name,
-        }));
-        return name;
+        var context = Ok(PlayFabClientAPI.LoginWithPlayFabAsync(new LoginWithPlayFabRequest { Username = user, Password = Password })).AuthenticationContext;
+        foreach (var friend in friends)
+            Ok(PlayFabClientAPI.AddFriendAsync(new AddFriendRequest { FriendUsername = friend, AuthenticationContext = context }));
+        return context;
     }
 
     static T Ok<T>(System.Threading.Tasks.Task<PlayFabResult<T>> call) where T : PlayFab.Internal.PlayFabResultCommon
@@ -205,11 +179,5 @@ public class FriendJobTests : HostTest
         var result = call.Result;
         Assert.Null(result.Error);
         return result.Result;
-    }
-
-    public override void Dispose()
-    {
-        _bob?.Dispose();
-        base.Dispose();
     }
 }

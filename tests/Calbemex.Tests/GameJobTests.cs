@@ -1,24 +1,15 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Text.Json;
 using System.Threading;
 using Calbemex;
 using Godot;
-using LiteNetLib;
-using LiteNetLib.Utils;
-using PlayFab;
-using PlayFab.ClientModels;
 using PlayFab.StandIn;
 using SilverArc;
 using SilverArc.Messages;
 using SilverArc.Messages.Ludo;
 using SilverArc.Unity.Shared;
 using Xunit;
-using Environment = System.Environment;
 
 namespace Calbemex.Tests;
 
@@ -29,17 +20,7 @@ namespace Calbemex.Tests;
 public class GameJobTests : HostTest
 {
     const string BackgammonMatch = "res://scenes/game/backgammon/backgammon_match.tscn", LudoMatch = "res://scenes/game/ludo/ludo_match.tscn",
-        SnlMatch = "res://scenes/game/snakes_and_ladders/snl_match.tscn", Home = "res://scenes/home/home.tscn";
-
-    static GameManager Game => GameManager.Instance;
-    SecondPlayer? _peer;
-
-    public override void Dispose()
-    {
-        _peer?.Dispose();
-        base.Dispose();
-    }
-
+        SnlMatch = "res://scenes/game/snakes_and_ladders/snl_match.tscn";
     // ---- dev quick start ----
 
     [Theory]
@@ -215,30 +196,27 @@ public class GameJobTests : HostTest
     public void Chat_BothWaysWithTheOtherPlayer()
     {
         Boot("--debug", "--phase=2", "--game=Ludo");
-        var name = Unique("chat");
-        Assert.Null(PlayFabClientAPI.RegisterPlayFabUserAsync(new RegisterPlayFabUserRequest
-            { Username = name, Email = name + "@example.com", Password = "secret12", DisplayName = name }).Result.Error);
-        _peer = new SecondPlayer(name, "secret12");
+        var peer = Peer(Account("chat"));
         Host.Click("GuestButton");
         WaitUntil(() => Game.DevHarness.LastStatus == "waiting", what: "the quick start waiting for a partner");
-        _peer.Send(MessageType.DevQuickStart, new DevQuickStartMessage { GameType = "Ludo", PlayerId = _peer.Id, OpponentId = "*" });
+        peer.Send(MessageType.DevQuickStart, new DevQuickStartMessage { GameType = "Ludo", PlayerId = peer.Id, OpponentId = "*" });
         WaitForScene(LudoMatch);
         AsTheSceneHolds();
-        WaitUntil(() => Shows(_peer.Name), what: "the other player's seat");
+        WaitUntil(() => Shows(peer.Name), what: "the other player's seat");
 
         var sent = new List<ChatMessageData>();
         Game.Chat.MessageSent += sent.Add;
         Host.Click("ButtonChat");
         Host.Type("Input", "سلام، بازی خوبی باشد");
         Host.Click("Send");
-        Assert.Equal("سلام، بازی خوبی باشد", Host.Find<Label>("PanelBottomLeft/ChatLabel")!.Text);
+        Assert.Equal("سلام، بازی خوبی باشد", Text("PanelBottomLeft/ChatLabel"));
         Assert.Equal(Game.MyTitlePlayerId, sent.Single().SenderId);
-        Assert.True(SpinWait.SpinUntil(() => _peer.Received<ChatMessageData>(MessageType.ChatMessage).Count > 0, 5000));
-        var got = _peer.Received<ChatMessageData>(MessageType.ChatMessage).Single();
+        Assert.True(SpinWait.SpinUntil(() => peer.Received<ChatMessageData>(MessageType.ChatMessage).Count > 0, 5000));
+        var got = peer.Received<ChatMessageData>(MessageType.ChatMessage).Single();
         Assert.Equal(("سلام، بازی خوبی باشد", Game.MyTitlePlayerId, Game.MyDisplayName), (got.Message, got.SenderId, got.SenderName));
 
-        _peer.Send(MessageType.ChatMessage, new ChatMessageData { Message = "ممنون، همچنین", SenderName = _peer.Name });
-        WaitUntil(() => Host.Find<Label>("PanelTopLeft/ChatLabel")!.Text == "ممنون، همچنین", what: "the reply on the other player's seat");
+        peer.Send(MessageType.ChatMessage, new ChatMessageData { Message = "ممنون، همچنین", SenderName = peer.Name });
+        WaitUntil(() => Text("PanelTopLeft/ChatLabel") == "ممنون، همچنین", what: "the reply on the other player's seat");
     }
 
     [Fact]
@@ -277,8 +255,6 @@ public class GameJobTests : HostTest
     }
 
     // ---- helpers ----
-
-    bool Shows(string text) => Host.Screen().Contains(text);
 
     /// <summary>
     /// A debug build in the dev quick-start phase, signed in as a guest, asks the game-server stand-in for a quick
@@ -348,9 +324,7 @@ public class GameJobTests : HostTest
         };
     }
 
-    int Popups() => Descendants(Host.Tree.CurrentScene!).Count(n => n.Name == "PowerHelpPopupLayer");
-
-    static IEnumerable<Node> Descendants(Node node) => node.GetChildren().SelectMany(c => Descendants(c).Prepend(c));
+    int Popups() => Below(Host.Tree.CurrentScene!).Count(n => n.Name == "PowerHelpPopupLayer");
 
     /// <summary>The Snakes and Ladders board takes its size from the scene's layout; the state is asked for again.</summary>
     void SizeSnlBoard()
@@ -377,7 +351,5 @@ public class GameJobTests : HostTest
     }
 
     static string? StoredSettings() =>
-        JsonDocument.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("CALBEMEX_PLAYFAB_DATA")!))
-            .RootElement.GetProperty("Accounts").GetProperty(Game.MyMasterPlayerId).GetProperty("Data")
-            .TryGetProperty("UserSettings", out var s) ? s.GetString() : null;
+        Stored(Game.MyMasterPlayerId).GetProperty("Data").TryGetProperty("UserSettings", out var s) ? s.GetString() : null;
 }

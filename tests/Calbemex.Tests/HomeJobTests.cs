@@ -12,21 +12,7 @@ namespace Calbemex.Tests;
 /// <summary>Home, profile, leagues, leaderboard, achievements, rewards, shop and wallet, each from the login screen.</summary>
 public class HomeJobTests : HostTest
 {
-    const string Password = "secret1";
-    const string HomeScene = "res://scenes/home/home.tscn";
     static Backend Backend => Backend.Instance;
-
-    /// <summary>Registers an account (the test's own call on the PlayFab stand-in); its display name is its username.</summary>
-    static string Register(string name, Dictionary<string, int>? stats = null)
-    {
-        var result = PlayFabClientAPI.RegisterPlayFabUserAsync(new RegisterPlayFabUserRequest
-        {
-            Username = name, Password = Password, DisplayName = name, RequireBothUsernameAndEmail = false,
-        }).Result;
-        Assert.Null(result.Error);
-        if (stats != null) Backend.UpdateStatistics(result.Result.PlayFabId, stats);
-        return result.Result.PlayFabId;
-    }
 
     /// <summary>Saves an avatar as the avatar builder would, through a session of the test's own.</summary>
     static void SaveAvatar(string name, string config)
@@ -35,36 +21,21 @@ public class HomeJobTests : HostTest
         PlayFabClientAPI.UpdateAvatarUrlAsync(new UpdateAvatarUrlRequest { ImageUrl = config, AuthenticationContext = login.AuthenticationContext }).Wait();
     }
 
-    /// <summary>Boots to the login screen first, so the PlayFab stand-in uses this run's data file.</summary>
+    /// <summary>Boots to the login screen, then registers an account with these statistics.</summary>
     (string Name, string Id) BootAndRegister(string prefix, Dictionary<string, int>? stats = null)
     {
         Boot();
         var name = Unique(prefix);
-        return (name, Register(name, stats));
+        var id = Register(name);
+        if (stats != null) Backend.UpdateStatistics(id, stats);
+        return (name, id);
     }
 
-    void LogIn(string name)
-    {
-        Host.Type("UsernameEdit", name);
-        Host.Type("PasswordEdit", Password);
-        Host.Click("LoginButton");
-        WaitForScene(HomeScene);
-        WaitUntil(() => Text("UsernameLabel") == name, what: "home shows the player");
-        // The game-server connection's own toast comes first, so it can't cover a later one.
-        WaitUntil(() => GameManager.Instance.Network.IsAuthenticated, what: "game-server authentication");
-    }
-
-    string? Text(string path) => Host.Find<Label>(path)?.Text;
-
-    static IEnumerable<Node> Below(Node node) => node.GetChildren().SelectMany(c => Below(c).Prepend(c));
     static string? LabelIn(Node node, string name) => Below(node).OfType<Label>().FirstOrDefault(l => l.Name == name)?.Text;
 
     /// <summary>The first node of type T in the current scene that shows a label with this text.</summary>
     T RowWith<T>(string text) where T : Node =>
         Below(Host.Tree.CurrentScene!).OfType<T>().First(n => Below(n).OfType<Label>().Any(l => l.Text == text));
-
-    void WaitForToast(string text) =>
-        WaitUntil(() => Below(Host.Tree.Root).OfType<Label>().Any(l => l.Name == "ToastLabel" && l.Text == text), what: "toast " + text);
 
     void WaitForText(string path, string text) => WaitUntil(() => Text(path) == text, what: $"{path} = {text}");
 
@@ -93,7 +64,7 @@ public class HomeJobTests : HostTest
         WaitUntil(() => Backend.GetInventory(id).GetValueOrDefault(UserService.DailyRewardId) == 1, what: "daily reward");
         Host.Click("SettingsButton");
         Host.Click("TitleBar/CloseButton");
-        WaitForScene(HomeScene);
+        WaitForScene(Home);
         WaitForText("RewardsBadge/CountLabel", "2");
         WaitForText("AchievementsBadge/CountLabel", "1");
     }
@@ -102,7 +73,7 @@ public class HomeJobTests : HostTest
     public void LeagueRoadmap_OpensFromHomeStripAndLeaderboardOwnRank()
     {
         var (name, _) = BootAndRegister("road", new() { ["backgammon_cups"] = 350 });
-        for (int i = 0; i < 10; i++) Register(Unique("rival"), new() { ["backgammon_cups"] = 500_000 + i });
+        for (int i = 0; i < 10; i++) Backend.UpdateStatistics(Register(Unique("rival")), new Dictionary<string, int> { ["backgammon_cups"] = 500_000 + i });
         LogIn(name);
 
         Host.Click("LeagueStrip");
@@ -149,7 +120,8 @@ public class HomeJobTests : HostTest
         var (name, id) = BootAndRegister("lead", new() { ["backgammon_cups"] = 10, ["backgammon_games_won"] = 1, ["ludo_cups"] = 5 });
         var rivals = Enumerable.Range(0, 11).Select(i => Unique("top")).ToList();
         for (int i = 0; i < rivals.Count; i++)
-            Register(rivals[i], new() { ["backgammon_cups"] = 1_000_000 + i, ["backgammon_games_won"] = 1_000 - i, ["ludo_cups"] = 2_000_000 + i });
+            Backend.UpdateStatistics(Register(rivals[i]), new Dictionary<string, int>
+                { ["backgammon_cups"] = 1_000_000 + i, ["backgammon_games_won"] = 1_000 - i, ["ludo_cups"] = 2_000_000 + i });
         LogIn(name);
 
         Host.Click("LeaderboardButton");
@@ -336,8 +308,7 @@ public class HomeJobTests : HostTest
     public void Tournament_ShowsComingSoonToast()
     {
         Boot();
-        Host.Click("GuestButton");
-        WaitForScene(HomeScene);
+        LoginAsGuest();
         Host.Click("TournamentButton");
         WaitForToast("به زودی");
     }

@@ -1,11 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text.Json;
 using System.Threading;
 using Calbemex.Host;
+using Godot;
+using PlayFab;
+using PlayFab.ClientModels;
 using Environment = System.Environment;
 using Xunit;
 
@@ -25,6 +31,9 @@ public abstract class HostTest : IDisposable
     internal static void UseTestPlayFabData() => Environment.SetEnvironmentVariable("CALBEMEX_PLAYFAB_DATA", PlayFabData);
     static int _unique;
 
+    protected const string Home = "res://scenes/home/home.tscn", Password = "secret12";
+    protected static GameManager Game => GameManager.Instance;
+    SecondPlayer? _peer;
     protected HeadlessHost Host { get; private set; } = null!;
     protected string UserDir { get; private set; } = "";
 
@@ -65,6 +74,63 @@ public abstract class HostTest : IDisposable
     protected void WaitForScene(string path, double timeoutSeconds = 10) =>
         WaitUntil(() => Host.Tree.CurrentScene?.SceneFilePath == path, timeoutSeconds, path);
 
+    /// <summary>An account registered beforehand (the test's own call on the PlayFab stand-in), as on the live title;
+    /// its display name is its username. Returns its PlayFab id.</summary>
+    protected static string Register(string name)
+    {
+        var result = PlayFabClientAPI.RegisterPlayFabUserAsync(new RegisterPlayFabUserRequest
+        {
+            Username = name, Email = name + "@example.com", Password = Password, DisplayName = name,
+        }).Result;
+        Assert.Null(result.Error);
+        return result.Result.PlayFabId;
+    }
+
+    /// <summary>A new account named from the prefix (see <see cref="Register"/>); returns its username.</summary>
+    protected static string Account(string prefix)
+    {
+        var name = Unique(prefix);
+        Register(name);
+        return name;
+    }
+
+    /// <summary>Signs in through the login form and waits for home to show the player, authenticated on the game server.</summary>
+    protected void LogIn(string username)
+    {
+        Host.Type("UsernameEdit", username);
+        Host.Type("PasswordEdit", Password);
+        Host.Click("LoginButton");
+        WaitForScene(Home);
+        WaitUntil(() => Text("UsernameLabel") == username, what: "home shows the player");
+        // The game-server connection's own toast comes first, so it can't cover a later one.
+        WaitUntil(() => Game.Network.IsAuthenticated, what: "game-server authentication");
+    }
+
+    /// <summary>The other player, signed in to the running game server as this account (disposed with the test).</summary>
+    protected SecondPlayer Peer(string username) => _peer = new SecondPlayer(username, Password);
+
+    protected void LoginAsGuest()
+    {
+        Host.Click("GuestButton");
+        WaitForScene(Home);
+        WaitUntil(() => Game.Network.IsAuthenticated, what: "game-server authentication");
+    }
+
+    protected bool Shows(string text) => Host.Screen().Contains(text);
+
+    /// <summary>A Label's text (or a Button's) at the path; null when there is none.</summary>
+    protected string? Text(string path) => Host.Find<Label>(path)?.Text ?? Host.Find<Button>(path)?.Text;
+
+    protected bool Toasted(string text) => Below(Host.Tree.Root).OfType<ToastController>().Any(t => Below(t).OfType<Label>().Any(l => l.Text.Contains(text)));
+
+    protected void WaitForToast(string text) => WaitUntil(() => Toasted(text), what: "toast " + text);
+
+    protected static IEnumerable<Node> Below(Node node) => node.GetChildren().SelectMany(c => Below(c).Prepend(c));
+
+    /// <summary>What the PlayFab stand-in holds for an account (its data file).</summary>
+    protected static JsonElement Stored(string playFabId) =>
+        JsonDocument.Parse(File.ReadAllText(PlayFabData)).RootElement.GetProperty("Accounts").GetProperty(playFabId);
+
     /// <summary>DevFlags reads the command line once per process; each boot here stands for a new process.</summary>
     static void ResetDevFlags()
     {
@@ -82,5 +148,9 @@ public abstract class HostTest : IDisposable
         return ((IPEndPoint)socket.LocalEndPoint!).Port;
     }
 
-    public virtual void Dispose() => Host?.Dispose();
+    public void Dispose()
+    {
+        _peer?.Dispose();
+        Host?.Dispose();
+    }
 }

@@ -5,13 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Calbemex.Host;
 using Godot;
-using PlayFab;
-using PlayFab.ClientModels;
 using Xunit;
 using Environment = System.Environment;
 
@@ -23,9 +20,7 @@ public class LabJobTests : HostTest
     [Fact]
     public void SeqLogging_EventsAfterALoginReachTheSeqAddressAsClefWithTheUserProperties()
     {
-        var user = Unique("seq");
-        Assert.Null(PlayFabClientAPI.RegisterPlayFabUserAsync(new RegisterPlayFabUserRequest
-            { Username = user, Email = user + "@example.com", Password = "secret12", DisplayName = user }).Result.Error);
+        var user = Account("seq");
 
         var port = FreeTcpPort();
         using var seq = new HttpListener();
@@ -51,7 +46,7 @@ public class LabJobTests : HostTest
         {
             Boot("--phase=2", "--game=Ludo"); // the quick start after authentication logs through Log.Info
             Host.Type("UsernameEdit", user);
-            Host.Type("PasswordEdit", "secret12");
+            Host.Type("PasswordEdit", Password);
             Host.Click("LoginButton");
             JsonElement Sent() => events.FirstOrDefault(e => e.GetProperty("@mt").GetString()!.StartsWith("DevHarness: sent QuickStart"));
             WaitUntil(() => Sent().ValueKind == JsonValueKind.Object, what: "the quick-start event at the Seq listener");
@@ -60,7 +55,7 @@ public class LabJobTests : HostTest
             Assert.Equal("/api/events/raw?clef", query);
             Assert.Equal("application/vnd.serilog.clef; charset=utf-8", contentType);
             Assert.Equal("Information", e.GetProperty("@l").GetString());
-            Assert.Equal(GameManager.Instance.MyTitlePlayerId, e.GetProperty("UserId").GetString());
+            Assert.Equal(Game.MyTitlePlayerId, e.GetProperty("UserId").GetString());
             Assert.Equal(user, e.GetProperty("Username").GetString());
             Assert.Equal(user, e.GetProperty("UserDisplayName").GetString());
             Assert.Equal("Ludo", e.GetProperty("GameType").GetString());

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using Calbemex;
 using Godot;
-using PlayFab.ClientModels;
 using PlayFab.StandIn;
 using SilverArc.Messages;
 using SilverArc.Unity.Shared;
@@ -16,11 +15,8 @@ namespace Calbemex.Tests;
 /// each from the login screen against the game-server stand-in with a bot in the other seat.</summary>
 public class MatchJobTests : HostTest
 {
-    const string Home = "res://scenes/home/home.tscn", Selector = "res://scenes/game_selector/game_selector.tscn",
-        WaitingRoom = "res://scenes/waiting_room/waiting_room.tscn", Ludo = "res://scenes/game/ludo/ludo_match.tscn",
+    const string Selector = "res://scenes/game_selector/game_selector.tscn", WaitingRoom = "res://scenes/waiting_room/waiting_room.tscn", Ludo = "res://scenes/game/ludo/ludo_match.tscn",
         Backgammon = "res://scenes/game/backgammon/backgammon_match.tscn";
-
-    static GameManager Game => GameManager.Instance;
 
     [Fact]
     public void Matchmaking_IsCancelledFromTheSelectorAndFromHome_AndEachGameFindsAMatch()
@@ -44,7 +40,7 @@ public class MatchJobTests : HostTest
         Assert.True(Host.Find<Button>("CancelGameButton")!.Visible);
         Assert.False(Host.Find<Button>("StartGameButton")!.Visible);
         Host.Click("CancelGameButton");
-        WaitUntil(() => Toasted("جستجوی حریف لغو شد"), what: "the cancelled toast");
+        WaitForToast("جستجوی حریف لغو شد");
         Assert.True(Host.Find<Button>("StartGameButton")!.Visible);
 
         // Each game's queue (the search runs from MatchmakingService, as the cards would) matches, and the lobby it opens
@@ -166,17 +162,9 @@ public class MatchJobTests : HostTest
     {
         Boot();
         var name = Unique("res");
-        var account = PlayFab.PlayFabClientAPI.RegisterPlayFabUserAsync(new RegisterPlayFabUserRequest
-        {
-            Username = name, Password = "secret12", DisplayName = name, RequireBothUsernameAndEmail = false,
-        }).Result.Result;
         // Silver's lowest step: a loss (-15 cups) drops to Bronze.
-        Backend.Instance.UpdateStatistics(account.PlayFabId, new Dictionary<string, int> { [StatisticNames.Cups(GameIds.Backgammon)] = 300 });
-        Host.Type("UsernameEdit", name);
-        Host.Type("PasswordEdit", "secret12");
-        Host.Click("LoginButton");
-        WaitForScene(Home);
-        WaitUntil(() => Game.Network.IsAuthenticated, what: "game-server authentication");
+        Backend.Instance.UpdateStatistics(Register(name), new Dictionary<string, int> { [StatisticNames.Cups(GameIds.Backgammon)] = 300 });
+        LogIn(name);
         OpenBackgammonMatch();
 
         Host.Click("ButtonMenu");
@@ -226,7 +214,7 @@ public class MatchJobTests : HostTest
         Restart();
         WaitUntil(() => Host.Find<Button>("ResignButton") != null, what: "the restore dialog");
         Host.Click("ResignButton");
-        WaitUntil(() => Toasted("از بازی انصراف دادید"), what: "the gave-up toast");
+        WaitForToast("از بازی انصراف دادید");
         Assert.Null(Host.Find<Button>("ResignButton"));
         Assert.Equal(Home, Host.Tree.CurrentScene!.SceneFilePath);
         WaitUntil(() => Backend.Instance.GetStatistics(me).GetValueOrDefault(StatisticNames.GamesLost(GameIds.Backgammon)) == 1,
@@ -234,13 +222,6 @@ public class MatchJobTests : HostTest
     }
 
     // ---- helpers ----
-
-    void LoginAsGuest()
-    {
-        Host.Click("GuestButton");
-        WaitForScene(Home);
-        WaitUntil(() => Game.Network.IsAuthenticated, what: "game-server authentication");
-    }
 
     /// <summary>Starts a search in the game's queue, as a game card would.</summary>
     void Search(string key)
@@ -261,12 +242,6 @@ public class MatchJobTests : HostTest
         WaitForScene(Backgammon);
         WaitUntil(() => Host.Find<Button>("RollButton")?.Visible == true, what: "the first turn");
     }
-
-    string? Text(string path) => Host.Find<Label>(path)?.Text ?? Host.Find<Button>(path)?.Text;
-
-    bool Toasted(string text) => Below(Host.Tree.Root).OfType<ToastController>().Any(t => Below(t).OfType<Label>().Any(l => l.Text.Contains(text)));
-
-    static IEnumerable<Node> Below(Node node) => node.GetChildren().SelectMany(c => Below(c).Prepend(c));
 
     IEnumerable<BackgammonColumn> Columns() => Below(Host.Tree.CurrentScene!).OfType<BackgammonColumn>().Where(c => c.PointIndex >= 0);
 

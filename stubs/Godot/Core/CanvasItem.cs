@@ -5,12 +5,6 @@ namespace Godot;
 
 public class CanvasItem : Node
 {
-    public new class SignalName : Node.SignalName
-    {
-        public static readonly StringName Draw = "draw";
-        public static readonly StringName VisibilityChanged = "visibility_changed";
-    }
-
     private bool _visible = true;
     internal bool _redrawQueued = true;
 
@@ -22,7 +16,6 @@ public class CanvasItem : Node
             if (_visible == value) return;
             _visible = value;
             if (value) _redrawQueued = true;
-            EmitSignal(SignalName.VisibilityChanged);
         }
     }
 
@@ -80,7 +73,6 @@ public class CanvasItem : Node
         if (!_redrawQueued || !IsVisibleInTree()) return;
         _redrawQueued = false;
         Guard(_Draw);
-        EmitSignal(SignalName.Draw);
     }
 }
 

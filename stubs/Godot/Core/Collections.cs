@@ -6,8 +6,6 @@ namespace Godot.Collections;
 
 public sealed class Array : Collection<Variant>
 {
-    public Array() { }
-    public Array(IEnumerable<Variant> items) : base(new List<Variant>(items)) { }
 }
 
 public sealed class Array<T> : Collection<T>

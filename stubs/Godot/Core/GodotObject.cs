@@ -9,7 +9,6 @@ public class GodotObject : IDisposable
 {
     public class SignalName { }
     public class MethodName { }
-    public class PropertyName { }
 
     [Flags]
     public enum ConnectFlags { Deferred = 1, Persist = 2, OneShot = 4, ReferenceCounted = 8 }
@@ -53,6 +52,13 @@ public class GodotObject : IDisposable
                 else Node.Guard(() => callable.Call(args));
             }
         return Error.Ok;
+    }
+
+    /// <summary>Raises an engine signal: the C# event, then the signal for ToSignal and Connect.</summary>
+    private protected void Raise(Action? handler, StringName signal)
+    {
+        Node.Guard(() => handler?.Invoke());
+        EmitSignal(signal);
     }
 
     public Error Connect(StringName signal, Callable callable, uint flags = 0)
@@ -139,9 +145,7 @@ public sealed class SignalAttribute : Attribute { }
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
 public sealed class ExportAttribute : Attribute
 {
-    public ExportAttribute(PropertyHint hint = PropertyHint.None, string hintString = "") { Hint = hint; HintString = hintString; }
-    public PropertyHint Hint { get; }
-    public string HintString { get; }
+    public ExportAttribute(PropertyHint hint = PropertyHint.None, string hintString = "") { }
 }
 
 [AttributeUsage(AttributeTargets.Class)]

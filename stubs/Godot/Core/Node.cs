@@ -7,21 +7,6 @@ namespace Godot;
 
 public partial class Node : GodotObject
 {
-    public enum InternalMode { Disabled, Front, Back }
-
-    public new class SignalName : GodotObject.SignalName
-    {
-        public static readonly StringName Ready = "ready";
-        public static readonly StringName TreeEntered = "tree_entered";
-        public static readonly StringName TreeExiting = "tree_exiting";
-        public static readonly StringName TreeExited = "tree_exited";
-    }
-
-    public const long NotificationEnterTree = 10;
-    public const long NotificationExitTree = 11;
-    public const long NotificationReady = 13;
-    public const long NotificationPredelete = 1;
-
     private string _name = "";
     private Node? _parent;
     private readonly List<Node> _children = new();
@@ -79,14 +64,14 @@ public partial class Node : GodotObject
         }
         return (T)(object)_parent!;
     }
+    public void AddToGroup(StringName group, bool persistent = false) => (_groups ??= new()).Add(group);
+    internal bool IsInGroup(StringName group) => _groups?.Contains(group) == true;
+
     public int GetChildCount(bool includeInternal = false) => _children.Count;
     public Collections.Array<Node> GetChildren(bool includeInternal = false) => new(_children);
     public int GetIndex(bool includeInternal = false) => _parent?._children.IndexOf(this) ?? -1;
 
-    public void AddToGroup(StringName group, bool persistent = false) => (_groups ??= new()).Add(group);
-    public bool IsInGroup(StringName group) => _groups?.Contains(group) == true;
-
-    public void AddChild(Node node, bool forceReadableName = false, InternalMode @internal = InternalMode.Disabled)
+    public void AddChild(Node node)
     {
         if (node == null || node._freed || _freed) { GD.PushError("AddChild: invalid node."); return; }
         if (node._parent != null)
@@ -134,7 +119,6 @@ public partial class Node : GodotObject
     {
         foreach (var c in _children.ToArray()) { c._parent = null; c.FreeTree(); }
         _children.Clear();
-        _Notification((int)NotificationPredelete);
         _freed = true;
     }
 
@@ -151,8 +135,6 @@ public partial class Node : GodotObject
     {
         _tree = tree;
         Guard(_EnterTree);
-        _Notification((int)NotificationEnterTree);
-        EmitSignal(SignalName.TreeEntered);
         foreach (var c in _children.ToArray())
             if (c._parent == this && _tree != null) c.PropagateEnterTree(tree);
     }
@@ -164,8 +146,6 @@ public partial class Node : GodotObject
         if (_ready || _tree == null || _freed) return;
         _ready = true;
         Guard(_Ready);
-        _Notification((int)NotificationReady);
-        EmitSignal(SignalName.Ready);
     }
 
     private void PropagateExitTree()
@@ -174,10 +154,7 @@ public partial class Node : GodotObject
             if (i < _children.Count && _children[i]._tree != null) _children[i].PropagateExitTree();
         Guard(_ExitTree);
         TreeExiting?.Invoke();
-        EmitSignal(SignalName.TreeExiting);
-        _Notification((int)NotificationExitTree);
         _tree = null;
-        EmitSignal(SignalName.TreeExited);
     }
 
     /// <summary>Runs a script callback the way the engine does: an exception is reported, not propagated.</summary>
@@ -207,8 +184,6 @@ public partial class Node : GodotObject
     }
 
     public T? GetNodeOrNull<T>(NodePath path) where T : class => Resolve(path, typeof(T), create: true) as T;
-
-    public bool HasNode(NodePath path) => Resolve(path, typeof(Node), create: false) != null;
 
     private Node? Resolve(NodePath? path, Type type, bool create)
     {

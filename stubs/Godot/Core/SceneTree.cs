@@ -25,8 +25,6 @@ public class SceneTree : MainLoop
     private readonly List<Tween> _tweens = new();
     private Func<Node>? _pendingScene;
 
-    public event Action? ProcessFrame;
-
     /// <summary>Host hook: creates the root window, becomes the main loop and installs the frame loop's SynchronizationContext on this thread.</summary>
     public SceneTree()
     {
@@ -80,14 +78,9 @@ public class SceneTree : MainLoop
         return timer;
     }
 
-    public Tween CreateTween()
-    {
-        var tween = new Tween(null);
-        _tweens.Add(tween);
-        return tween;
-    }
+    public Tween CreateTween() => CreateTweenBoundTo(null);
 
-    internal Tween CreateTweenBoundTo(Node node)
+    internal Tween CreateTweenBoundTo(Node? node)
     {
         var tween = new Tween(node);
         _tweens.Add(tween);
@@ -108,7 +101,6 @@ public class SceneTree : MainLoop
         _clock += delta;
         Performance.FrameDelta = delta;
         RunQueued();
-        Node.Guard(() => ProcessFrame?.Invoke());
         EmitSignal(SignalName.ProcessFrame);
 
         foreach (var node in Root.SelfAndDescendants().ToList())
@@ -191,8 +183,7 @@ public class SceneTreeTimer : RefCounted
         TimeLeft -= delta;
         if (TimeLeft > 0) return false;
         TimeLeft = 0;
-        Node.Guard(() => Timeout?.Invoke());
-        EmitSignal(SignalName.Timeout);
+        Raise(Timeout, SignalName.Timeout);
         return true;
     }
 }
@@ -238,8 +229,7 @@ public class Timer : Node
         if (TimeLeft > 0) return;
         if (OneShot) { _running = false; TimeLeft = 0; }
         else TimeLeft = Math.Max(TimeLeft + WaitTime, 0.0001);
-        Guard(() => Timeout?.Invoke());
-        EmitSignal(SignalName.Timeout);
+        Raise(Timeout, SignalName.Timeout);
     }
 }
 

@@ -101,8 +101,7 @@ public class Tween : RefCounted
             if (_loops > 0 && _loopsDone >= _loops)
             {
                 _valid = false;
-                Node.Guard(() => Finished?.Invoke());
-                EmitSignal(SignalName.Finished);
+                Raise(Finished, SignalName.Finished);
                 return false;
             }
             foreach (var step in _steps)

@@ -10,10 +10,7 @@ public sealed class StringName : IEquatable<StringName>
 {
     private readonly string _value;
 
-    public StringName() { _value = ""; }
     public StringName(string? name) { _value = name ?? ""; }
-
-    public bool IsEmpty => _value.Length == 0;
 
     public static implicit operator StringName(string from) => new(from);
     public static implicit operator string(StringName? from) => from?._value ?? "";
@@ -61,8 +58,6 @@ public readonly struct Variant : IEquatable<Variant>
     public static implicit operator Variant(bool from) => new(from);
     public static implicit operator Variant(int from) => new(from);
     public static implicit operator Variant(long from) => new(from);
-    public static implicit operator Variant(uint from) => new(from);
-    public static implicit operator Variant(ulong from) => new(from);
     public static implicit operator Variant(float from) => new(from);
     public static implicit operator Variant(double from) => new(from);
     public static implicit operator Variant(string from) => new(from);
@@ -145,14 +140,8 @@ public readonly struct Callable
     }
 }
 
-public interface IAwaiter<out TResult> : INotifyCompletion
-{
-    bool IsCompleted { get; }
-    TResult GetResult();
-}
-
 /// <summary>Completes on the next emission of a signal; the result is the signal's arguments.</summary>
-public class SignalAwaiter : IAwaiter<Variant[]>
+public class SignalAwaiter : INotifyCompletion
 {
     private Variant[]? _result;
     private Action? _continuation;
@@ -162,7 +151,7 @@ public class SignalAwaiter : IAwaiter<Variant[]>
 
     public Variant[] GetResult() => _result ?? System.Array.Empty<Variant>();
 
-    public IAwaiter<Variant[]> GetAwaiter() => this;
+    public SignalAwaiter GetAwaiter() => this;
 
     public void OnCompleted(Action continuation)
     {

@@ -101,17 +101,11 @@ public class Control : CanvasItem
         return xform;
     }
 
-    public Rect2 GetRect()
-    {
-        var xform = LocalTransform();
-        return new Rect2(xform.Origin, new Vector2(_size.X * xform.X.Length(), _size.Y * xform.Y.Length()));
-    }
+    public Rect2 GetRect() => RectUnder(LocalTransform());
+    public Rect2 GetGlobalRect() => RectUnder(GetGlobalTransform());
 
-    public Rect2 GetGlobalRect()
-    {
-        var xform = GetGlobalTransform();
-        return new Rect2(xform.Origin, new Vector2(_size.X * xform.X.Length(), _size.Y * xform.Y.Length()));
-    }
+    private Rect2 RectUnder(Transform2D xform) =>
+        new(xform.Origin, new Vector2(_size.X * xform.X.Length(), _size.Y * xform.Y.Length()));
 
     // Minimum size of the control's own content (text for labels); Godot's get_minimum_size.
     private protected virtual Vector2 ContentMinimumSize() => Vector2.Zero;
@@ -291,12 +285,5 @@ public class Control : CanvasItem
             if (!control._accepted) control.BuiltInGuiInput(@event);
             if (control._accepted || control.MouseFilter == MouseFilterEnum.Stop) return;
         }
-    }
-
-    // Raises an engine signal: the C# event, then the signal for ToSignal and Connect.
-    private protected void Raise(Action? handler, string signal)
-    {
-        handler?.Invoke();
-        EmitSignal(signal);
     }
 }

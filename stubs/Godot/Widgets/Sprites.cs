@@ -30,8 +30,7 @@ public class AnimatedSprite2D : Node2D
         (Engine.GetMainLoop() as SceneTree)?.CreateTimer(length).Timeout += () =>
         {
             if (id != _playId || !IsInstanceValid(this)) return;
-            AnimationFinished?.Invoke();
-            EmitSignal(SignalName.AnimationFinished);
+            Raise(AnimationFinished, SignalName.AnimationFinished);
         };
     }
 }
@@ -70,8 +69,7 @@ public class CpuParticles2D : Node2D
             {
                 if (id != _emitId || !IsInstanceValid(this)) return;
                 field = false;
-                Finished?.Invoke();
-                EmitSignal("finished");
+                Raise(Finished, "finished");
             };
         }
     } = true;
