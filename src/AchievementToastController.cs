@@ -205,8 +205,8 @@ namespace Calbemex
 
             // Pop-in: overshoot to 1.05 then settle back to 1.0.
             var tween = CreateTween();
-            // Parallel mode lets the fade and the first scale step start together; Chain then
-            // makes the settle step follow them.
+            // Parallel mode lets the fade and the first scale step start together; turning it
+            // off then makes the settle step and everything after it follow in sequence.
             tween.SetParallel(true);
             tween.TweenProperty(this, "modulate:a", 1.0, EntranceDuration)
                  .SetTrans(Tween.TransitionType.Cubic)
@@ -216,13 +216,12 @@ namespace Calbemex
             tween.TweenProperty(this, "scale", new Vector2(1.05f, 1.05f), EntranceDuration * 0.7)
                  .SetTrans(Tween.TransitionType.Back)
                  .SetEase(Tween.EaseType.Out);
-            tween.Chain();
+            tween.SetParallel(false);
             tween.TweenProperty(this, "scale", Vector2.One, EntranceDuration * 0.3)
                  .SetTrans(Tween.TransitionType.Cubic)
                  .SetEase(Tween.EaseType.Out);
 
             // Hold, then fade out and free.
-            tween.SetParallel(false);
             tween.TweenInterval(hold);
             tween.TweenProperty(this, "modulate:a", 0.0, ExitDuration)
                  .SetTrans(Tween.TransitionType.Cubic)
