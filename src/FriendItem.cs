@@ -25,18 +25,20 @@ namespace Calbemex {
             _focus.Visible = false;
             Pressed += OnPressed;
 
-            // Configure can run before _Ready, when the avatar node is not yet fetched; the avatar
-            // is then applied here once the node exists.
+            // Configure can run before _Ready, when the nodes are not yet fetched; the labels and
+            // avatar are then applied here once the nodes exist.
             if (Data != null) {
-                _avatarDisplay.SetAvatar(Data.AvatarUrl, false);
+                Configure(Data);
             }
         }
 
         public void Configure(FriendModels.FriendData data) {
             Data = data;
-            // Falls back to the display name when the username is null or empty.
-            _usernameLabel.Text = string.IsNullOrEmpty(data.Username) ? data.DisplayName : data.Username;
-            _fullNameLabel.Text = data.DisplayName;
+            if (_usernameLabel != null) {
+                // Falls back to the display name when the username is null or empty.
+                _usernameLabel.Text = string.IsNullOrEmpty(data.Username) ? data.DisplayName : data.Username;
+                _fullNameLabel.Text = data.DisplayName;
+            }
             // Null until _Ready has run, so the avatar is deferred to _Ready instead.
             if (_avatarDisplay != null) {
                 _avatarDisplay.SetAvatar(data.AvatarUrl, false);
