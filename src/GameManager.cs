@@ -82,6 +82,7 @@ public partial class GameManager : Node
 
 	private double _sessionRefreshCheckTimer;
 	private bool _phase2Handled;
+	private string _phase2HandledGameId = "";
 	private const double SessionRefreshCheckIntervalSec = 60;
 	/// <summary>
 	/// 66240 s is 18.4 h, which refreshes well ahead of the 24h session expiry. With the 60 s check
@@ -336,9 +337,8 @@ public partial class GameManager : Node
 
 	private void OnPhase2GameSessionStarted(GameSessionStartMessage msg)
 	{
-		// Once set, this flag is never reset in this class, so later session starts are ignored
-		// for the life of the node, even across logout.
-		if (_phase2Handled) return;
+		// A repeated start for the game already handled is ignored. The flag is cleared on logout.
+		if (_phase2Handled && (msg.GameId ?? "") == _phase2HandledGameId) return;
 
 		var logMeta = new System.Collections.Generic.Dictionary<string, object>
 		{
@@ -360,6 +360,7 @@ public partial class GameManager : Node
 		}
 
 		_phase2Handled = true;
+		_phase2HandledGameId = msg.GameId ?? "";
 		Log.Info("GameManager: Phase2 GameSessionStart game={GameId} type={GameType}",
 			logMeta,
 			file: "/home/devuser/Desktop/Projects/SilverArc/SilverArc.Godot/scripts/autoloads/GameManager.cs",
@@ -389,6 +390,8 @@ public partial class GameManager : Node
 		MyUsername = "";
 		MyEmail = "";
 		IsLoggedIn = false;
+		_phase2Handled = false;
+		_phase2HandledGameId = "";
 
 		TitleData.ClearCache();
 		Leaderboard.ClearCache("");
