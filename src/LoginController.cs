@@ -12,10 +12,14 @@ namespace Calbemex
     {
         // Debug admin accounts, used by the debug login panel and --autologin.
         private static readonly (string User, string Pass)[] DebugUsers =
+#if DEBUG
         {
             ("debug_admin_1", "<password>"),
             ("debug_admin_2", "<password>"),
         };
+#else
+            Array.Empty<(string User, string Pass)>();
+#endif
         /// <summary>
         /// Bound in _Ready from unique-name (%) nodes; the debug buttons stay null in non-debug
         /// builds because WireDebugLoginPanel returns before binding them.
