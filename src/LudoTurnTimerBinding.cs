@@ -11,6 +11,7 @@ public class LudoTurnTimerBinding
     private const float TurnSeconds = 30f;
     private readonly LudoSeatManager _seats;
     private PlayerColor _lastTurnColor;
+    private long _lastTurnStartTime;
 
     public LudoTurnTimerBinding(LudoSeatManager seats) { _seats = seats; }
 
@@ -29,8 +30,10 @@ public class LudoTurnTimerBinding
 
         // Active flags refresh on every state, but countdowns restart only on a turn change so
         // repeated states don't reset a running timer.
-        if (currentTurn == _lastTurnColor) return;
+        long turnStart = state?.Timing?.TurnStartTime ?? 0L;
+        if (currentTurn == _lastTurnColor && turnStart == _lastTurnStartTime) return;
         _lastTurnColor = currentTurn;
+        _lastTurnStartTime = turnStart;
         var remainingTurn = ComputeRemainingTurnSeconds(state);
         foreach (var (color, panel) in _seats.SeatByColor)
         {
