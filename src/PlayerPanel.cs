@@ -498,6 +498,8 @@ public partial class PlayerPanel : Control
         if (IsInsideTree())
         {
             _timeRow.Visible = true;
+            _turnSeconds.AddThemeColorOverride("font_color", CurrentAccentColor());
+            ApplyTimeBankFillColor(CurrentAccentColor());
             RenderTurn();
         }
     }
