@@ -38,6 +38,7 @@ public partial class RewardsController : Control
     private readonly List<RewardItem> _rows = new();
     private List<RewardsModels.RewardDefinition> _definitions = new();
     private bool _acceptAllInFlight;
+    private readonly HashSet<string> _claimsInFlight = new();
 
     public override void _Ready()
     {
@@ -229,8 +230,8 @@ public partial class RewardsController : Control
     private async Task ClaimOneAsync(string rewardId)
     {
         var def = _definitions.FirstOrDefault(d => d.Id == rewardId);
-        // Does nothing for an unknown id or an already-claimed reward.
-        if (def is null || def.IsClaimed) return;
+        // Does nothing for an unknown id, an already-claimed reward, or a claim still pending.
+        if (def is null || def.IsClaimed || !_claimsInFlight.Add(rewardId)) return;
         // The row can be null when no row was rendered for this id, so every row call below is
         // null-conditional.
         var row = _rows.FirstOrDefault(r => r.RewardId == rewardId);
@@ -291,6 +292,10 @@ public partial class RewardsController : Control
             row?.SetClaimState(RewardItem.ClaimState.Failed);
             DialogManager.Instance.Toast("خطا در دریافت جایزه", ToastType.Error);
             GD.PushWarning($"Claim failed for {rewardId}: {ex.Message}");
+        }
+        finally
+        {
+            _claimsInFlight.Remove(rewardId);
         }
     }
 
