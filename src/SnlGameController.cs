@@ -255,6 +255,11 @@ public partial class SnlGameController : Control
 
     private void OnBoardResized()
     {
+        if (!_boardBuilt && _lastState is not null)
+        {
+            ApplyState(_lastState);
+            return;
+        }
         if (!_boardBuilt || _boardDef is null || _lastState is null) return;
 
         var size = _board.GetRect().Size;
