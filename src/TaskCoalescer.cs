@@ -21,7 +21,7 @@ namespace Calbemex
 				// cannot both start the factory.
 				if (_inflight.TryGetValue(key, out var existing)) return existing;
 				var task = RunAndEvictAsync(key, factory);
-				_inflight[key] = task;
+				if (!task.IsCompleted) _inflight[key] = task;
 				return task;
 			}
 		}
