@@ -254,6 +254,33 @@ public class GameJobTests : HostTest
         Assert.False(Game.Snl.IsInGame);
     }
 
+    [Fact]
+    public void DevQuickStart_ASecondGameAfterTheFirstEndsOpensToo()
+    {
+        QuickStart("SnakesAndLadders", "", SnlMatch);
+        Host.Click("ButtonMenu");
+        Host.Click("ResignBtn");
+        WaitUntil(() => Host.Find<WinLossPanel>("WinLoss")!.Visible, what: "the result");
+        Host.Click("WinLoss/ContinueBtn");
+        WaitForScene(Home);
+        Game.DevHarness.RequestQuickStart("Ludo", "*", "");
+        WaitForScene(LudoMatch, 15);
+    }
+
+    [Fact]
+    public void Snl_TheBoardIsBuiltWhenLayoutSizesItAfterTheFirstState()
+    {
+        QuickStart("SnakesAndLadders", "", SnlMatch);
+        var states = 0;
+        Game.Snl.StateRestored += _ => states++;
+        Game.Snl.RequestGameState();
+        WaitUntil(() => states > 0, what: "a state before the layout");
+        Assert.Null(Host.Find<SnlBoardRenderer>("SnlBoardRenderer"));
+        Host.Find<SnlGameController>("Game")!.Size = new Vector2(800, 800);
+        Host.Find<Control>("Board")!.Size = new Vector2(800, 800);
+        Assert.NotNull(Host.Find<SnlBoardRenderer>("SnlBoardRenderer"));
+    }
+
     // ---- helpers ----
 
     /// <summary>

@@ -180,13 +180,7 @@ public class HomeJobTests : HostTest
     [Fact]
     public void Rewards_ClaimOneThenAcceptAll()
     {
-        var (name, id) = BootAndRegister("rew");
-        Backend.AddItem(id, UserService.DefaultRewardId, 1);
-        LogIn(name);
-        WaitUntil(() => Backend.GetInventory(id).GetValueOrDefault(UserService.DailyRewardId) == 1, what: "daily reward");
-
-        Host.Click("RewardsButton");
-        WaitUntil(() => Host.Find<VBoxContainer>("ListContent")?.GetChildCount() == 2, what: "two reward rows");
+        var id = OpenRewardsWithTwoRows();
         var gift = RowWith<RewardItem>("جایزه");
         Host.Click($"{gift.Name}/ClaimButton");
         WaitForText("CoinLabel", "300");
@@ -199,6 +193,30 @@ public class HomeJobTests : HostTest
         WaitUntil(() => Host.Find<VBoxContainer>("ListContent")!.GetChildCount() == 0, what: "list emptied");
         var inventory = Backend.GetInventory(id);
         Assert.Equal((0, 0, 500, 5), (inventory[UserService.DefaultRewardId], inventory[UserService.DailyRewardId], inventory[UserService.CoinId], inventory[UserService.GemId]));
+    }
+
+    [Fact]
+    public void Rewards_AcceptAllWhileARowsClaimIsPendingClaimsItOnce()
+    {
+        var id = OpenRewardsWithTwoRows();
+        Host.Click($"{RowWith<RewardItem>("جایزه").Name}/ClaimButton");
+        Host.Click("AcceptAllButton");
+        WaitUntil(() => Host.Find<VBoxContainer>("ListContent")!.GetChildCount() == 0, what: "list emptied");
+        Assert.False(Toasted("خطا در دریافت جایزه"));
+        Assert.Equal(500, Backend.GetInventory(id)[UserService.CoinId]);
+    }
+
+    /// <summary>A new account holding a gift and the daily reward opens the rewards screen; returns its id.</summary>
+    string OpenRewardsWithTwoRows()
+    {
+        var (name, id) = BootAndRegister("rew");
+        Backend.AddItem(id, UserService.DefaultRewardId, 1);
+        LogIn(name);
+        WaitUntil(() => Backend.GetInventory(id).GetValueOrDefault(UserService.DailyRewardId) == 1, what: "daily reward");
+
+        Host.Click("RewardsButton");
+        WaitUntil(() => Host.Find<VBoxContainer>("ListContent")?.GetChildCount() == 2, what: "two reward rows");
+        return id;
     }
 
     void OpenShopAndBuyGems()

@@ -117,6 +117,11 @@ public class PlayFabCallPolicyTests
         Assert.Equal(429, limited.Error.HttpCode);
         Assert.True(PlayFabCallPolicy.IsCircuitOpen);
 
+        // The services coalesce their calls; an answer the open circuit gives at once is not kept for later ones.
+        var balances = new TaskCoalescer<PlayFabResult<EmptyResponse>>();
+        Func<Task<PlayFabResult<EmptyResponse>>> balance = () => PlayFabCallPolicy.ExecuteAsync(() => Task.FromResult(Ok()), "test");
+        Assert.NotNull((await balances.RunAsync("balance", balance)).Error);
+
         var (blocked, blockedCalls) = await Run(Ok());
         Assert.Equal(0, blockedCalls);
         Assert.Equal(429, blocked.Error.HttpCode);
@@ -129,5 +134,6 @@ public class PlayFabCallPolicyTests
         var (after, afterCalls) = await Run(Ok());
         Assert.Null(after.Error);
         Assert.Equal(1, afterCalls);
+        Assert.Null((await balances.RunAsync("balance", balance)).Error);
     }
 }
