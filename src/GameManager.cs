@@ -150,7 +150,7 @@ public partial class GameManager : Node
 		// processed. Only the refresh timer is gated.
 		if (!IsLoggedIn) return;
 
-		// H3: Proactive session refresh before it expires (24h timeout)
+		// Proactive session refresh before it expires (24h timeout)
 		_sessionRefreshCheckTimer += delta;
 		if (_sessionRefreshCheckTimer >= SessionRefreshCheckIntervalSec)
 		{
@@ -372,7 +372,7 @@ public partial class GameManager : Node
 
 	public void Logout()
 	{
-		// H2: Reset stale matchmaking state on logout
+		// Reset stale matchmaking state on logout
 		Matchmaking.CancelAsync();
 
 		// Services are rebuilt at once rather than left null, so Lobby, Chat, Match and the rest

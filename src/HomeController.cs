@@ -316,15 +316,15 @@ namespace Calbemex
 			var state = GameManager.Instance.PlayerState;
 
 			// Cached snapshot from Login's EnsureLoadedAsync; apply directly instead
-			// of awaiting a fresh load. Phase 2 (plan-A.1/A.4) takes over prefetch;
-			// for now the fallback fetch below still covers users without a cached state.
+			// of awaiting a fresh load. In Phase 2 Login's prefetch fills the state;
+			// the fallback fetch below covers users without a cached state.
 			if (state.HasLoaded)
 			{
 				ApplyPlayerState();
 				return;
 			}
 
-			// Plan-A.4 forward-compat: in Phase 2, Login's prefetch (A.1) returns an
+			// In Phase 2, Login's prefetch returns an
 			// envelope and populates state — races here are benign since PlayerState
 			// notifications bring the UI up to date. In Phase 1, EnsureLoadedAsync
 			// handles the same-frame fallback fetch.
@@ -342,7 +342,7 @@ namespace Calbemex
 			if (!IsInsideTree()) return; // sentinel — service outlives this controller
 			var state = GameManager.Instance.PlayerState;
 
-			// Prefer DisplayName for display (plan-A.2 / HAD-02 slimmer payload). Falls back
+			// Prefer DisplayName for display. Falls back
 			// to Username when DisplayName came back empty server-side.
 			_usernameLabel.Text = !string.IsNullOrEmpty(state.DisplayName)
 				? state.DisplayName

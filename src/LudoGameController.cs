@@ -37,7 +37,7 @@ public partial class LudoGameController : Godot.Control
     // Inventory count per color, so we can detect "+1 power acquired" transitions.
     private readonly System.Collections.Generic.Dictionary<SilverArc.Messages.Ludo.PlayerColor, int> _prevInventoryCount = new();
 
-    // FX scenes for imperative power animations (Phase E.2).
+    // FX scenes for imperative power animations.
     private static readonly PackedScene PowerFxScene = GD.Load<PackedScene>("res://scenes/shared/power_fx.tscn");
     private static readonly PackedScene AuraFxScene = GD.Load<PackedScene>("res://scenes/shared/aura_fx.tscn");
     private static readonly PackedScene TrailFxScene = GD.Load<PackedScene>("res://scenes/shared/trail_fx.tscn");
@@ -150,7 +150,7 @@ public partial class LudoGameController : Godot.Control
 
         DiffInventoryFeedback(state);
 
-        // Phase E.4 — power-event toasts driven by LastPowerEvent.
+        // Power-event toasts driven by LastPowerEvent.
         HandlePowerEvent(state.BoardState.LastPowerEvent);
 
         // Double-dice activation toast on the local player's turn.
@@ -463,7 +463,7 @@ public partial class LudoGameController : Godot.Control
     }
 
     /// <summary>
-    /// Phase E.3: same Move tween as MoveToAsync, plus a trail child
+    /// Same Move tween as MoveToAsync, plus a trail child
     /// following the token. Trail is freed after a brief linger so
     /// it keeps streaking past the destination for a beat.
     /// </summary>

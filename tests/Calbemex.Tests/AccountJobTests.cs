@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Calbemex.Tests;
 
-/// <summary>Account and settings jobs (issue 8; issues 5-7), each run from the program's start as a player would.</summary>
+/// <summary>Account and settings jobs, each run from the program's start as a player would.</summary>
 public class AccountJobTests : HostTest
 {
     const string Login = "res://scenes/login/login.tscn", Profile = "res://scenes/profile/profile.tscn",

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Calbemex.Tests;
 
-/// <summary>Friends and match-invite jobs (issue 10), each run from the program's start as a player would.</summary>
+/// <summary>Friends and match-invite jobs, each run from the program's start as a player would.</summary>
 public class FriendJobTests : HostTest
 {
     const string Friends = "res://scenes/friends/friends.tscn", InviteFriends = "res://scenes/invite_friends/invite_friends.tscn",

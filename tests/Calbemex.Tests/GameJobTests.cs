@@ -14,7 +14,7 @@ using Xunit;
 namespace Calbemex.Tests;
 
 /// <summary>
-/// In-match jobs (issues 6 and 11): the dev quick start, Ludo and Snakes and Ladders to their results with their powers,
+/// In-match jobs: the dev quick start, Ludo and Snakes and Ladders to their results with their powers,
 /// chat, the match menu, power help and the dice theme, each from the program's start in a debug build.
 /// </summary>
 public class GameJobTests : HostTest

@@ -14,7 +14,7 @@ using Environment = System.Environment;
 
 namespace Calbemex.Tests;
 
-/// <summary>Log shipping to Seq (issue 12) and the dev labs (issue 2), run as a player or developer would.</summary>
+/// <summary>Log shipping to Seq and the dev labs, run as a player or developer would.</summary>
 public class LabJobTests : HostTest
 {
     [Fact]

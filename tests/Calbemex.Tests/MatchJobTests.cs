@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Calbemex.Tests;
 
-/// <summary>Matchmaking, the waiting room, a Backgammon match to its result, the result panel and restore (issue 11),
+/// <summary>Matchmaking, the waiting room, a Backgammon match to its result, the result panel and restore,
 /// each from the login screen against the game-server stand-in with a bot in the other seat.</summary>
 public class MatchJobTests : HostTest
 {
