@@ -164,15 +164,15 @@ public partial class AvatarDisplay : Control
 
         // zoom < 1 widens the region; zoom > 1 narrows it. Offsets shift the centre.
         float z = Mathf.Max(0.01f, _zoom);
-        // baseSize is the region width and centerW its height, both in canvas pixels. A 100×100
+        // regionW and regionH are the region's width and height in canvas pixels. A 100×100
         // base at zoom 2 gives 50×50, and at zoom 0.5 gives 200×200. Each is kept at least 1.
-        int baseSize = Mathf.Max(1, Mathf.RoundToInt(baseRect.Size.X / z));
-        int centerW = Mathf.Max(1, Mathf.RoundToInt(baseRect.Size.Y / z));
+        int regionW = Mathf.Max(1, Mathf.RoundToInt(baseRect.Size.X / z));
+        int regionH = Mathf.Max(1, Mathf.RoundToInt(baseRect.Size.Y / z));
         // The offsets move the window centre, so positive values pan the view right and down.
         int cx = baseRect.Position.X + baseRect.Size.X / 2 + Mathf.RoundToInt(_offsetX);
         int cy = baseRect.Position.Y + baseRect.Size.Y / 2 + Mathf.RoundToInt(_offsetY);
-        int left = cx - baseSize / 2;
-        int top  = cy - centerW / 2;
+        int left = cx - regionW / 2;
+        int top  = cy - regionH / 2;
 
         // Scale canvas pixels to bitmap pixels (bitmap is at the resolution AvatarAssetPath.PickSize chose).
         float sx = bmpW / (float)canvasW, sy = bmpH / (float)canvasH;
@@ -180,7 +180,7 @@ public partial class AvatarDisplay : Control
         // bitmap, sx is 2, so left 10 becomes x 20 and width 50 becomes 100. The result is not
         // clamped to the bitmap.
         int rx = Mathf.RoundToInt(left * sx), ry = Mathf.RoundToInt(top * sy);
-        int rw = Mathf.Max(1, Mathf.RoundToInt(baseSize * sx)), rh = Mathf.Max(1, Mathf.RoundToInt(centerW * sy));
+        int rw = Mathf.Max(1, Mathf.RoundToInt(regionW * sx)), rh = Mathf.Max(1, Mathf.RoundToInt(regionH * sy));
         return new Rect2I(rx, ry, rw, rh);
     }
 

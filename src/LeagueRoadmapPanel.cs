@@ -1,8 +1,8 @@
 using Godot;
 using SilverArc.Unity.Shared;
 using SilverArc.Unity.Shared.Configuration;
-using TierVal = SilverArc.Unity.Shared.Configuration.LeagueResolver.LeagueTier;
-using SubVal = SilverArc.Unity.Shared.Configuration.LeagueResolver.SubLevel;
+using LeagueTier = SilverArc.Unity.Shared.Configuration.LeagueResolver.LeagueTier;
+using SubLevel = SilverArc.Unity.Shared.Configuration.LeagueResolver.SubLevel;
 
 namespace Calbemex;
 
@@ -95,7 +95,7 @@ public partial class LeagueRoadmapPanel : Control
         _nextGoalLabel.Visible = true;
 
         // Medal view is only shown once the player has actually reached a tier.
-        _headerMedal.Visible = resolved.Tier != TierVal.None;
+        _headerMedal.Visible = resolved.Tier != LeagueTier.None;
         _headerMedal.Texture = MedalTextureFor(resolved.Tier);
         _headerTierLabel.Text = PersianFullName(resolved.Tier, resolved.SubLevel);
 
@@ -147,7 +147,7 @@ public partial class LeagueRoadmapPanel : Control
         row.PlayPulse();
     }
 
-    private void UpdateHeaderProgress(System.Collections.Generic.List<(TierVal Tier, SubVal Level, SubLevelDefinition Def)> entries, int currentIdx, int currentCups)
+    private void UpdateHeaderProgress(System.Collections.Generic.List<(LeagueTier Tier, SubLevel Level, SubLevelDefinition Def)> entries, int currentIdx, int currentCups)
     {
         // Covers the -1 from FindCurrentIndex, which includes a player with no tier yet; the
         // header then shows raw cups with no bar and no goal.
@@ -187,19 +187,19 @@ public partial class LeagueRoadmapPanel : Control
         }
     }
 
-    private static System.Collections.Generic.List<(TierVal Tier, SubVal Level, SubLevelDefinition Def)> BuildEntries(LeagueConfig cfg)
+    private static System.Collections.Generic.List<(LeagueTier Tier, SubLevel Level, SubLevelDefinition Def)> BuildEntries(LeagueConfig cfg)
     {
         // The array order fixes ladder order, Bronze then Silver then Gold with Low, Medium, High
         // in each; achieved and locked states are derived purely from index position.
         var tiers = new[]
         {
-            (TierVal.Bronze, cfg.Bronze), (TierVal.Silver, cfg.Silver), (TierVal.Gold, cfg.Gold),
+            (LeagueTier.Bronze, cfg.Bronze), (LeagueTier.Silver, cfg.Silver), (LeagueTier.Gold, cfg.Gold),
         };
-        var levels = new (SubVal Key, System.Func<SubLevelsDefinition, SubLevelDefinition> Pick)[]
+        var levels = new (SubLevel Key, System.Func<SubLevelsDefinition, SubLevelDefinition> Pick)[]
         {
-            (SubVal.Low, s => s.Low), (SubVal.Medium, s => s.Medium), (SubVal.High, s => s.High),
+            (SubLevel.Low, s => s.Low), (SubLevel.Medium, s => s.Medium), (SubLevel.High, s => s.High),
         };
-        var list = new System.Collections.Generic.List<(TierVal Tier, SubVal Level, SubLevelDefinition Def)>();
+        var list = new System.Collections.Generic.List<(LeagueTier Tier, SubLevel Level, SubLevelDefinition Def)>();
         foreach (var (tier, def) in tiers)
         {
             foreach (var (key, pick) in levels)
@@ -213,7 +213,7 @@ public partial class LeagueRoadmapPanel : Control
         return list;
     }
 
-    private static int FindCurrentIndex(System.Collections.Generic.List<(TierVal Tier, SubVal Level, SubLevelDefinition Def)> entries, LeagueResolver.Resolved resolved)
+    private static int FindCurrentIndex(System.Collections.Generic.List<(LeagueTier Tier, SubLevel Level, SubLevelDefinition Def)> entries, LeagueResolver.Resolved resolved)
     {
         for (int i = 0; i < entries.Count; i++)
         {
@@ -257,11 +257,11 @@ public partial class LeagueRoadmapPanel : Control
         }
     }
 
-    private static Texture2D? MedalTextureFor(TierVal tier) => tier switch
+    private static Texture2D? MedalTextureFor(LeagueTier tier) => tier switch
     {
-        TierVal.Bronze => MedalBronze,
-        TierVal.Silver => MedalSilver,
-        TierVal.Gold => MedalGold,
+        LeagueTier.Bronze => MedalBronze,
+        LeagueTier.Silver => MedalSilver,
+        LeagueTier.Gold => MedalGold,
         _ => null,
     };
 
@@ -276,27 +276,27 @@ public partial class LeagueRoadmapPanel : Control
         _ => gameId,
     };
 
-    private static string PersianTierName(TierVal tier) => tier switch
+    private static string PersianTierName(LeagueTier tier) => tier switch
     {
-        TierVal.Bronze => "برنز",
-        TierVal.Silver => "نقره",
-        TierVal.Gold => "طلا",
+        LeagueTier.Bronze => "برنز",
+        LeagueTier.Silver => "نقره",
+        LeagueTier.Gold => "طلا",
         _ => "—",
     };
 
-    private static string PersianSubName(SubVal sub) => sub switch
+    private static string PersianSubName(SubLevel sub) => sub switch
     {
-        SubVal.Low => "پایه",
-        SubVal.Medium => "میانه",
-        SubVal.High => "عالی",
+        SubLevel.Low => "پایه",
+        SubLevel.Medium => "میانه",
+        SubLevel.High => "عالی",
         _ => "",
     };
 
-    public static string PersianFullName(TierVal tier, SubVal sub)
+    public static string PersianFullName(LeagueTier tier, SubLevel sub)
     {
         // A None sub-level yields just the tier name, avoiding a trailing separator with an empty
         // sub-name.
-        if (sub == SubVal.None) return PersianTierName(tier);
+        if (sub == SubLevel.None) return PersianTierName(tier);
         return $"{PersianTierName(tier)} · {PersianSubName(sub)}";
     }
 

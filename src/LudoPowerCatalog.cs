@@ -26,7 +26,7 @@ public static class LudoPowerCatalog
         LudoPowerType.Thief,
         LudoPowerType.DoubleDice,
         LudoPowerType.Freeze,
-        LudoPowerType.ReseseDice,
+        LudoPowerType.ReverseCurse,
         LudoPowerType.SpeedBoost,
     ];
 
@@ -39,7 +39,7 @@ public static class LudoPowerCatalog
         [LudoPowerType.Thief]      = ("🦹 دزد", "روی قدرت موردنظر در صندوقچهٔ حریف کلیک کن تا آن را بدزدی."),
         [LudoPowerType.DoubleDice] = ("🎲×۲ تاس دوبل", "در نوبت بعد دو تاس پرتاب می‌شود."),
         [LudoPowerType.Freeze]     = ("❄️ یخ", "نوبت بعدی حریف انتخاب‌شده حذف می‌شود."),
-        [LudoPowerType.ReseseDice] = ("↩️ برگشت", "توکن حریف ۶ خانه به عقب برمی‌گردد."),
+        [LudoPowerType.ReverseCurse] = ("↩️ برگشت", "توکن حریف ۶ خانه به عقب برمی‌گردد."),
         [LudoPowerType.SpeedBoost] = ("⚡ سرعت", "توکن خود را ۶ خانه جلو ببر."),
     };
 
@@ -52,7 +52,7 @@ public static class LudoPowerCatalog
         [LudoPowerType.Thief]      = "res://assets/game/powers/power_thief.png",
         [LudoPowerType.DoubleDice] = "res://assets/game/powers/power_doubledice.png",
         [LudoPowerType.Freeze]     = "res://assets/game/powers/power_freeze.png",
-        [LudoPowerType.ReseseDice] = "res://assets/game/powers/power_reverse.png",
+        [LudoPowerType.ReverseCurse] = "res://assets/game/powers/power_reverse.png",
         [LudoPowerType.SpeedBoost] = "res://assets/game/powers/power_speedboost.png",
     };
 
@@ -98,7 +98,7 @@ public static class LudoPowerCatalog
         LudoPowerType.Thief      => new Color(1.00f, 0.55f, 0.55f),
         LudoPowerType.DoubleDice => new Color(1.00f, 0.85f, 0.35f),
         LudoPowerType.Freeze     => new Color(0.55f, 0.85f, 1.00f),
-        LudoPowerType.ReseseDice => new Color(0.85f, 0.55f, 1.00f),
+        LudoPowerType.ReverseCurse => new Color(0.85f, 0.55f, 1.00f),
         LudoPowerType.SpeedBoost => new Color(1.00f, 0.65f, 0.30f),
         _                        => Colors.White,
     };

@@ -48,7 +48,7 @@ public static class PlayFabCallPolicy
     /// <summary>
     /// Seconds left before the circuit closes, clamped to 0 so callers never see a negative wait.
     /// </summary>
-    public static double SecondsUntilOpen
+    public static double SecondsUntilClosed
     {
         get
         {
@@ -194,7 +194,7 @@ public static class PlayFabCallPolicy
         where T : PlayFab.Internal.PlayFabResultCommon
     {
         // Rounded up so a caller never waits too little; 3.2 s left reports 4.
-        var remaining = (uint)Math.Ceiling(SecondsUntilOpen);
+        var remaining = (uint)Math.Ceiling(SecondsUntilClosed);
         return new PlayFabResult<T>
         {
             Error = new PlayFabError

@@ -305,8 +305,8 @@ public partial class ShopItemCard : PanelContainer
 		if (dict == null) return "";
 		// The fa-IR entry wins, and NEUTRAL is used only when fa-IR is missing or empty. If both
 		// are empty the result is "", which hides the description.
-		if (dict.TryGetValue("fa-IR", out var rtl) && !string.IsNullOrEmpty(rtl)) return rtl;
-		if (dict.TryGetValue("NEUTRAL", out var ltr) && !string.IsNullOrEmpty(ltr)) return ltr;
+		if (dict.TryGetValue("fa-IR", out var fa) && !string.IsNullOrEmpty(fa)) return fa;
+		if (dict.TryGetValue("NEUTRAL", out var neutral) && !string.IsNullOrEmpty(neutral)) return neutral;
 		return "";
 	}
 

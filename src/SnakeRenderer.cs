@@ -116,14 +116,14 @@ public partial class SnakeRenderer : Node2D
         // Below full progress at least 2 segments are kept, so the head still has pts[0] and
         // pts[1] to aim by. Example: Segments 72 at progress 0.5 keeps 36 segments, t from 0.5 to
         // 1.
-        int visibleStart = _drawProgress >= 1f
+        int visibleSegments = _drawProgress >= 1f
             ? Segments
             : Mathf.Max(2, Mathf.FloorToInt(Segments * _drawProgress));
         // The visible part always ends at t = 1 (the To end), so the reveal grows from the tail
         // toward the From end where the head sits.
-        int startIndex = Segments - visibleStart;
+        int startIndex = Segments - visibleSegments;
         // N segments need N + 1 points.
-        int count = visibleStart + 1;
+        int count = visibleSegments + 1;
 
         float dist = _from.DistanceTo(_to);
         // Division is safe only because equal endpoints return early above.
@@ -299,7 +299,7 @@ public partial class SnakeRenderer : Node2D
                 float pupilSize = eyeSize * 0.62f;
                 float glintSize = pupilSize * 0.38f;
 
-                Vector2 across = travel * eyeSize * 0.22f;
+                Vector2 pupilShift = travel * eyeSize * 0.22f;
                 Vector2 glintOffset = sideways * pupilSize * 0.3f + travel * pupilSize * 0.2f;
 
                 // Both eyes are on the same sideways side and spaced along travel, so the head is
@@ -309,10 +309,10 @@ public partial class SnakeRenderer : Node2D
                 Vector2 eyeR = eyeBase - travel * eyeOffsetH;
                 DrawCircle(eyeL, eyeSize, Godot.Colors.White);
                 DrawCircle(eyeR, eyeSize, Godot.Colors.White);
-                DrawCircle(eyeL + across, pupilSize, Godot.Colors.Black);
-                DrawCircle(eyeR + across, pupilSize, Godot.Colors.Black);
-                DrawCircle(eyeL + across + glintOffset, glintSize, Godot.Colors.White);
-                DrawCircle(eyeR + across + glintOffset, glintSize, Godot.Colors.White);
+                DrawCircle(eyeL + pupilShift, pupilSize, Godot.Colors.Black);
+                DrawCircle(eyeR + pupilShift, pupilSize, Godot.Colors.Black);
+                DrawCircle(eyeL + pupilShift + glintOffset, glintSize, Godot.Colors.White);
+                DrawCircle(eyeR + pupilShift + glintOffset, glintSize, Godot.Colors.White);
             }
         }
     }

@@ -104,7 +104,7 @@ public partial class ToastController : PanelContainer, IToast
     /// Total on-screen life is 0.3 + 2.5 + 0.3 = 3.1 seconds before the node frees itself.
     /// </summary>
     private const double DisplayDuration = 2.5;
-    private const double SlideDuration = 0.3;
+    private const double FadeDuration = 0.3;
 
     /// <summary>
     /// Fades the toast in, holds it for DisplayDuration, then fades it out
@@ -115,9 +115,9 @@ public partial class ToastController : PanelContainer, IToast
         // Tween steps run in sequence by default, so the hold starts only after the fade-in
         // finishes.
         var tween = CreateTween();
-        tween.TweenProperty(this, "modulate:a", 1f, SlideDuration);
+        tween.TweenProperty(this, "modulate:a", 1f, FadeDuration);
         tween.TweenInterval(DisplayDuration);
-        tween.TweenProperty(this, "modulate:a", 0f, SlideDuration);
+        tween.TweenProperty(this, "modulate:a", 0f, FadeDuration);
         // Freeing from the final tween step means callers must not keep a reference to the toast
         // past its lifetime.
         tween.TweenCallback(Callable.From(QueueFree));

@@ -67,11 +67,11 @@ public partial class VfxTestController : Control
         };
         _orbitRoot.AddChild(token);
         // The trail is a child of the orbit root, so it moves with the token.
-        var trail0 = TrailScene.Instantiate<TrailFx>();
-        trail0.Variant = TrailFx.TrailVariant.Normal;
-        _orbitRoot.AddChild(trail0);
-        trail0.StartTrail();
-        _orbitTrail = trail0;
+        var trail = TrailScene.Instantiate<TrailFx>();
+        trail.Variant = TrailFx.TrailVariant.Normal;
+        _orbitRoot.AddChild(trail);
+        trail.StartTrail();
+        _orbitTrail = trail;
     }
 
     private void BuildButtons()

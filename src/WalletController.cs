@@ -50,11 +50,11 @@ public partial class WalletController : Control
         var balance = GameManager.Instance.PlayerState.Balance;
         foreach (var (itemId, node) in Rows)
         {
-            var amount = ShopPriceFormatter.Format(itemId, ShopPriceFormatter.BalanceFor(itemId, balance));
+            var price = ShopPriceFormatter.Format(itemId, ShopPriceFormatter.BalanceFor(itemId, balance));
             // Toman and dollar amounts carry their unit in the text; coins and gems get their name.
-            GetNode<Label>(node).Text = amount.Icon == null
-                ? amount.Text
-                : $"{ShopPriceFormatter.CurrencyName(itemId)}: {amount.Text}";
+            GetNode<Label>(node).Text = price.Icon == null
+                ? price.Text
+                : $"{ShopPriceFormatter.CurrencyName(itemId)}: {price.Text}";
         }
     }
 }

@@ -19,11 +19,11 @@ public partial class WinLossPanel : PanelContainer
     [Export] public bool PreviewWin { get; set; } = true;
 
     private const string WinTitle    = "شما برنده شدید..!";
-    private const string LooseTitle  = "شما بازنده شدید..!";
+    private const string LoseTitle  = "شما بازنده شدید..!";
     private const string DefaultSubtitle =
         "میزان تجربه و سکه محاسبه و اکانت شما اپدیت خواهد شد..!";
     private static readonly Color WinColor   = new(0.106f, 1.000f, 0.000f);
-    private static readonly Color LooseColor = new(0.918f, 0.149f, 0.259f);
+    private static readonly Color LoseColor = new(0.918f, 0.149f, 0.259f);
 
     private Label _title;
     private Label _subtitle;
@@ -109,8 +109,8 @@ public partial class WinLossPanel : PanelContainer
         bool leveledUp, int newLevel,
         bool tierChanged, string prevTierLabel, string newTierLabel)
     {
-        _title.Text = didWin ? WinTitle : LooseTitle;
-        _title.AddThemeColorOverride("font_color", didWin ? WinColor : LooseColor);
+        _title.Text = didWin ? WinTitle : LoseTitle;
+        _title.AddThemeColorOverride("font_color", didWin ? WinColor : LoseColor);
 
         // Whitespace-only text also falls back to the default, so a host cannot blank the subtitle
         // by passing "" or spaces.

@@ -45,7 +45,6 @@ public enum LudoPowerType
     DoubleDice = 5,
     Freeze = 6,
     ReverseCurse = 7,
-    ReseseDice = ReverseCurse,
     SpeedBoost = 8,
     SpinEveryone = 100,
     DestroyPiece = 101,

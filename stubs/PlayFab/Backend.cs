@@ -99,9 +99,9 @@ public sealed class Backend
         lock (_gate)
         {
             var inv = Get(playerId).Inventory;
-            var now = inv.GetValueOrDefault(itemId);
-            if (!_catalog.ContainsKey(itemId) || now + amount < 0) return false;
-            inv[itemId] = now + amount;
+            var held = inv.GetValueOrDefault(itemId);
+            if (!_catalog.ContainsKey(itemId) || held + amount < 0) return false;
+            inv[itemId] = held + amount;
             Save();
             return true;
         }

@@ -97,8 +97,8 @@ public class GameJobTests : HostTest
     {
         QuickStart("Ludo", "powers:DoubleDice,Tornado", LudoMatch);
         AddLudoBoard();
-        var sent = 0;
-        Game.Ludo.StateUpdated += _ => sent++;
+        var updates = 0;
+        Game.Ludo.StateUpdated += _ => updates++;
         WaitUntil(() => Host.Find<Button>("ButtonThrowDice")!.Visible, what: "the player's turn");
         var hint = Host.Find<LudoPowerHintBar>("PowerHintBar")!;
 
@@ -112,11 +112,11 @@ public class GameJobTests : HostTest
 
         // Double dice only before the roll.
         Host.Click("ButtonThrowDice");
-        WaitUntil(() => sent == 1, what: "the roll");
+        WaitUntil(() => updates == 1, what: "the roll");
         Host.Click("PanelBottomLeft/LocalPowerDock/Slot0");
         Assert.True(Shows("این پاور فقط پیش از تاس انداختن قابل استفاده است"));
         Host.Wait(0.3);
-        Assert.Equal(1, sent); // nothing went to the server
+        Assert.Equal(1, updates); // nothing went to the server
     }
 
     [Fact]

@@ -129,7 +129,7 @@ public class PlayFabCallPolicyTests
         Assert.InRange(blocked.Error.RetryAfterSeconds ?? 0u, 1u, 2u);
         Assert.Contains("[test]", blocked.Error.ErrorMessage);
 
-        await Task.Delay(TimeSpan.FromSeconds(PlayFabCallPolicy.SecondsUntilOpen + 0.1));
+        await Task.Delay(TimeSpan.FromSeconds(PlayFabCallPolicy.SecondsUntilClosed + 0.1));
         Assert.False(PlayFabCallPolicy.IsCircuitOpen);
         var (after, afterCalls) = await Run(Ok());
         Assert.Null(after.Error);
