@@ -174,20 +174,18 @@ namespace Calbemex
             if (_pendingSet.Add(key))
             {
                 _pending.Add(info);
-                var capturedInfo = info;
                 Callable.From(() =>
                 {
-                    AchievementEarned?.Invoke(capturedInfo);
+                    AchievementEarned?.Invoke(info);
                     PendingClaimsChanged?.Invoke();
                 }).CallDeferred();
             }
             else
             {
                 // Duplicate-by-key — still fire AchievementEarned so toasts still light up
-                var capturedInfo = info;
                 // Duplicates change no list, so only AchievementEarned fires, not
                 // PendingClaimsChanged.
-                Callable.From(() => AchievementEarned?.Invoke(capturedInfo)).CallDeferred();
+                Callable.From(() => AchievementEarned?.Invoke(info)).CallDeferred();
             }
         }
 
@@ -213,18 +211,16 @@ namespace Calbemex
                 }
                 // An untracked claim still forwards the response so the UI can react.
 
-                var captured = msg;
                 Callable.From(() =>
                 {
-                    ClaimResponseReceived?.Invoke(captured);
+                    ClaimResponseReceived?.Invoke(msg);
                     PendingClaimsChanged?.Invoke();
                 }).CallDeferred();
             }
             else
             {
                 // Failure path — no local state change, just forward
-                var captured = msg;
-                Callable.From(() => ClaimResponseReceived?.Invoke(captured)).CallDeferred();
+                Callable.From(() => ClaimResponseReceived?.Invoke(msg)).CallDeferred();
             }
         }
 

@@ -110,12 +110,9 @@ namespace Calbemex
                         _canvasHeight = dto.CanvasHeight > 0 ? dto.CanvasHeight : DefaultCanvasHeight;
                         // Each layout rect is an [x, y, width, height] array; any other length
                         // falls back to the matching default rect.
-                        var sq = ParseRect(dto.Layout?.SquareCrop);
-                        _squareCropRect = sq ?? DefaultSquareCrop;
-                        var head = ParseRect(dto.Layout?.Head);
-                        _headRect = head ?? DefaultHeadRect;
-                        var face = ParseRect(dto.Layout?.Face);
-                        _faceRect = face ?? DefaultFaceRect;
+                        _squareCropRect = ParseRect(dto.Layout?.SquareCrop) ?? DefaultSquareCrop;
+                        _headRect = ParseRect(dto.Layout?.Head) ?? DefaultHeadRect;
+                        _faceRect = ParseRect(dto.Layout?.Face) ?? DefaultFaceRect;
                         // Returning here skips the fallback block, which is only reached when the
                         // file is absent, incomplete or throws.
                         return;

@@ -200,13 +200,13 @@ public partial class Bead3DLab : Node3D
             token.Visible = on;
         if (on)
         {
-            ((PlaneMesh)_boardMesh).Size = new Vector2(LudoBoardW, LudoBoardW);
+            _boardMesh.Size = new Vector2(LudoBoardW, LudoBoardW);
             _boardMat.AlbedoTexture = LudoTopTex;
             _boardMat.AlbedoColor = Colors.White;
         }
         else
         {
-            ((PlaneMesh)_boardMesh).Size = new Vector2(13f, 13f * (BoardTex.GetHeight() / (float)BoardTex.GetWidth()));
+            _boardMesh.Size = new Vector2(13f, 13f * (BoardTex.GetHeight() / (float)BoardTex.GetWidth()));
             _boardMat.AlbedoTexture = BoardTex;
             _boardMat.AlbedoColor = new Color(0.88f, 0.88f, 0.9f);
         }

@@ -123,7 +123,7 @@ public partial class ConnectionStatusController : Control
             // Coalesces repeated calls so only one timer is outstanding per deferral.
             if (_hidePending) return;
             _hidePending = true;
-            var deferMs = (long)(MinDisplayMs - (long)elapsed);
+            var deferMs = MinDisplayMs - (long)elapsed;
             GetTree().CreateTimer(deferMs / 1000.0).Timeout += () =>
             {
                 // EnterState clears _hidePending, so showing any state before the timer fires

@@ -55,9 +55,8 @@ namespace Calbemex
         foreach (var btn in tiles)
         {
             // Each tile's Resized handler keeps the pivot at the centre of its own button.
-            var t = btn;  // closure-local copy of this iteration's button
-            t.PivotOffset = t.Size / 2;
-            t.Resized += () => t.PivotOffset = t.Size / 2;
+            btn.PivotOffset = btn.Size / 2;
+            btn.Resized += () => btn.PivotOffset = btn.Size / 2;
         }
 
         // The balance loads without blocking _Ready. Until it arrives, the slider keeps its

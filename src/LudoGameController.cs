@@ -625,13 +625,12 @@ public partial class LudoGameController : Godot.Control
             var panel = _match.PanelFor(color);
             if (panel == null)
                 continue;
-            var capturedColor = color;
             panel.PowerSlotClicked += slot =>
             {
-                GD.Print($"[Power] SOURCE=Panel color={capturedColor}");
-                OnPanelPowerSlotClicked(capturedColor, slot);
+                GD.Print($"[Power] SOURCE=Panel color={color}");
+                OnPanelPowerSlotClicked(color, slot);
             };
-            panel.PanelClicked += () => OnOpponentPanelClicked(capturedColor);
+            panel.PanelClicked += () => OnOpponentPanelClicked(color);
             subscribedSomething = true;
         }
 

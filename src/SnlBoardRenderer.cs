@@ -37,18 +37,18 @@ public partial class SnlBoardRenderer : Node2D
         // ones until then; every child is freed, not only cells.
         foreach (var child in GetChildren())
         {
-            ((Node)child).QueueFree();
+            child.QueueFree();
         }
 
         // With the default 800x800 board each cell is 80x80, and sizes need not be whole pixels.
-        float cellW = BoardSize.X / 10f;
-        float cellH = BoardSize.Y / 10f;
+        float cellW = BoardSize.X / SnlBoardLayout.Cols;
+        float cellH = BoardSize.Y / SnlBoardLayout.Rows;
 
-        for (int n = 1; n <= 100; n++)
+        for (int n = 1; n <= SnlBoardLayout.TotalCells; n++)
         {
-            var (_, col) = SnlBoardLayout.GridPos(n);
+            var (_, row) = SnlBoardLayout.GridPos(n);
             // Opposite corner on every cell: neighbours' labels never touch.
-            var corner = col % 2 == 0
+            var corner = row % 2 == 0
                 ? SnlCell.Corner.TopLeft
                 : SnlCell.Corner.BottomRight;
             var cell = new SnlCell

@@ -217,7 +217,7 @@ public partial class SnlGameController : Control
         // 600x800 gives a 600 px side and 60 px cells.
         float side = Mathf.Min(s.X, s.Y);
         var boardSize = new Vector2(side, side);
-        var cellSize  = side / 10f;
+        var cellSize  = side / SnlBoardLayout.Cols;
         var renderer = new SnlBoardRenderer { BoardSize = boardSize };
         _cells.AddChild(renderer);
         _boardRenderer = renderer;
@@ -236,12 +236,12 @@ public partial class SnlGameController : Control
         // Snakes (per-color serpent renderers, above ladders and cells).
         var colors = SnakeRenderer.Colors.All;
         int colorIdx = 0;
-        foreach (var s2 in board.Snakes)
+        foreach (var snakeDef in board.Snakes)
         {
             // Each end is attached on the side facing the other end, so the body runs between the
             // cells instead of from centre to centre.
-            var from = SnlBoardLayout.CellAttachPoint(s2.From, s2.To, boardSize);
-            var to = SnlBoardLayout.CellAttachPoint(s2.To, s2.From, boardSize);
+            var from = SnlBoardLayout.CellAttachPoint(snakeDef.From, snakeDef.To, boardSize);
+            var to = SnlBoardLayout.CellAttachPoint(snakeDef.To, snakeDef.From, boardSize);
             // Colors cycle through the palette, so with more snakes than colors the palette
             // repeats.
             var snake = new SnakeRenderer { BodyColor = colors[colorIdx++ % colors.Length] };
@@ -317,7 +317,7 @@ public partial class SnlGameController : Control
         var s = boardRect.Size;
         float side = Mathf.Min(s.X, s.Y);
         var boardSize = new Vector2(side, side);
-        var cellSize = side / 10f;
+        var cellSize = side / SnlBoardLayout.Cols;
 
         var lastMove = boardState.LastMove;
         bool moveFlash = lastMove is not null && (lastMove.HitSnake || lastMove.HitLadder);

@@ -79,7 +79,7 @@ public partial class SnlTestController : Node2D
         float boardSide = vp.Y - 40f;
         var boardSize = new Vector2(boardSide, boardSide);
         // The board is a 10×10 grid, so a 665px board gives 66.5px cells.
-        float cellSize = boardSide / 10f;
+        float cellSize = boardSide / SnlBoardLayout.Cols;
 
         // Shift Board node so the board is centred horizontally on screen.
         float boardX = (vp.X - boardSide) * 0.5f;
