@@ -5,7 +5,7 @@ using SilverArc.Messages;
 namespace Calbemex
 {
     /// <summary>
-    /// A persistent, readable on-screen notice for <see cref="AchievementToastManager"/>.
+    /// A persistent, readable on-screen notice for <see cref="DialogManager"/>.
     /// Three variants:
     /// <list type="bullet">
     ///   <item><b>Unlocked</b> — legacy level-up shape (title + level + optional F2P rewards); auto-dismisses.</item>
@@ -90,7 +90,7 @@ namespace Calbemex
 
         /// <summary>
         /// "Claimed" toast — server has minted the F2P reward. Rewards chips show the real
-        /// post-multiplier numbers from `claimedAchievement.RewardStatus`.
+        /// post-multiplier numbers from the claim response's CoinsAwarded, GemsAwarded and XpAwarded.
         /// </summary>
         public void ConfigureClaimed(string? titleFa, int coinsAwarded, int gemsAwarded, int xpAwarded, Action? onComplete)
         {

@@ -107,7 +107,7 @@ public partial class PurchaseConfirmDialog : Control
 
     /// <summary>
     /// Format a balance amount for the dialog. Cash is stored in cents,
-    /// blur is shown in whole toman, so we format per item.
+    /// toman is shown whole, so we format per item.
     /// </summary>
     private static string FormatBalance(string itemId, long amount)
     {

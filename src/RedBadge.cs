@@ -4,7 +4,7 @@ using Godot;
 namespace Calbemex;
 
 /// <summary>
-/// 붉은 숫자 배지. 개수가 0 이하이면 숨김.
+/// A red count badge, hidden when the count is 0 or less.
 /// </summary>
 public partial class RedBadge : Panel
 {
@@ -20,7 +20,7 @@ public partial class RedBadge : Panel
         Apply();
     }
 
-    /// <summary>개수를 설정. 0 이면 자동 숨김. MaxDisplay 를 넘으면 "99+" 형태.</summary>
+    /// <summary>Sets the count. At 0 the badge hides itself; above MaxDisplay it reads "99+".</summary>
     public void SetCount(int count)
     {
         Count = count;

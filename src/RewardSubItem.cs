@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace Calbemex;
 
 /// <summary>
-/// Mini-Komponente für Reward-Screens: kleines Icon + Wert.
-/// Icons werden per Currency-Key aus einer statischen Dictionary gemappt.
+/// Small component for reward screens: a small icon and a value.
+/// Icons are mapped from the currency key through a static dictionary.
 /// </summary>
 public partial class RewardSubItem : PanelContainer
 {

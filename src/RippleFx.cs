@@ -3,8 +3,8 @@ using Godot;
 namespace Calbemex;
 
 /// <summary>
-/// Einmaliger Ripple-Burst: startet unsichtbar in der Start-Skalierung und expandiert,
-/// während die Alpha gleichzeitig abfällt.
+/// One-shot ripple burst: starts invisible at the start scale and expands
+/// while its alpha falls at the same time.
 /// </summary>
 public partial class RippleFx : TextureRect
 {
@@ -41,7 +41,7 @@ public partial class RippleFx : TextureRect
 
     private void UpdatePivot() => PivotOffset = Size / 2;
 
-    /// <summary>Spielt einen einmaligen Burst: Skalierung wächst, Alpha fällt auf 0.</summary>
+    /// <summary>Plays one burst: the scale grows and the alpha falls to 0.</summary>
     public void Play()
     {
         // Reset both so each replay starts from the initial state.

@@ -3,7 +3,7 @@ using Godot;
 namespace Calbemex;
 
 /// <summary>
-/// Einheitliche Titelleiste für Vollbild-Screens: Schließen-Schaltfläche und optionale Bild-Aktion.
+/// Shared title bar for full-screen screens: a close button and an optional image action.
 /// </summary>
 public partial class ScreenTitleBar : VBoxContainer
 {
@@ -22,7 +22,7 @@ public partial class ScreenTitleBar : VBoxContainer
         _actionButton.Pressed += () => EmitSignal(SignalName.ActionRequested);
     }
 
-    /// <summary>Setzt das Icon der rechten Schaltfläche, aktiviert sie und setzt optional einen Tooltip.</summary>
+    /// <summary>Sets the right button's icon, enables it and optionally sets a tooltip.</summary>
     public void SetAction(Texture2D icon, string tooltip = "")
     {
         // This lets SetAction run before _Ready has looked up the button.
