@@ -153,11 +153,7 @@ internal sealed class LudoGame : Game
         }
         if (_secondDie > 0)
         {
-            Board.CurrentDiceValue = _secondDie;
-            Board.PendingDiceValues = Array.Empty<int>();
-            _secondDie = 0;
-            Broadcast();
-            SkipIfStuck();
+            PlaySecondDie();
             return;
         }
         if ((Board.CurrentDiceValue == 6 && _sixes < 3) || again) RollAgain();
@@ -182,16 +178,19 @@ internal sealed class LudoGame : Game
         Server.Later(SkipDelayMs, () =>
         {
             if (Over || step != Step) return;
-            if (_secondDie > 0)
-            {
-                Board.CurrentDiceValue = _secondDie;
-                Board.PendingDiceValues = Array.Empty<int>();
-                _secondDie = 0;
-                Broadcast();
-                SkipIfStuck();
-            }
+            if (_secondDie > 0) PlaySecondDie();
             else PassTurn(new[] { Board.CurrentDiceValue });
         });
+    }
+
+    /// <summary>Double dice: the second die is played once the first is used or dropped.</summary>
+    private void PlaySecondDie()
+    {
+        Board.CurrentDiceValue = _secondDie;
+        Board.PendingDiceValues = Array.Empty<int>();
+        _secondDie = 0;
+        Broadcast();
+        SkipIfStuck();
     }
 
     /// <summary>TurnChange, then the state of the next colour; a frozen colour loses its turn once.</summary>
