@@ -169,9 +169,7 @@ public class AuthService
             _session.AuthContext.EntityId = response.Result.Entity.Id;
             _session.AuthContext.EntityType = response.Result.Entity.Type;
         }
-        // Resets the login time, which restarts the 23 h IsLoggedIn window even though the session
-        // ticket is unchanged.
-        _session.LoginTimestamp = Time.GetUnixTimeFromSystem();
+        // The login time stays: the session ticket is unchanged, so its 23 h IsLoggedIn window is too.
         _session.Save();
 
         // Built from the cached session, not from the server, so the display fields are as fresh

@@ -59,7 +59,7 @@ public partial class GameSelectorController : Control
         if (_isMatchmaking) return;
         // Fire-and-forget async matchmaking; disable further taps while in flight.
         AsyncSafe.Run(() => StartMatchmakingAsync(gameKey),
-            onError: () => SetCardsDisabled(false), errorTitle: "خطا");
+            onError: () => { _isMatchmaking = false; if (IsInsideTree()) SetCardsDisabled(false); }, errorTitle: "خطا");
     }
  
     private async Task StartMatchmakingAsync(string gameKey)

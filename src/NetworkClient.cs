@@ -373,12 +373,12 @@ namespace Calbemex
             GD.Print($"NetworkClient: reconnect attempt {_reconnectPolicy.Attempt}/{_reconnectPolicy.MaxAttempts} in {delay.TotalSeconds:F1}s");
             SetState(ConnectionState.Reconnecting);
 
-            // The delay is awaited without a cancellation token, so Disconnect during the wait
-            // does not stop it. Only a null NetManager does.
+            // The delay is awaited without a cancellation token; Disconnect or a new Connect during
+            // the wait moves the state off Reconnecting, and Shutdown clears the NetManager.
             await Task.Delay(delay);
 
-            // Give up if the NetManager was shut down in the meantime.
-            if (_netManager == null) return;
+            // Give up if the NetManager was shut down or the client left Reconnecting in the meantime.
+            if (_netManager == null || State != ConnectionState.Reconnecting) return;
 
             var key = new NetDataWriter();
             key.Put(ConnectionKey);

@@ -40,15 +40,15 @@ namespace Calbemex
         {
             // Disposal runs once. Later calls, including from OnDisposed, return early.
             if (_disposed) return;
+            _disposed = true;
             foreach (var s in _subscriptions)
             {
                 // A failing subscription is swallowed, so the remaining ones are still released.
                 try { s.Dispose(); } catch { }
             }
             _subscriptions.Clear();
-            // OnDisposed runs after all subscriptions are removed and before _disposed is set.
+            // OnDisposed runs after all subscriptions are removed.
             OnDisposed();
-            _disposed = true;
         }
 
         protected virtual void OnDisposed() { }

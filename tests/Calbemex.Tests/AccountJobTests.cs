@@ -300,6 +300,23 @@ public class AccountJobTests : HostTest
     }
 
     [Fact]
+    public void ServerGoesAway_LogoutWhileReconnectingStaysDisconnected()
+    {
+        Boot();
+        LoginAsGuest();
+        var popup = Host.Find<ConnectionStatusController>("ConnectionStatusController")!;
+        Host.SetServerRunning(false);
+        WaitUntil(() => popup.Visible, what: "the reconnecting popup");
+        OpenSettings();
+        Host.Click("LogoutButton");
+        Host.Click("خروج");
+        WaitForScene(Login);
+        Host.SetServerRunning(true);
+        Host.Wait(3);
+        Assert.False(Game.Network.IsConnected);
+    }
+
+    [Fact]
     public void ServerAwayAtLogin_RetryButtonConnects()
     {
         Boot();
@@ -341,6 +358,21 @@ public class AccountJobTests : HostTest
         WaitForScene(Home);
         WaitUntil(() => Game.Network.IsAuthenticated, what: "game-server authentication");
         Assert.Equal("debug_admin_1", Game.MyUsername);
+    }
+
+    [Fact]
+    public void DevAutologin_OnASavedSessionRefreshesTheTokenAndKeepsTheLoginTime()
+    {
+        DebugAccount("debug_admin_1");
+        Boot("--debug", "--autologin", "--user=debug_admin_1");
+        WaitForScene(Home);
+        // The session ticket is 22 hours old: a token refresh does not make it any younger.
+        var loggedInAt = Game.Session.LoginTimestamp - 22 * 3600;
+        Game.Session.LoginTimestamp = loggedInAt;
+        Game.Session.Save();
+        Restart("--debug", "--autologin", "--user=debug_admin_1");
+        WaitForScene(Home);
+        Assert.Equal(loggedInAt, Game.Session.LoginTimestamp);
     }
 
     [Fact]
